@@ -1,0 +1,6 @@
+namespace DesktopPlanroom.Core.Services;
+
+/// <summary>Writes calendar events to .ics and .xlsx files.</summary>
+public class CalendarExportService
+{
+}

@@ -1,0 +1,6 @@
+namespace DesktopPlanroom.Core.Services;
+
+/// <summary>E-mail to a project's contacts and bidders through the user's mail client, from templates.</summary>
+public partial class MessagingService
+{
+}

@@ -1,0 +1,6 @@
+namespace DesktopPlanroom.Core.Services;
+
+/// <summary>Writes and reads .dpr project packages.</summary>
+public partial class ProjectExportImportService : IProjectExportImportService
+{
+}
