@@ -31,7 +31,8 @@ public class SplashScreen : Form
         {
             Image = splashImage,
             SizeMode = PictureBoxSizeMode.StretchImage,
-            Location = new Point(0, 0)
+            Location = new Point(0, 0),
+            Size = ClientSize
         };
         Controls.Add(_pictureBox);
 

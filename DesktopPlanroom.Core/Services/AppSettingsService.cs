@@ -18,7 +18,7 @@ public class AppSettingsService
     public async Task<string> GetProjectFilesFolderAsync()
     {
         return await GetValueAsync(ProjectFilesFolderKey)
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Desktop Planroom Projects");
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "Desktop Planroom Projects");
     }
 
     public Task SetProjectFilesFolderAsync(string path) => SetValueAsync(ProjectFilesFolderKey, path);

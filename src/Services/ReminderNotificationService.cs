@@ -197,6 +197,10 @@ public class ReminderNotificationService : IDisposable
                     reminder.Id, reminder.Title, reminder.DueDate);
             }
 
+            // Without the window and tray icon no balloon can show, so these stay unannounced
+            // until a check that can show them.
+            if (_mainForm == null || _notifyIcon == null) return;
+
             // Show a single grouped notification
             ShowGroupedNotification(newReminders);
 

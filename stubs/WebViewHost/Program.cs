@@ -17,6 +17,8 @@ public static class WebViewHostProgram
         {
             builder.WebHost.UseUrls("http://127.0.0.1:5000");
         }
+        // Serves the framework's scripts (blazor.web.js) from the build output in any environment.
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         WireupServices(builder.Services);
 
