@@ -525,6 +525,12 @@ public class TypeManagement : ComponentBase
             _ => LookupTypeCategory.Phase
         };
 
+        // An edit or delete begun on another category holds that category's row Id, so a new
+        // category starts without either.
+        editingType = null;
+        formModel = new LookupType();
+        deletingType = null;
+
         // The display name must be set before rendering. BuildRenderTree reads it for the title,
         // the plural suffix, the empty-state text and the alert messages.
         categoryDisplayName = SettingsService.GetCategoryDisplayName(category);
