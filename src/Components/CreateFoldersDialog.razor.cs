@@ -23,7 +23,7 @@ public partial class CreateFoldersDialog
 
     private static readonly string[] PlansFolderNames = new[] { "Arch", "Av", "Cover Index", "Civil", "Details", "Electrical", "Energy", "Food", "Fire", "General", "Hazardous", "HVAC", "Instrum.", "Interiors", "Irrigation", "Landscape", "Mech", "Plumbing", "Reference", "Site", "Struct", "Telcom", "Water" };
     private static readonly string[] SpecsFolderNames = new[] { "Appendices", "Appendix", "Exhibits", "Bid Results", "Geotech", "RFI", "Q-A" };
-    private static readonly string[] MemosFolderNames = new[] { "Appendices", "Appendix", "Exhibits", "Bid Results", "Geotech", "RFI", "Bid_Avertisement", "Q-A" };
+    private static readonly string[] MemosFolderNames = new[] { "Appendices", "Appendix", "Exhibits", "Bid Results", "Geotech", "RFI", "Bid_Advertisement", "Q-A" };
 
     protected override void OnInitialized()
     {

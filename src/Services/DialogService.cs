@@ -25,6 +25,25 @@ public class DialogService
         });
     }
 
+    /// <summary>Asks for one or more files to open; an empty array when cancelled.</summary>
+    public Task<string[]> ShowOpenFileDialogAsync(string title, string filter, bool multiSelect)
+    {
+        return OnUiThreadAsync(() =>
+        {
+            using var dialog = new OpenFileDialog { Title = title, Filter = filter, Multiselect = multiSelect };
+            return dialog.ShowDialog(_mainForm) == DialogResult.OK ? dialog.FileNames : [];
+        });
+    }
+
+    public void ShowInfo(string message, string title) => ShowMessage(message, title, MessageBoxIcon.Information);
+
+    public void ShowWarning(string message, string title) => ShowMessage(message, title, MessageBoxIcon.Warning);
+
+    private void ShowMessage(string message, string title, MessageBoxIcon icon)
+    {
+        _ = OnUiThreadAsync(() => MessageBox.Show(_mainForm, message, title, MessageBoxButtons.OK, icon));
+    }
+
     /// <summary>Runs a dialog on the main window's thread, since the UI calls from the web view's.</summary>
     private Task<T> OnUiThreadAsync<T>(Func<T> show)
     {

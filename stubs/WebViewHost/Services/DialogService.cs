@@ -18,4 +18,21 @@ public class DialogService
     {
         return await _jsRuntime.InvokeAsync<string?>("prompt", description, initialPath ?? "");
     }
+
+    /// <summary>Asks for file paths, several separated by ';'; an empty array when cancelled.</summary>
+    public async Task<string[]> ShowOpenFileDialogAsync(string title, string filter, bool multiSelect)
+    {
+        var answer = await _jsRuntime.InvokeAsync<string?>("prompt", multiSelect ? title + " (separate paths with ;)" : title, "");
+        var paths = (answer ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return multiSelect ? paths : paths.Take(1).ToArray();
+    }
+
+    public void ShowInfo(string message, string title) => Alert(message, title);
+
+    public void ShowWarning(string message, string title) => Alert(message, title);
+
+    private void Alert(string message, string title)
+    {
+        _ = _jsRuntime.InvokeVoidAsync("alert", $"{title}\n\n{message}").AsTask();
+    }
 }
