@@ -131,13 +131,6 @@ public class WebPublishService
                 "The web account address is not set. Set WebAccount:BaseUrl (environment variable WebAccount__BaseUrl).");
         }
 
-        if (!Uri.TryCreate(WebBaseUrl, UriKind.Absolute, out Uri? baseUri)
-            || (baseUri.Scheme != Uri.UriSchemeHttp && baseUri.Scheme != Uri.UriSchemeHttps))
-        {
-            return WebLoginResult.Failed(
-                $"The web account address '{WebBaseUrl}' (WebAccount:BaseUrl) is not an http or https URL.");
-        }
-
         LoginResponse? login;
         try
         {
