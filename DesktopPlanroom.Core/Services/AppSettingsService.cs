@@ -1,7 +1,7 @@
 namespace DesktopPlanroom.Core.Services;
 
 /// <summary>Program settings, kept as key/value rows in the database.</summary>
-public class AppSettingsService
+public partial class AppSettingsService
 {
     private const string ProjectFilesFolderKey = "ProjectFilesFolder";
     private readonly DatabaseService _database;

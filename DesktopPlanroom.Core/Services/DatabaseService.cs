@@ -160,5 +160,20 @@ public class DatabaseService
             CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime'))
         );
         CREATE INDEX IF NOT EXISTS IX_ProjectNotes_DueDate ON ProjectNotes(DueDate);
+        CREATE TABLE IF NOT EXISTS ChatConversations (
+            Id INTEGER PRIMARY KEY,
+            Title TEXT NOT NULL,
+            ProjectId INTEGER REFERENCES Projects(Id) ON DELETE SET NULL,
+            CreatedAt TEXT NOT NULL,
+            UpdatedAt TEXT NOT NULL
+        );
+        CREATE TABLE IF NOT EXISTS ChatMessages (
+            Id INTEGER PRIMARY KEY,
+            ConversationId INTEGER NOT NULL REFERENCES ChatConversations(Id) ON DELETE CASCADE,
+            Role TEXT NOT NULL,
+            Content TEXT NOT NULL,
+            ToolCallsJson TEXT,
+            CreatedAt TEXT NOT NULL
+        );
         """;
 }

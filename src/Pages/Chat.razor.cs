@@ -638,7 +638,7 @@ public class Chat : ComponentBase
             {
                 Role = "assistant",
                 Content = $"I encountered an error: {ex.Message}",
-                CreatedAt = DateTime.UtcNow
+                CreatedAt = DateTime.Now
             };
             // messages can still be null if creating the conversation itself failed, so the error
             // is then dropped silently.
