@@ -139,7 +139,7 @@ public class ShellTests
 
             layout.WaitForAssertion(() => Assert.Equal("estimator", layout.Find(".user-email-link").TextContent));
             Assert.Contains("0 credits", layout.Find(".credits-badge").TextContent);
-            Assert.Empty(layout.FindAll(".modal"));
+            layout.WaitForAssertion(() => Assert.Empty(layout.FindAll(".modal")));
         }
 
         using (var restarted = new TestApp(folder, settings))
