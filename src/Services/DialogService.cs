@@ -25,6 +25,31 @@ public class DialogService
         });
     }
 
+    /// <summary>Asks for files to open; an empty array when cancelled.</summary>
+    public Task<string[]> ShowOpenFileDialogAsync(string title, string filter, bool multiSelect)
+    {
+        return OnUiThreadAsync(() =>
+        {
+            using var dialog = new OpenFileDialog { Title = title, Filter = filter, Multiselect = multiSelect };
+            return dialog.ShowDialog(_mainForm) == DialogResult.OK ? dialog.FileNames : [];
+        });
+    }
+
+    /// <summary>Asks where to save a file; null when cancelled.</summary>
+    public Task<string?> ShowSaveFileDialogAsync(string title, string filter, string defaultFileName)
+    {
+        return OnUiThreadAsync(() =>
+        {
+            using var dialog = new SaveFileDialog { Title = title, Filter = filter, FileName = defaultFileName };
+            return dialog.ShowDialog(_mainForm) == DialogResult.OK ? dialog.FileName : null;
+        });
+    }
+
+    public void ShowError(string message, string title)
+    {
+        _ = OnUiThreadAsync(() => MessageBox.Show(_mainForm, message, title, MessageBoxButtons.OK, MessageBoxIcon.Error));
+    }
+
     /// <summary>Runs a dialog on the main window's thread, since the UI calls from the web view's.</summary>
     private Task<T> OnUiThreadAsync<T>(Func<T> show)
     {

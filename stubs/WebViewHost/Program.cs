@@ -12,6 +12,9 @@ public static class WebViewHostProgram
 {
     public static void Main(string[] args)
     {
+        // Windows Explorer, which pages start as explorer.exe, stands in as stubs/Explorer/explorer.exe.
+        var explorer = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Explorer"));
+        Environment.SetEnvironmentVariable("PATH", explorer + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
         {

@@ -18,4 +18,25 @@ public class DialogService
     {
         return await _jsRuntime.InvokeAsync<string?>("prompt", description, initialPath ?? "");
     }
+
+    /// <summary>Asks for a file path (several separated by ";" when multiSelect); an empty array when cancelled.</summary>
+    public async Task<string[]> ShowOpenFileDialogAsync(string title, string filter, bool multiSelect)
+    {
+        var answer = await _jsRuntime.InvokeAsync<string?>("prompt", $"{title} ({filter})", "");
+        return string.IsNullOrWhiteSpace(answer) ? []
+            : multiSelect ? answer.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            : [answer.Trim()];
+    }
+
+    /// <summary>Asks for the path to save to; null when cancelled.</summary>
+    public async Task<string?> ShowSaveFileDialogAsync(string title, string filter, string defaultFileName)
+    {
+        var answer = await _jsRuntime.InvokeAsync<string?>("prompt", $"{title} ({filter})", defaultFileName);
+        return string.IsNullOrWhiteSpace(answer) ? null : answer.Trim();
+    }
+
+    public void ShowError(string message, string title)
+    {
+        _ = _jsRuntime.InvokeVoidAsync("alert", $"{title}\n\n{message}").AsTask();
+    }
 }
