@@ -27,9 +27,18 @@ public class DialogService
         return multiSelect ? paths : paths.Take(1).ToArray();
     }
 
+    /// <summary>Asks for the path to save to; null when cancelled.</summary>
+    public async Task<string?> ShowSaveFileDialogAsync(string title, string filter, string defaultFileName)
+    {
+        var answer = await _jsRuntime.InvokeAsync<string?>("prompt", $"{title} ({filter})", defaultFileName);
+        return string.IsNullOrWhiteSpace(answer) ? null : answer.Trim();
+    }
+
     public void ShowInfo(string message, string title) => Alert(message, title);
 
     public void ShowWarning(string message, string title) => Alert(message, title);
+
+    public void ShowError(string message, string title) => Alert(message, title);
 
     private void Alert(string message, string title)
     {
