@@ -48,8 +48,8 @@ namespace DesktopPlanroom.Pages
         private bool exportPreBids = true;
         private bool exportReminders = true;
         /// <summary>
-        /// Only affects reminders, and is read by the export service rather than by the type
-        /// filter.
+        /// Only affects reminders. It is applied with the type filter, so the count and the
+        /// empty check see it, and is also handed to the export service.
         /// </summary>
         private bool excludeCompleted;
         /// <summary>
@@ -957,8 +957,8 @@ namespace DesktopPlanroom.Pages
 
         /// <summary>
         /// Events are fetched again for the export range rather than taken from the grid data,
-        /// which covers only the 42 visible days. Type filtering happens here. excludeCompleted is
-        /// handed to the export service, which applies it.
+        /// which covers only the 42 visible days. Type filtering and excludeCompleted happen here;
+        /// excludeCompleted is also handed to the export service.
         /// </summary>
         private async Task ExecuteExport()
         {
@@ -975,7 +975,7 @@ namespace DesktopPlanroom.Pages
                     (exportBidDates && e.EventType == Core.Models.CalendarEventType.BidDate) ||
                     (exportPreBids && e.EventType == Core.Models.CalendarEventType.PreBidMeeting) ||
                     (exportReminders && e.EventType == Core.Models.CalendarEventType.Reminder)
-                ).ToList();
+                ).Where(e => !(excludeCompleted && e.IsCompleted)).ToList();
 
                 // The save dialog is skipped when nothing matches, and the modal stays open so the
                 // options can be changed.

@@ -25,6 +25,27 @@ public class DialogService
         });
     }
 
+    /// <summary>Asks where to save a file; null when cancelled. The filter is "Name (*.ext)|*.ext".</summary>
+    public Task<string?> ShowSaveFileDialogAsync(string title, string filter, string defaultFileName)
+    {
+        return OnUiThreadAsync(() =>
+        {
+            using var dialog = new SaveFileDialog { Title = title, Filter = filter, FileName = defaultFileName };
+            return dialog.ShowDialog(_mainForm) == DialogResult.OK ? dialog.FileName : null;
+        });
+    }
+
+    public void ShowInfo(string message, string title) => ShowMessage(message, title, MessageBoxIcon.Information);
+
+    public void ShowWarning(string message, string title) => ShowMessage(message, title, MessageBoxIcon.Warning);
+
+    public void ShowError(string message, string title) => ShowMessage(message, title, MessageBoxIcon.Error);
+
+    private void ShowMessage(string message, string title, MessageBoxIcon icon)
+    {
+        _ = OnUiThreadAsync(() => MessageBox.Show(_mainForm, message, title, MessageBoxButtons.OK, icon));
+    }
+
     /// <summary>Runs a dialog on the main window's thread, since the UI calls from the web view's.</summary>
     private Task<T> OnUiThreadAsync<T>(Func<T> show)
     {
