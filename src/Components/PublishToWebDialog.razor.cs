@@ -27,6 +27,9 @@ public partial class PublishToWebDialog : ComponentBase
     [Inject]
     private WebPublishService WebPublishService { get; set; } = null!;
 
+    [Inject]
+    private ClipboardService ClipboardService { get; set; } = null!;
+
     private string? customSlug;
     private bool isPublic = true;
     private string? projectPassword;
@@ -570,9 +573,8 @@ public partial class PublishToWebDialog : ComponentBase
         {
             try
             {
-                // Windows Forms clipboard access needs an STA thread, which this relies on the
-                // hosting UI thread to provide.
-                System.Windows.Forms.Clipboard.SetText(publishResult.Url);
+                // The clipboard service reaches the clipboard from the window's UI thread.
+                await ClipboardService.SetTextAsync(publishResult.Url);
             }
             catch
             {

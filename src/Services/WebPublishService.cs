@@ -12,12 +12,12 @@ using Microsoft.Extensions.Logging;
 namespace DesktopPlanroom.Services;
 
 /// <summary>
-/// Client for the user's web account: sign-in and sign-out, the saved session, the credit balance
-/// and the AI allowance. The account server's address comes from the configuration key
+/// Client for the user's web account: sign-in and sign-out, the saved session, the credit balance,
+/// the AI allowance and publishing projects (WebPublishService.Publishing.cs). The account server's address comes from the configuration key
 /// <c>WebAccount:BaseUrl</c> (environment variable <c>WebAccount__BaseUrl</c>); there is no
 /// default address. Registered as a singleton, so the signed-in state is shared by the whole app.
 /// </summary>
-public class WebPublishService
+public partial class WebPublishService
 {
     /// <summary>
     /// Configuration key holding the web account server's base URL.
@@ -41,6 +41,7 @@ public class WebPublishService
     public const string AiApiKeySettingKey = "WebAiApiKey";
 
     private readonly AppSettingsService _appSettings;
+    private readonly ProjectService _projects;
     private readonly ILogger<WebPublishService> _logger;
     private readonly HttpClient _httpClient;
 
@@ -53,11 +54,13 @@ public class WebPublishService
     /// Initializes the service with the configured web account address.
     /// </summary>
     /// <param name="configuration">Configuration holding <c>WebAccount:BaseUrl</c>.</param>
-    /// <param name="appSettings">Settings store for the session token and the AI key.</param>
+    /// <param name="appSettings">Settings store for the session token, the AI key and the project files folder.</param>
+    /// <param name="projects">The local projects that get published.</param>
     /// <param name="logger">Logger for failed requests.</param>
-    public WebPublishService(IConfiguration configuration, AppSettingsService appSettings, ILogger<WebPublishService> logger)
+    public WebPublishService(IConfiguration configuration, AppSettingsService appSettings, ProjectService projects, ILogger<WebPublishService> logger)
     {
         _appSettings = appSettings;
+        _projects = projects;
         _logger = logger;
         // A trailing slash is dropped because callers append paths such as "/Account/Credits".
         WebBaseUrl = (configuration[BaseUrlConfigurationKey] ?? string.Empty).Trim().TrimEnd('/');
@@ -360,11 +363,12 @@ public class WebPublishService
     /// Reads the signed-in account into the display name, e-mail and cached credit balance. A
     /// network or server failure keeps the current values; a rejected token ends the session.
     /// </summary>
-    private async Task LoadAccountAsync()
+    /// <returns>The account as read, or null when it could not be read.</returns>
+    private async Task<AccountResponse?> LoadAccountAsync()
     {
         if (string.IsNullOrEmpty(_sessionToken))
         {
-            return;
+            return null;
         }
 
         try
@@ -375,13 +379,13 @@ public class WebPublishService
             {
                 _logger.LogInformation("The web account ended the session");
                 await ClearSessionAsync(raiseEvent: true);
-                return;
+                return null;
             }
 
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("Reading the web account failed with status {StatusCode}", (int)response.StatusCode);
-                return;
+                return null;
             }
 
             AccountResponse? account = await response.Content.ReadFromJsonAsync<AccountResponse>();
@@ -389,10 +393,13 @@ public class WebPublishService
             {
                 ApplyAccount(account);
             }
+
+            return account;
         }
         catch (Exception ex) when (IsRequestFailure(ex))
         {
             _logger.LogWarning(ex, "Could not read the web account");
+            return null;
         }
     }
 
@@ -490,7 +497,7 @@ public class WebPublishService
     /// Reads the server's <c>{ "error": "..." }</c> message from a failed response, falling back
     /// to the status code when the body has none.
     /// </summary>
-    private static async Task<string> ReadErrorMessageAsync(HttpResponseMessage response)
+    private static async Task<string> ReadErrorMessageAsync(HttpResponseMessage response, string failure = "Sign-in failed")
     {
         try
         {
@@ -505,7 +512,7 @@ public class WebPublishService
             // Not a JSON error body; the status code is reported instead.
         }
 
-        return $"Sign-in failed ({(int)response.StatusCode} {response.ReasonPhrase}).";
+        return $"{failure} ({(int)response.StatusCode} {response.ReasonPhrase}).";
     }
 
     /// <summary>

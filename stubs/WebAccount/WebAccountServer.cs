@@ -1,13 +1,18 @@
 // Stand-in for the Desktop Planroom web account server, which cannot be had here. It serves, in
 // memory and on 127.0.0.1 only, just the endpoints that DesktopPlanroom.Services.WebPublishService
-// calls for the account: sign-in, sign-out, account info with the credit balance, and the AI
-// allowance. It signs in any non-empty e-mail and password. Credits and AI allowance are billing,
+// calls for the account: sign-in, sign-out, account info with the credit balance, the AI
+// allowance, and publishing: a credit estimate, publishing a project (its data and files are
+// received, counted and dropped; the credits are charged) and the published-project list. It signs in any non-empty e-mail and password. Credits and AI allowance are billing,
 // so a new account answers unpaid (0 credits, no AI allowance, no key); only a test's own call to
 // the /test/... endpoints gives an account credits or an AI allowance. Nothing is kept on disk.
 
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace WebAccountStub;
 
@@ -68,10 +73,14 @@ public static class WebAccountServer
         }
 
         builder.Services.AddSingleton<AccountStore>();
+        // A project's files come in one request, however large.
+        builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
+        builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = long.MaxValue);
 
         WebApplication app = builder.Build();
         MapAuthEndpoints(app);
         MapAccountEndpoints(app);
+        MapPublishEndpoints(app);
         MapTestEndpoints(app);
         return app;
     }
@@ -137,6 +146,101 @@ public static class WebAccountServer
                 return Results.Ok(ToAiConfig(account));
             }
         });
+    }
+
+    /// <summary>
+    /// Maps the credit estimate, publishing and the published-project list. Publishing costs one
+    /// credit per started MB of the project's data and files, at least one.
+    /// </summary>
+    private static void MapPublishEndpoints(WebApplication app)
+    {
+        app.MapPost("/api/publish/estimate", (HttpRequest http, EstimateRequest? request, AccountStore store) =>
+        {
+            Account? account = store.FindBySession(ReadBearerToken(http));
+            if (account == null)
+            {
+                return Error(StatusCodes.Status401Unauthorized, "Not signed in.");
+            }
+
+            if (request == null || request.SizeBytes < 0)
+            {
+                return Error(StatusCodes.Status400BadRequest, "A non-negative size is required.");
+            }
+
+            decimal credits = CreditsFor(request.SizeBytes);
+            lock (account)
+            {
+                return Results.Ok(new EstimateResponse(credits, account.CreditBalance >= credits));
+            }
+        });
+
+        app.MapPost("/api/publish", async (HttpRequest http, AccountStore store) =>
+        {
+            Account? account = store.FindBySession(ReadBearerToken(http));
+            if (account == null)
+            {
+                return Error(StatusCodes.Status401Unauthorized, "Not signed in.");
+            }
+
+            if (!http.HasFormContentType)
+            {
+                return Error(StatusCodes.Status400BadRequest, "A multipart form is required.");
+            }
+
+            IFormCollection form = await http.ReadFormAsync();
+            string projectJson = form["project"].ToString();
+            ProjectData? project;
+            try
+            {
+                project = JsonSerializer.Deserialize<ProjectData>(projectJson, JsonSerializerOptions.Web);
+            }
+            catch (JsonException)
+            {
+                project = null;
+            }
+
+            if (project == null || string.IsNullOrWhiteSpace(project.ProjectName))
+            {
+                return Error(StatusCodes.Status400BadRequest, "The project's data with its name is required.");
+            }
+
+            string customSlug = Slugify(form["slug"].ToString());
+            if (customSlug.Length == 0 && !string.IsNullOrWhiteSpace(form["slug"]))
+            {
+                return Error(StatusCodes.Status400BadRequest, "The address may hold only letters, digits and dashes.");
+            }
+
+            decimal credits = CreditsFor(Encoding.UTF8.GetByteCount(projectJson) + form.Files.Sum(file => file.Length));
+            return store.Publish(account, project, customSlug, form["isPublic"] == "true", !string.IsNullOrEmpty(form["password"]), credits,
+                slug => $"{http.Scheme}://{http.Host}/p/{slug}");
+        });
+
+        app.MapGet("/api/projects", (HttpRequest http, AccountStore store) =>
+        {
+            Account? account = store.FindBySession(ReadBearerToken(http));
+            if (account == null)
+            {
+                return Error(StatusCodes.Status401Unauthorized, "Not signed in.");
+            }
+
+            return Results.Ok(store.PublishedBy(account));
+        });
+    }
+
+    /// <summary>
+    /// One credit per started MB, at least one.
+    /// </summary>
+    private static decimal CreditsFor(long sizeBytes)
+    {
+        return Math.Max(1, Math.Ceiling(sizeBytes / (1024m * 1024m)));
+    }
+
+    /// <summary>
+    /// Lower-case letters, digits and single dashes from a name or a typed address.
+    /// </summary>
+    private static string Slugify(string text)
+    {
+        return Regex.Replace(text.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
     }
 
     /// <summary>
@@ -215,12 +319,69 @@ public static class WebAccountServer
 
     /// <summary>
     /// The accounts and sessions of one running stand-in, keyed by e-mail (case-insensitive) and
-    /// by token.
+    /// by token, and the published projects of all accounts.
     /// </summary>
     private sealed class AccountStore
     {
         private readonly ConcurrentDictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, Account> _sessions = new(StringComparer.Ordinal);
+        private readonly List<PublishedProject> _published = [];
+
+        /// <summary>
+        /// Charges the credits and publishes the project, or publishes it again when the account
+        /// has published the same local project before (keeping its address unless a new one is
+        /// given). Refused when the balance does not cover the credits or the address is taken.
+        /// </summary>
+        public IResult Publish(Account account, ProjectData project, string customSlug, bool isPublic, bool hasPassword,
+            decimal credits, Func<string, string> urlFor)
+        {
+            lock (_published)
+            lock (account)
+            {
+                PublishedProject? entry = _published.FirstOrDefault(p => p.Owner == account && p.LocalProjectId == project.Id);
+                if (customSlug.Length > 0 && _published.Any(p => p.Slug == customSlug && p != entry))
+                {
+                    return Error(StatusCodes.Status409Conflict, $"The address /p/{customSlug} is already taken.");
+                }
+
+                if (account.CreditBalance < credits)
+                {
+                    return Error(StatusCodes.Status402PaymentRequired,
+                        $"Not enough credits: publishing needs {credits:0.##} credits and the account has {account.CreditBalance:0.##}.");
+                }
+
+                account.CreditBalance -= credits;
+                if (entry == null)
+                {
+                    entry = new PublishedProject(account, project.Id, _published.Count + 1);
+                    _published.Add(entry);
+                }
+
+                // A generated address ends in the web id, so it cannot clash with another.
+                string name = Slugify(project.ProjectName!);
+                entry.Slug = customSlug.Length > 0 ? customSlug
+                    : entry.Slug ?? $"{(name.Length > 0 ? name : "project")}-{entry.WebId}";
+                entry.Url = urlFor(entry.Slug);
+                entry.ProjectName = project.ProjectName;
+                entry.ProjectNumber = project.ProjectNumber;
+                entry.IsPublic = isPublic;
+                entry.HasPassword = hasPassword;
+                return Results.Ok(new PublishResponse(entry.WebId, entry.Url, account.CreditBalance));
+            }
+        }
+
+        /// <summary>
+        /// The projects an account has published, oldest first.
+        /// </summary>
+        public List<PublishedProjectResponse> PublishedBy(Account account)
+        {
+            lock (_published)
+            {
+                return _published.Where(p => p.Owner == account)
+                    .Select(p => new PublishedProjectResponse(p.WebId, p.ProjectName, p.ProjectNumber, p.Url, p.IsPublic, p.HasPassword))
+                    .ToList();
+            }
+        }
 
         /// <summary>
         /// Finds the account for an e-mail address, creating an unpaid one on first use.
@@ -292,7 +453,42 @@ public static class WebAccountServer
         public string? AiApiKey { get; set; }
     }
 
+    /// <summary>
+    /// A published project; read and written under the lock on the store's list.
+    /// </summary>
+    private sealed class PublishedProject(Account owner, int localProjectId, int webId)
+    {
+        public Account Owner { get; } = owner;
+
+        public int LocalProjectId { get; } = localProjectId;
+
+        public int WebId { get; } = webId;
+
+        public string? Slug { get; set; }
+
+        public string Url { get; set; } = "";
+
+        public string? ProjectName { get; set; }
+
+        public string? ProjectNumber { get; set; }
+
+        public bool IsPublic { get; set; }
+
+        public bool HasPassword { get; set; }
+    }
+
     private sealed record LoginRequest(string? Email, string? Password);
+
+    private sealed record EstimateRequest(long SizeBytes);
+
+    private sealed record EstimateResponse(decimal CreditsRequired, bool CanAfford);
+
+    /// <summary>The part of the project's data the stand-in keeps.</summary>
+    private sealed record ProjectData(int Id, string? ProjectName, string? ProjectNumber);
+
+    private sealed record PublishResponse(int ProjectId, string Url, decimal RemainingBalance);
+
+    private sealed record PublishedProjectResponse(int ProjectId, string? ProjectName, string? ProjectNumber, string Url, bool IsPublic, bool HasPassword);
 
     private sealed record LoginResponse(string Token, string DisplayName, string Email);
 
