@@ -85,6 +85,23 @@ public partial class ProjectService
         return project.Id;
     }
 
+    /// <summary>Saves every column of an existing project and queues it for the search index.</summary>
+    public async Task UpdateProjectAsync(Project project)
+    {
+        await _database.EnsureInitializedAsync();
+        using var connection = _database.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = $"""
+            UPDATE Projects SET {string.Join(", ", ProjectColumns.Select(c => $"{c} = ${c}"))}, ModifiedDate = $modified
+            WHERE Id = $id
+            """;
+        AddProjectParameters(command, project);
+        command.Parameters.AddWithValue("$modified", DateTime.Now);
+        command.Parameters.AddWithValue("$id", project.Id);
+        await command.ExecuteNonQueryAsync();
+        _searchIndexing?.QueueProject(project.Id);
+    }
+
     private static void AddProjectParameters(SqliteCommand command, Project project)
     {
         object?[] values =
