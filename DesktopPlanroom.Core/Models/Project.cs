@@ -41,4 +41,12 @@ public class Project
 
     /// <summary>The project's id on the web account once published.</summary>
     public int? WebProjectId { get; set; }
+
+    // Filled by ProjectService.GetProjectByIdAsync from the rows the ids point at.
+    public PhaseType? PhaseType { get; set; }
+    public StatusType? StatusType { get; set; }
+    public PlansStatusType? PlansStatusType { get; set; }
+    public ProjectType? ProjectType { get; set; }
+    public State? State { get; set; }
+    public int AddendaCount { get; set; }
 }

@@ -47,24 +47,7 @@ public partial class ProjectExportImportService : IProjectExportImportService
         _searchIndexing = searchIndexing;
     }
 
-    public async Task<ProjectFilesSummary> GetProjectFolderStructureAsync(int projectId)
-    {
-        var folder = await _projectFiles.GetProjectFolderPathAsync(projectId);
-        var summary = new ProjectFilesSummary();
-        if (!Directory.Exists(folder))
-        {
-            return summary;
-        }
-        foreach (var directory in new DirectoryInfo(folder).GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
-        {
-            var files = directory.GetFiles("*", SearchOption.AllDirectories);
-            summary.Folders.Add(new ProjectFolderSummary { Name = directory.Name, FileCount = files.Length, Size = files.Sum(f => f.Length) });
-        }
-        var rootFiles = new DirectoryInfo(folder).GetFiles();
-        summary.RootFileCount = rootFiles.Length;
-        summary.RootSize = rootFiles.Sum(f => f.Length);
-        return summary;
-    }
+    public Task<ProjectFilesSummary> GetProjectFolderStructureAsync(int projectId) => _projectFiles.GetProjectFilesSummaryAsync(projectId);
 
     public async Task<ExportSizeEstimate> GetExportSizeEstimateAsync(int projectId, IEnumerable<string> selectedFolders, bool includeRootFiles)
     {

@@ -30,7 +30,7 @@ public partial class ProjectService
         int? Int(string column) => reader[column] is DBNull ? null : Convert.ToInt32(reader[column]);
         DateTime? Date(string column) => reader.IsDBNull(reader.GetOrdinal(column)) ? null : reader.GetDateTime(reader.GetOrdinal(column));
         decimal? Money(string column) => reader.IsDBNull(reader.GetOrdinal(column)) ? null : reader.GetDecimal(reader.GetOrdinal(column));
-        return new Project
+        var project = new Project
         {
             Id = reader.GetInt32(0),
             CreatedDate = reader.GetDateTime(1),
@@ -66,9 +66,11 @@ public partial class ProjectService
             AwardDate = Date("AwardDate"),
             WebProjectId = Int("WebProjectId"),
         };
+        await FillProjectLookupsAsync(project);
+        return project;
     }
 
-    /// <summary>Inserts the project (its CreatedDate is now) and returns the new Id.</summary>
+    /// <summary>Inserts the project (its CreatedDate is now; a blank number is generated) and returns the new Id.</summary>
     public async Task<int> CreateProjectAsync(Project project)
     {
         await _database.EnsureInitializedAsync();
@@ -81,6 +83,16 @@ public partial class ProjectService
             """;
         AddProjectParameters(command, project);
         project.Id = Convert.ToInt32(await command.ExecuteScalarAsync());
+        if (string.IsNullOrWhiteSpace(project.ProjectNumber))
+        {
+            // The Project tab promises a number when it is left blank: the year and the new id.
+            project.ProjectNumber = $"{DateTime.Now:yyyy}-{project.Id:D4}";
+            using var number = connection.CreateCommand();
+            number.CommandText = "UPDATE Projects SET ProjectNumber = $number WHERE Id = $id";
+            number.Parameters.AddWithValue("$number", project.ProjectNumber);
+            number.Parameters.AddWithValue("$id", project.Id);
+            await number.ExecuteNonQueryAsync();
+        }
         _searchIndexing?.QueueProject(project.Id);
         return project.Id;
     }

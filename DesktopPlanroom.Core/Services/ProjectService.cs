@@ -20,12 +20,14 @@ public partial class ProjectService
         _searchIndexing = searchIndexingService;
     }
 
-    public async Task<int> GetProjectCountAsync()
+    /// <summary>How many projects pass the projects list's filters (all of them without any).</summary>
+    public async Task<int> GetProjectCountAsync(string? searchTerm = null, int? phaseTypeId = null, int? statusTypeId = null,
+        int? projectTypeId = null, int? stateId = null, int? countyId = null, BidStatus bidStatus = BidStatus.All)
     {
         await _database.EnsureInitializedAsync();
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM Projects";
+        command.CommandText = "SELECT COUNT(*) FROM Projects p " + ProjectFilter(command, searchTerm, phaseTypeId, statusTypeId, projectTypeId, stateId, countyId, bidStatus);
         return Convert.ToInt32(await command.ExecuteScalarAsync());
     }
 

@@ -266,8 +266,8 @@ public class Projects : ComponentBase
         builder.AddAttribute(206, ScopeId);
         builder.AddContent(207, "Showing ");
         // Example: page 3 with 50 per page and 120 rows shows "101 - 120 of 120". Math.Min caps
-        // the upper bound at the last row.
-        builder.AddContent(208, (currentPage - 1) * pageSize + 1);
+        // the upper bound at the last row; no rows show "0 - 0 of 0".
+        builder.AddContent(208, totalCount == 0 ? 0 : (currentPage - 1) * pageSize + 1);
         builder.AddContent(209, " - ");
         builder.AddContent(210, Math.Min(currentPage * pageSize, totalCount));
         builder.AddContent(211, " of ");
