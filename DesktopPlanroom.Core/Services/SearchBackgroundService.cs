@@ -29,9 +29,16 @@ public class SearchBackgroundService
 
     private async Task RunAsync()
     {
+        // At start and after each minute without work, files changed on disk since they were
+        // indexed go back into the queue.
+        await _indexing.QueueChangedFilesAsync();
         while (true)
         {
-            await _indexing.WorkAvailable.WaitAsync();
+            if (!await _indexing.WorkAvailable.WaitAsync(TimeSpan.FromMinutes(1)))
+            {
+                await _indexing.QueueChangedFilesAsync();
+                continue;
+            }
             StatusChanged?.Invoke(this, EventArgs.Empty);
             while (_indexing.TryDequeue(out var item))
             {

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using DesktopPlanroom.Core.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
+using UglyToad.PdfPig;
 
 namespace DesktopPlanroom.Core.Services;
 
@@ -52,6 +53,55 @@ public class SearchIndexingService
         WorkAvailable.Release();
         StatusChanged?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>
+    /// Removes everything indexed for the project, then queues its data and the given files
+    /// afresh; the worker indexes them in the background.
+    /// </summary>
+    public async Task ReindexProjectAsync(int projectId, IEnumerable<string> files)
+    {
+        await _searchDatabase.EnsureInitializedAsync();
+        using (var connection = _searchDatabase.OpenConnection())
+        {
+            Execute(connection, "DELETE FROM SearchIndex WHERE ProjectId = $projectId; DELETE FROM IndexedFiles WHERE ProjectId = $projectId", ("$projectId", projectId));
+        }
+        QueueProject(projectId);
+        foreach (var file in files)
+        {
+            QueueFile(projectId, file);
+        }
+    }
+
+    /// <summary>Queues each indexed file that was changed or removed since it was indexed.</summary>
+    internal async Task QueueChangedFilesAsync()
+    {
+        var changed = new List<IndexWorkItem>();
+        try
+        {
+            await _searchDatabase.EnsureInitializedAsync();
+            using var connection = _searchDatabase.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT FilePath, ProjectId, LastWriteTime FROM IndexedFiles";
+            using var reader = await command.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                var path = reader.GetString(0);
+                if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) != reader.GetDateTime(2))
+                {
+                    changed.Add(new IndexWorkItem(reader.GetInt32(1), path));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Looking for changed files failed");
+        }
+        changed.ForEach(Enqueue);
+    }
+
+    /// <summary>The files whose text is indexed: PDFs and plain text.</summary>
+    public static bool CanIndex(string filePath) =>
+        Path.GetExtension(filePath).ToLowerInvariant() is ".pdf" or ".txt" or ".csv" or ".md" or ".log";
 
     internal bool TryDequeue(out IndexWorkItem item) => _queue.TryDequeue(out item!);
 
@@ -118,11 +168,11 @@ public class SearchIndexingService
         }
 
         using var transaction = index.BeginTransaction();
-        Execute(index, "DELETE FROM SearchIndex WHERE ItemType = 'Project' AND ProjectId = $projectId", ("$projectId", projectId));
+        Execute(index, "DELETE FROM SearchIndex WHERE ItemType = 'ProjectInfo' AND ProjectId = $projectId", ("$projectId", projectId));
         // A deleted project leaves nothing behind in the index.
         if (title != null)
         {
-            Execute(index, "INSERT INTO SearchIndex (Title, Content, ItemType, ProjectId) VALUES ($title, $content, 'Project', $projectId)",
+            Execute(index, "INSERT INTO SearchIndex (Title, Content, ItemType, ProjectId) VALUES ($title, $content, 'ProjectInfo', $projectId)",
                 ("$title", title), ("$content", string.Join("\n", content.Where(c => !string.IsNullOrWhiteSpace(c)))), ("$projectId", projectId));
         }
         transaction.Commit();
@@ -136,10 +186,12 @@ public class SearchIndexingService
         if (File.Exists(filePath))
         {
             var pages = await ReadPagesAsync(filePath);
+            var isPdf = Path.GetExtension(filePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
             for (int i = 0; i < pages.Count; i++)
             {
-                Execute(index, "INSERT INTO SearchIndex (Title, Content, ItemType, ProjectId, FilePath, PageNumber) VALUES ($title, $content, 'File', $projectId, $path, $page)",
-                    ("$title", Path.GetFileName(filePath)), ("$content", pages[i]), ("$projectId", projectId), ("$path", filePath), ("$page", i + 1));
+                // Only PDF rows carry a page: the viewer opens there.
+                Execute(index, "INSERT INTO SearchIndex (Title, Content, ItemType, ProjectId, FilePath, PageNumber) VALUES ($title, $content, 'Document', $projectId, $path, $page)",
+                    ("$title", Path.GetFileName(filePath)), ("$content", pages[i]), ("$projectId", projectId), ("$path", filePath), ("$page", isPdf ? i + 1 : (object)DBNull.Value));
             }
             Execute(index, "INSERT INTO IndexedFiles (FilePath, ProjectId, LastWriteTime) VALUES ($path, $projectId, $time)",
                 ("$path", filePath), ("$projectId", projectId), ("$time", File.GetLastWriteTimeUtc(filePath)));
@@ -150,11 +202,16 @@ public class SearchIndexingService
     /// <summary>The text of a file, one entry per page; plain text files are a single page.</summary>
     private static async Task<List<string>> ReadPagesAsync(string filePath)
     {
-        return Path.GetExtension(filePath).ToLowerInvariant() switch
+        if (!CanIndex(filePath))
         {
-            ".txt" or ".csv" or ".md" or ".log" => [await File.ReadAllTextAsync(filePath)],
-            _ => [],
-        };
+            return [];
+        }
+        if (!Path.GetExtension(filePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
+        {
+            return [await File.ReadAllTextAsync(filePath)];
+        }
+        using var document = PdfDocument.Open(filePath);
+        return document.GetPages().Select(page => string.Join(" ", page.GetWords().Select(word => word.Text))).ToList();
     }
 
     private static void Execute(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)

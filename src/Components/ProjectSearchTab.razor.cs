@@ -321,7 +321,7 @@ namespace DesktopPlanroom.Components
             builder.OpenElement(117, "td");
             builder.AddAttribute(118, "class", "actions-cell");
             builder.AddAttribute(119, Scope);
-            if (hit.SourceType == SearchSourceType.File && !string.IsNullOrEmpty(hit.FilePath))
+            if (hit.SourceType == SearchSourceType.Document && !string.IsNullOrEmpty(hit.FilePath))
             {
                 builder.OpenElement(120, "button");
                 builder.AddAttribute(121, "class", "btn btn-sm btn-outline-primary");
