@@ -160,5 +160,42 @@ public class DatabaseService
             CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime'))
         );
         CREATE INDEX IF NOT EXISTS IX_ProjectNotes_DueDate ON ProjectNotes(DueDate);
+        CREATE TABLE IF NOT EXISTS ContactPersons (
+            PersonId INTEGER PRIMARY KEY,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            FirstName TEXT,
+            LastName TEXT,
+            Email TEXT,
+            Phone TEXT,
+            Position TEXT,
+            IsPrimary INTEGER NOT NULL DEFAULT 0
+        );
+        CREATE TABLE IF NOT EXISTS ProjectContacts (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId),
+            ProjectContactTypeId INTEGER REFERENCES ProjectContactTypes(Id),
+            IsPlansFrom INTEGER NOT NULL DEFAULT 0,
+            IsPlanIssuer INTEGER NOT NULL DEFAULT 0,
+            Notes TEXT
+        );
+        CREATE TABLE IF NOT EXISTS ProjectBidders (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId),
+            BidPackageId INTEGER,
+            BidderTypeId INTEGER REFERENCES BidderTypes(Id),
+            BidAmount REAL,
+            BidderNote TEXT,
+            IsPlanHolder INTEGER NOT NULL DEFAULT 0,
+            IsConfirmed INTEGER NOT NULL DEFAULT 0,
+            IsMBEWMBE INTEGER NOT NULL DEFAULT 0,
+            IsAwarded INTEGER NOT NULL DEFAULT 0,
+            IsDropped INTEGER NOT NULL DEFAULT 0,
+            RequireSubBond INTEGER NOT NULL DEFAULT 0,
+            IsResponsive INTEGER NOT NULL DEFAULT 1,
+            AlternateBidsJson TEXT,
+            BidSubmittedDate TEXT
+        );
         """;
 }

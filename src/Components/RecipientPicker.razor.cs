@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace DesktopPlanroom.Components;
 
-public class RecipientPicker : ComponentBase
+public class RecipientPicker : ComponentBase, IDisposable
 {
     private static readonly Regex EmailRegex = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$", RegexOptions.Compiled);
 

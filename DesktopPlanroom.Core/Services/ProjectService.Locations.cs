@@ -1,0 +1,37 @@
+using DesktopPlanroom.Core.Models;
+
+namespace DesktopPlanroom.Core.Services;
+
+public partial class ProjectService
+{
+    public async Task<List<State>> GetStatesAsync()
+    {
+        await _database.EnsureInitializedAsync();
+        using var connection = _database.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Id, Code, Name FROM States ORDER BY Name";
+        var states = new List<State>();
+        using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            states.Add(new State { Id = reader.GetInt32(0), Code = reader.GetString(1), Name = reader.GetString(2) });
+        }
+        return states;
+    }
+
+    public async Task<List<County>> GetCountiesByStateAsync(int stateId)
+    {
+        await _database.EnsureInitializedAsync();
+        using var connection = _database.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Id, StateId, Name FROM Counties WHERE StateId = $stateId ORDER BY Name";
+        command.Parameters.AddWithValue("$stateId", stateId);
+        var counties = new List<County>();
+        using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            counties.Add(new County { Id = reader.GetInt32(0), StateId = reader.GetInt32(1), Name = reader.GetString(2) });
+        }
+        return counties;
+    }
+}
