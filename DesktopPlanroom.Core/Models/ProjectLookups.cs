@@ -20,11 +20,3 @@ public class ProjectContactType : NamedLookup;
 public class AddendaType : NamedLookup;
 
 public class DocumentType : NamedLookup;
-
-public class County : NamedLookup;
-
-public class State : NamedLookup
-{
-    /// <summary>The two-letter code, e.g. "OH".</summary>
-    public string Code { get; set; } = "";
-}

@@ -18,39 +18,6 @@ public partial class ProjectService
 
     public Task<List<DocumentType>> GetDocumentTypesAsync() => GetLookupAsync<DocumentType>("DocumentTypes");
 
-    /// <summary>The states by name.</summary>
-    public async Task<List<State>> GetStatesAsync()
-    {
-        await _database.EnsureInitializedAsync();
-        using var connection = _database.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Id, Name, Code FROM States ORDER BY Name";
-        var states = new List<State>();
-        using var reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            states.Add(new State { Id = reader.GetInt32(0), Name = reader.GetString(1), Code = reader.GetString(2) });
-        }
-        return states;
-    }
-
-    /// <summary>The state's counties by name.</summary>
-    public async Task<List<County>> GetCountiesByStateAsync(int stateId)
-    {
-        await _database.EnsureInitializedAsync();
-        using var connection = _database.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Id, Name FROM Counties WHERE StateId = $stateId ORDER BY Name";
-        command.Parameters.AddWithValue("$stateId", stateId);
-        var counties = new List<County>();
-        using var reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            counties.Add(new County { Id = reader.GetInt32(0), Name = reader.GetString(1) });
-        }
-        return counties;
-    }
-
     /// <summary>A lookup table's rows in the order the settings pages give them.</summary>
     private async Task<List<T>> GetLookupAsync<T>(string table) where T : NamedLookup, new()
     {
@@ -93,10 +60,6 @@ public partial class ProjectService
         project.StatusType = Row<StatusType>(2);
         project.PlansStatusType = Row<PlansStatusType>(4);
         project.ProjectType = Row<ProjectType>(6);
-        project.State = Row<State>(8);
-        if (project.State != null)
-        {
-            project.State.Code = reader.GetString(10);
-        }
+        project.State = reader.IsDBNull(8) ? null : new State { Id = reader.GetInt32(8), Name = reader.GetString(9), Code = reader.GetString(10) };
     }
 }

@@ -17,7 +17,7 @@ public partial class SettingsService
         [LookupTypeCategory.PlansStatus] = ("PlansStatusTypes", "Plans Status Type", [("Projects", "PlansStatusTypeId")]),
         [LookupTypeCategory.Addenda] = ("AddendaTypes", "Addenda Type", []),
         [LookupTypeCategory.Bidder] = ("BidderTypes", "Bidder Type", []),
-        [LookupTypeCategory.ProjectContact] = ("ProjectContactTypes", "Project Contact Type", []),
+        [LookupTypeCategory.ProjectContact] = ("ProjectContactTypes", "Project Contact Type", [("ProjectContacts", "ProjectContactTypeId")]),
         [LookupTypeCategory.Document] = ("DocumentTypes", "Document Type", []),
     };
 

@@ -41,7 +41,7 @@ public sealed class WebPublishTests : IAsyncLifetime
     private int AddProjectWithFile(string name, string number, int bytes)
     {
         int id = (int)_app.AddProject(name, number);
-        var plans = Directory.CreateDirectory(Path.Combine(_app.DataFolder, "projects", id.ToString(), "Plans"));
+        var plans = Directory.CreateDirectory(Path.Combine(_app.DataFolder, "projects", $"Project {id}", "Plans"));
         File.WriteAllBytes(Path.Combine(plans.FullName, "A101.pdf"), new byte[bytes]);
         return id;
     }
