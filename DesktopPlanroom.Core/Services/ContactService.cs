@@ -59,6 +59,7 @@ public partial class ContactService
         {
             result.Contacts.Add(ReadContact(reader));
         }
+        await FillContactPersonsAsync(connection, result.Contacts);
         return result;
     }
 

@@ -3,7 +3,9 @@ using DesktopPlanroom.Components;
 using DesktopPlanroom.Core.Services;
 using DesktopPlanroom.Pages;
 using DesktopPlanroom.Shared;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
+using OpenAiStub;
 
 namespace DesktopPlanroom.Tests;
 
@@ -168,5 +170,53 @@ public class ProjectsTests
         await projects.UpdateProjectNoteAsync(note);
         Assert.Empty(await projects.GetUpcomingRemindersAsync(null, false));
         Assert.Null((await projects.GetProjectNotesAsync(id)).Single().DueDate);
+    }
+
+    [Fact]
+    public async Task Contacts_tab_adds_a_contact_with_a_role_through_the_picker_removes_it_and_smart_pastes_contacts()
+    {
+        await using var ai = OpenAiServer.Build(["--urls", "http://127.0.0.1:0"]);
+        await ai.StartAsync();
+        using var app = AiApp(ai);
+        var projectId = (int)app.AddProject("Clinic");
+        var acme = app.Sql("INSERT INTO Contacts (CompanyName, City, StateId, Phone1) VALUES ('Acme Architects', 'Dayton', (SELECT Id FROM States WHERE Code = 'OH'), '555-0100')");
+        app.Sql("INSERT INTO ContactPersons (ContactId, FirstName, LastName, IsPrimary) VALUES ($p0, 'Ann', 'Lee', 1)", acme);
+        app.Sql("INSERT INTO Contacts (CompanyName) VALUES ('Brick Owner LLC')");
+        var architect = app.Sql("SELECT Id FROM ProjectContactTypes WHERE Name = 'Architect'");
+        var tab = app.Render<ProjectContactsTab>(p => p.Add(t => t.ProjectId, projectId));
+
+        tab.Find(".contact-picker input").Input("acme");
+        tab.WaitForElement(".contact-picker-results tbody tr").Click();
+        tab.Find(".add-form-section select").Change(architect.ToString());
+        tab.Find("#newIsPlansFrom").Change(true);
+        tab.Find(".add-form-section .btn-success").Click();
+
+        tab.WaitForAssertion(() => Assert.Equal(["Acme Architects", "Ann Lee", "Architect", "555-0100", "PF"],
+            tab.FindAll(".list-section tbody tr td").Take(5).Select(td => td.TextContent.Trim())));
+        Assert.Equal("Dayton, OH", app.Get<ProjectService>().GetProjectContactsAsync(projectId).Result.Single().LocationDisplay);
+        tab.Find(".list-section button[title='Delete']").Click();
+        tab.Find(".modal-footer .btn-danger").Click();
+        tab.WaitForAssertion(() => Assert.NotNull(tab.Find(".list-section .empty-state")));
+
+        using var http = new HttpClient();
+        var reply = """{"contacts": [{"companyName": "Brick Owner LLC", "contactRole": "owner", "isPlanIssuer": true}, {"companyName": "Nobody Inc", "contactRole": "Owner"}]}""";
+        (await http.PostAsJsonAsync(ai.Urls.First() + "/test/replies", new { content = reply })).EnsureSuccessStatusCode();
+        app.JSInterop.Setup<string?>("prompt", _ => true).SetResult("Owner: Brick Owner LLC (issues the plans)");
+        tab.Find(".add-form-section .btn-outline-primary").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Smart Paste Preview (2 contacts)", tab.Find(".modal-title").TextContent));
+        tab.Find(".modal-footer .btn-success").Click();
+
+        tab.WaitForAssertion(() => Assert.Equal(["Brick Owner LLC", "", "Owner", "", "PI"],
+            tab.FindAll(".list-section tbody tr td").Take(5).Select(td => td.TextContent.Trim())));
+        Assert.Single(tab.FindAll(".list-section tbody tr"));
+        var sent = (await http.GetFromJsonAsync<System.Text.Json.JsonElement[]>(ai.Urls.First() + "/test/requests"))!.Single();
+        Assert.Contains("Brick Owner LLC (issues the plans)", sent.GetProperty("body").GetProperty("messages")[1].ToString());
+    }
+
+    private static TestApp AiApp(WebApplication ai)
+    {
+        var app = new TestApp(settings: new() { [AiService.EndpointConfigurationKey] = ai.Urls.First() + "/v1" });
+        app.Get<AppSettingsService>().SetValueAsync(AppSettingsService.OpenAiApiKeySettingKey, "sk-mine").Wait();
+        return app;
     }
 }
