@@ -13,6 +13,7 @@ public class Contact
     public string? ZipCode { get; set; }
     public string? Phone1 { get; set; }
     public DateTime CreatedDate { get; set; }
+    public List<ContactPerson> ContactPersons { get; set; } = [];
 }
 
 /// <summary>One page of a contact search.</summary>

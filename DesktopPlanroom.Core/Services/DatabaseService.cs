@@ -175,5 +175,44 @@ public class DatabaseService
             ToolCallsJson TEXT,
             CreatedAt TEXT NOT NULL
         );
+        CREATE TABLE IF NOT EXISTS ProjectBidders (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            BidPackageId INTEGER REFERENCES ProjectBidPackages(Id) ON DELETE SET NULL,
+            BidderTypeId INTEGER,
+            BidAmount REAL,
+            BidderNote TEXT,
+            IsPlanHolder INTEGER NOT NULL DEFAULT 0,
+            IsConfirmed INTEGER NOT NULL DEFAULT 0,
+            IsMBEWMBE INTEGER NOT NULL DEFAULT 0,
+            IsAwarded INTEGER NOT NULL DEFAULT 0,
+            IsDropped INTEGER NOT NULL DEFAULT 0,
+            RequireSubBond INTEGER NOT NULL DEFAULT 0,
+            IsResponsive INTEGER NOT NULL DEFAULT 1,
+            AlternateBidsJson TEXT,
+            BidSubmittedDate TEXT
+        );
+        CREATE TABLE IF NOT EXISTS ProjectBidPackages (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            PackageNumber TEXT,
+            Name TEXT NOT NULL,
+            Description TEXT,
+            CategoryId INTEGER REFERENCES Categories(Id) ON DELETE SET NULL,
+            EstimatedValue REAL
+        );
+        CREATE TABLE IF NOT EXISTS ProjectAddenda (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            AddendaTypeId INTEGER,
+            AddendaNumber TEXT,
+            Title TEXT,
+            Description TEXT,
+            Remarks TEXT,
+            FilePath TEXT,
+            FileSize INTEGER,
+            CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime'))
+        );
         """;
 }

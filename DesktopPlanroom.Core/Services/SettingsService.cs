@@ -15,8 +15,8 @@ public partial class SettingsService
         [LookupTypeCategory.Status] = ("StatusTypes", "Status Type", [("Projects", "StatusTypeId")]),
         [LookupTypeCategory.Project] = ("ProjectTypes", "Project Type", [("Projects", "ProjectTypeId")]),
         [LookupTypeCategory.PlansStatus] = ("PlansStatusTypes", "Plans Status Type", [("Projects", "PlansStatusTypeId")]),
-        [LookupTypeCategory.Addenda] = ("AddendaTypes", "Addenda Type", []),
-        [LookupTypeCategory.Bidder] = ("BidderTypes", "Bidder Type", []),
+        [LookupTypeCategory.Addenda] = ("AddendaTypes", "Addenda Type", [("ProjectAddenda", "AddendaTypeId")]),
+        [LookupTypeCategory.Bidder] = ("BidderTypes", "Bidder Type", [("ProjectBidders", "BidderTypeId")]),
         [LookupTypeCategory.ProjectContact] = ("ProjectContactTypes", "Project Contact Type", []),
         [LookupTypeCategory.Document] = ("DocumentTypes", "Document Type", []),
     };

@@ -194,7 +194,8 @@ public class ProjectBiddersTab : ComponentBase
             IsResponsive = item.IsResponsive,
             IsDropped = item.IsDropped,
             RequireSubBond = item.RequireSubBond,
-            AlternateBidsJson = item.AlternateBidsJson
+            AlternateBidsJson = item.AlternateBidsJson,
+            BidSubmittedDate = item.BidSubmittedDate
         };
     }
 

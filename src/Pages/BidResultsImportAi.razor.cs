@@ -176,15 +176,21 @@ public partial class BidResultsImportAi : ComponentBase
                 IsSelected = true
             };
 
-            // Match by company name to existing bidders
-            var matchedBidder = existingBidders.FirstOrDefault(b => 
+            // Match by company name to existing bidders, first to the company's row on the
+            // result's package (matched as on import), so a company bidding several packages gets
+            // each result on its own row
+            var packageId = string.IsNullOrEmpty(result.BidPackageName) ? null : bidPackages.FirstOrDefault(p =>
+                (p.PackageNumber + " - " + p.Name).Contains(result.BidPackageName, StringComparison.OrdinalIgnoreCase))?.Id;
+            var candidates = existingBidders.OrderBy(b => packageId != null && b.BidPackageId == packageId ? 0 : 1).ToList();
+            var matchedBidder = candidates.FirstOrDefault(b => 
                 string.Equals(b.CompanyName, result.CompanyName, StringComparison.OrdinalIgnoreCase));
             
             if (matchedBidder == null)
             {
-                // Fuzzy match - check if company name contains or is contained
-                matchedBidder = existingBidders.FirstOrDefault(b => 
-                    b.CompanyName != null && (
+                // Fuzzy match - check if company name contains or is contained; an empty name
+                // would be contained in every name, so it matches none
+                matchedBidder = candidates.FirstOrDefault(b => 
+                    !string.IsNullOrEmpty(b.CompanyName) && !string.IsNullOrEmpty(result.CompanyName) && (
                         b.CompanyName.Contains(result.CompanyName, StringComparison.OrdinalIgnoreCase) ||
                         result.CompanyName.Contains(b.CompanyName, StringComparison.OrdinalIgnoreCase)));
             }

@@ -9,4 +9,41 @@ public class ClipboardService
     {
         _mainForm = form;
     }
+
+    /// <summary>The clipboard's text and image (as PNG bytes), each when it holds one.</summary>
+    public Task<ClipboardContent> GetContentAsync()
+    {
+        var completion = new TaskCompletionSource<ClipboardContent>();
+        void Read()
+        {
+            try
+            {
+                var content = new ClipboardContent { Text = Clipboard.ContainsText() ? Clipboard.GetText() : null };
+                if (Clipboard.ContainsImage() && Clipboard.GetImage() is { } image)
+                {
+                    using (image)
+                    using (var stream = new MemoryStream())
+                    {
+                        image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                        content.ImageBytes = stream.ToArray();
+                    }
+                }
+                completion.SetResult(content);
+            }
+            catch (Exception ex)
+            {
+                completion.SetException(ex);
+            }
+        }
+
+        if (_mainForm != null && _mainForm.InvokeRequired)
+        {
+            _mainForm.BeginInvoke(Read);
+        }
+        else
+        {
+            Read();
+        }
+        return completion.Task;
+    }
 }

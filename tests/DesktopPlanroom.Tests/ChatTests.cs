@@ -145,27 +145,27 @@ public class ChatTests
         Assert.Equal("New Chat", chats.GenerateTitle(" \n "));
     }
 
-    private static async Task<WebApplication> StartAiAsync()
+    internal static async Task<WebApplication> StartAiAsync()
     {
         var server = OpenAiServer.Build(["--urls", "http://127.0.0.1:0"]);
         await server.StartAsync();
         return server;
     }
 
-    private static TestApp NewApp(WebApplication ai)
+    internal static TestApp NewApp(WebApplication ai)
     {
         var app = new TestApp(settings: new() { [AiService.EndpointConfigurationKey] = ai.Urls.First() + "/v1" });
         app.Get<AppSettingsService>().SetValueAsync(AppSettingsService.OpenAiApiKeySettingKey, "sk-mine").GetAwaiter().GetResult();
         return app;
     }
 
-    private static async Task QueueAsync(WebApplication ai, object reply)
+    internal static async Task QueueAsync(WebApplication ai, object reply)
     {
         using var http = new HttpClient();
         (await http.PostAsJsonAsync(ai.Urls.First() + "/test/replies", reply)).EnsureSuccessStatusCode();
     }
 
-    private static async Task<JsonElement[]> RequestsAsync(WebApplication ai)
+    internal static async Task<JsonElement[]> RequestsAsync(WebApplication ai)
     {
         using var http = new HttpClient();
         return (await http.GetFromJsonAsync<JsonElement[]>(ai.Urls.First() + "/test/requests"))!;
