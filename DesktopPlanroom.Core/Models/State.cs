@@ -1,5 +1,6 @@
 namespace DesktopPlanroom.Core.Models;
 
+/// <summary>A US state (seeded lookup).</summary>
 public class State
 {
     public int Id { get; set; }

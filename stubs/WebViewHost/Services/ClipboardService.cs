@@ -18,4 +18,11 @@ public class ClipboardService
     {
         await _jsRuntime.InvokeVoidAsync("navigator.clipboard.writeText", text);
     }
+
+    /// <summary>The text the user pastes into the browser's prompt; a cancelled prompt is an empty clipboard.</summary>
+    public async Task<ClipboardContent> GetContentAsync()
+    {
+        var text = await _jsRuntime.InvokeAsync<string?>("prompt", "Paste the clipboard text here (Ctrl+V), then OK:", "");
+        return new ClipboardContent { Text = text };
+    }
 }
