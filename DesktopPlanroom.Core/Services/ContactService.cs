@@ -1,3 +1,4 @@
+using DesktopPlanroom.Core.Enums;
 using DesktopPlanroom.Core.Models;
 using Microsoft.Data.Sqlite;
 
@@ -6,7 +7,7 @@ namespace DesktopPlanroom.Core.Services;
 /// <summary>Reads and writes contacts (companies) and their related rows.</summary>
 public partial class ContactService
 {
-    private static readonly string[] SortColumns = ["CompanyName", "City", "Phone1", "Email"];
+    private static readonly string[] SortColumns = Enum.GetNames<ContactSortColumn>();
     private readonly DatabaseService _database;
 
     public ContactService(DatabaseService database)
@@ -15,9 +16,9 @@ public partial class ContactService
     }
 
     /// <summary>
-    /// One page of contacts whose company, city, e-mail or phone contains the search term (or
-    /// whose company name equals it, ignoring case, when <paramref name="exactMatch"/> is set),
-    /// sorted by one of the list's columns.
+    /// One page of contacts, with their persons, whose company, city, e-mail, phones or a person's
+    /// name contains the search term (or whose company name equals it, ignoring case, when
+    /// <paramref name="exactMatch"/> is set), sorted by one of the list's columns.
     /// </summary>
     public async Task<ContactSearchResult> SearchContactsAsync(
         string? searchTerm = null,
@@ -33,7 +34,12 @@ public partial class ContactService
         var column = SortColumns.FirstOrDefault(c => c.Equals(sortColumn, StringComparison.OrdinalIgnoreCase)) ?? "CompanyName";
         var where = string.IsNullOrWhiteSpace(searchTerm) ? ""
             : exactMatch ? "WHERE CompanyName = $term COLLATE NOCASE"
-            : "WHERE CompanyName LIKE $like OR City LIKE $like OR Email LIKE $like OR Phone1 LIKE $like";
+            : """
+              WHERE CompanyName LIKE $like OR City LIKE $like OR Email LIKE $like
+                 OR Phone1 LIKE $like OR Phone2 LIKE $like OR Phone3 LIKE $like OR Phone4 LIKE $like
+                 OR EXISTS (SELECT 1 FROM ContactPersons p WHERE p.ContactId = Contacts.ContactId
+                            AND trim(ifnull(p.FirstName, '') || ' ' || ifnull(p.LastName, '')) LIKE $like)
+              """;
 
         using var connection = _database.OpenConnection();
         var result = new ContactSearchResult { PageNumber = page, PageSize = pageSize };
@@ -46,7 +52,7 @@ public partial class ContactService
 
         using var command = connection.CreateCommand();
         command.CommandText = $"""
-            SELECT ContactId, CompanyName, Email, Website, Street, City, StateId, ZipCode, Phone1, CreatedDate
+            SELECT {ContactColumns}
             FROM Contacts {where}
             ORDER BY {column} COLLATE NOCASE {(sortAscending ? "ASC" : "DESC")}, ContactId
             LIMIT $limit OFFSET $offset
@@ -54,11 +60,14 @@ public partial class ContactService
         AddSearchParameters(command, searchTerm);
         command.Parameters.AddWithValue("$limit", pageSize);
         command.Parameters.AddWithValue("$offset", (page - 1) * pageSize);
-        using var reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
+        using (var reader = await command.ExecuteReaderAsync())
         {
-            result.Contacts.Add(ReadContact(reader));
+            while (await reader.ReadAsync())
+            {
+                result.Contacts.Add(ReadContact(reader));
+            }
         }
+        await LoadPersonsAsync(connection, result.Contacts);
         return result;
     }
 
@@ -67,6 +76,9 @@ public partial class ContactService
         command.Parameters.AddWithValue("$term", searchTerm?.Trim() ?? "");
         command.Parameters.AddWithValue("$like", $"%{searchTerm?.Trim()}%");
     }
+
+    private const string ContactColumns =
+        "ContactId, CompanyName, Email, Website, Street, City, StateId, ZipCode, Phone1, CreatedDate, CountyId, Phone2, Phone3, Phone4";
 
     private static Contact ReadContact(SqliteDataReader reader) => new()
     {
@@ -80,5 +92,9 @@ public partial class ContactService
         ZipCode = reader.IsDBNull(7) ? null : reader.GetString(7),
         Phone1 = reader.IsDBNull(8) ? null : reader.GetString(8),
         CreatedDate = reader.GetDateTime(9),
+        CountyId = reader.IsDBNull(10) ? null : reader.GetInt32(10),
+        Phone2 = reader.IsDBNull(11) ? null : reader.GetString(11),
+        Phone3 = reader.IsDBNull(12) ? null : reader.GetString(12),
+        Phone4 = reader.IsDBNull(13) ? null : reader.GetString(13),
     };
 }

@@ -111,7 +111,11 @@ public class DatabaseService
             StateId INTEGER REFERENCES States(Id),
             ZipCode TEXT,
             Phone1 TEXT,
-            CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime'))
+            CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime')),
+            CountyId INTEGER REFERENCES Counties(Id),
+            Phone2 TEXT,
+            Phone3 TEXT,
+            Phone4 TEXT
         );
         CREATE TABLE IF NOT EXISTS Projects (
             Id INTEGER PRIMARY KEY,
@@ -174,6 +178,63 @@ public class DatabaseService
             Content TEXT NOT NULL,
             ToolCallsJson TEXT,
             CreatedAt TEXT NOT NULL
+        );
+        CREATE TABLE IF NOT EXISTS ContactPersons (
+            Id INTEGER PRIMARY KEY,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            FirstName TEXT,
+            LastName TEXT,
+            Email TEXT,
+            Phone TEXT,
+            Position TEXT,
+            IsPrimary INTEGER NOT NULL DEFAULT 0
+        );
+        CREATE TABLE IF NOT EXISTS ContactCategories (
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            CategoryId INTEGER NOT NULL REFERENCES Categories(Id) ON DELETE CASCADE,
+            PRIMARY KEY (ContactId, CategoryId)
+        );
+        CREATE TABLE IF NOT EXISTS ContactNotes (
+            Id INTEGER PRIMARY KEY,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            NoteText TEXT NOT NULL,
+            CreatedDate TEXT NOT NULL
+        );
+        CREATE TABLE IF NOT EXISTS ProjectContacts (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            ProjectContactTypeId INTEGER REFERENCES ProjectContactTypes(Id),
+            IsPlansFrom INTEGER NOT NULL DEFAULT 0,
+            IsPlanIssuer INTEGER NOT NULL DEFAULT 0,
+            Notes TEXT
+        );
+        CREATE TABLE IF NOT EXISTS ProjectBidPackages (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            PackageNumber TEXT,
+            Name TEXT NOT NULL,
+            Description TEXT,
+            CategoryId INTEGER REFERENCES Categories(Id),
+            EstimatedValue REAL
+        );
+        CREATE TABLE IF NOT EXISTS ProjectBidders (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            BidPackageId INTEGER REFERENCES ProjectBidPackages(Id) ON DELETE SET NULL,
+            BidderTypeId INTEGER REFERENCES BidderTypes(Id),
+            BidAmount REAL,
+            BidderNote TEXT,
+            IsPlanHolder INTEGER NOT NULL DEFAULT 0,
+            IsConfirmed INTEGER NOT NULL DEFAULT 0,
+            IsMBEWMBE INTEGER NOT NULL DEFAULT 0,
+            IsAwarded INTEGER NOT NULL DEFAULT 0,
+            IsDropped INTEGER NOT NULL DEFAULT 0,
+            RequireSubBond INTEGER NOT NULL DEFAULT 0,
+            IsResponsive INTEGER NOT NULL DEFAULT 1,
+            AlternateBidsJson TEXT,
+            BidSubmittedDate TEXT
         );
         """;
 }

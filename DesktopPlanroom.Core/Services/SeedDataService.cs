@@ -49,6 +49,37 @@ public class SeedDataService
         ("33", "Utilities"), ("34", "Transportation"), ("35", "Waterway and Marine Construction"),
     ];
 
+    /// <summary>Common trades (MasterFormat sections), the second level of the category tree, under their division's code.</summary>
+    private static readonly (string Division, string Code, string Name)[] Trades =
+    [
+        ("01", "01 50 00", "Temporary Facilities and Controls"), ("01", "01 74 00", "Cleaning and Waste Management"),
+        ("02", "02 41 00", "Demolition"), ("02", "02 82 00", "Asbestos Remediation"),
+        ("03", "03 20 00", "Concrete Reinforcing"), ("03", "03 30 00", "Cast-in-Place Concrete"), ("03", "03 40 00", "Precast Concrete"),
+        ("04", "04 20 00", "Unit Masonry"), ("04", "04 40 00", "Stone Assemblies"),
+        ("05", "05 12 00", "Structural Steel Framing"), ("05", "05 40 00", "Cold-Formed Metal Framing"), ("05", "05 50 00", "Metal Fabrications"),
+        ("06", "06 10 00", "Rough Carpentry"), ("06", "06 20 00", "Finish Carpentry"), ("06", "06 40 00", "Architectural Woodwork"),
+        ("07", "07 21 00", "Thermal Insulation"), ("07", "07 50 00", "Membrane Roofing"), ("07", "07 60 00", "Flashing and Sheet Metal"), ("07", "07 92 00", "Joint Sealants"),
+        ("08", "08 11 00", "Metal Doors and Frames"), ("08", "08 40 00", "Entrances, Storefronts, and Curtain Walls"), ("08", "08 71 00", "Door Hardware"), ("08", "08 80 00", "Glazing"),
+        ("09", "09 29 00", "Gypsum Board"), ("09", "09 30 00", "Tiling"), ("09", "09 51 00", "Acoustical Ceilings"), ("09", "09 65 00", "Resilient Flooring"), ("09", "09 68 00", "Carpeting"), ("09", "09 91 00", "Painting"),
+        ("10", "10 14 00", "Signage"), ("10", "10 21 00", "Compartments and Cubicles"), ("10", "10 28 00", "Toilet, Bath, and Laundry Accessories"),
+        ("11", "11 40 00", "Foodservice Equipment"), ("11", "11 66 00", "Athletic Equipment"),
+        ("12", "12 20 00", "Window Treatments"), ("12", "12 30 00", "Casework"),
+        ("13", "13 34 00", "Fabricated Engineered Structures"),
+        ("14", "14 20 00", "Elevators"),
+        ("21", "21 10 00", "Water-Based Fire-Suppression Systems"),
+        ("22", "22 10 00", "Plumbing Piping"), ("22", "22 40 00", "Plumbing Fixtures"),
+        ("23", "23 09 00", "Instrumentation and Control for HVAC"), ("23", "23 30 00", "HVAC Air Distribution"),
+        ("25", "25 50 00", "Integrated Automation Facility Controls"),
+        ("26", "26 05 00", "Common Work Results for Electrical"), ("26", "26 32 00", "Packaged Generator Assemblies"), ("26", "26 50 00", "Lighting"),
+        ("27", "27 10 00", "Structured Cabling"),
+        ("28", "28 13 00", "Access Control"), ("28", "28 31 00", "Fire Detection and Alarm"),
+        ("31", "31 10 00", "Site Clearing"), ("31", "31 20 00", "Earth Moving"),
+        ("32", "32 12 00", "Flexible Paving"), ("32", "32 31 00", "Fences and Gates"), ("32", "32 90 00", "Planting"),
+        ("33", "33 10 00", "Water Utilities"), ("33", "33 30 00", "Sanitary Sewerage Utilities"), ("33", "33 40 00", "Storm Drainage Utilities"),
+        ("34", "34 71 00", "Roadway Construction"),
+        ("35", "35 50 00", "Marine Construction and Equipment"),
+    ];
+
     private static readonly (string Name, string Subject, string Body)[] SystemTemplates =
     [
         ("Invitation to Bid", "Invitation to Bid: {{ProjectName}}",
@@ -88,6 +119,17 @@ public class SeedDataService
             {
                 await InsertAsync(connection, "INSERT INTO Categories (Code, Name, SortOrder) VALUES ($p0, $p1, $p2)",
                     Divisions[i].Code, Divisions[i].Name, i + 1);
+            }
+        }
+
+        // Trades go in when there are none yet, also under the divisions of an older file.
+        if (await IsEmptyAsync(connection, "Categories WHERE ParentId IS NOT NULL"))
+        {
+            for (int i = 0; i < Trades.Length; i++)
+            {
+                await InsertAsync(connection,
+                    "INSERT INTO Categories (ParentId, Code, Name, SortOrder) SELECT Id, $p0, $p1, $p2 FROM Categories WHERE ParentId IS NULL AND Code = $p3",
+                    Trades[i].Code, Trades[i].Name, i + 1, Trades[i].Division);
             }
         }
 

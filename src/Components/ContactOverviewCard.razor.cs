@@ -27,7 +27,7 @@ public class ContactOverviewCard : ComponentBase
         // Sequence numbers are fixed per source position so the diff can match frames across
         // renders; keep them unique and constant when editing.
         builder.OpenElement(0, "a");
-        builder.AddAttribute(1, "href", "/contact/" + ContactId.ToString() + "/edit");
+        builder.AddAttribute(1, "href", "/contacts/edit/" + ContactId.ToString());
         builder.AddAttribute(2, "class", "overview-card");
         builder.AddMarkupContent(3, "<div class=\"overview-card-icon contact\"><span class=\"oi oi-people\"></span></div>\r\n    ");
 

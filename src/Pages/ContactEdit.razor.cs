@@ -61,6 +61,8 @@ namespace DesktopPlanroom.Pages
         private async Task LoadData()
         {
             isLoading = true;
+            // The same instance is reused when the duplicate warning's link opens another contact.
+            duplicateContact = null;
 
             try
             {
