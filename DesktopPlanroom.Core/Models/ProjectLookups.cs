@@ -15,8 +15,4 @@ public class ProjectType : NamedLookup;
 
 public class PlansStatusType : NamedLookup;
 
-public class ProjectContactType : NamedLookup;
-
-public class AddendaType : NamedLookup;
-
 public class DocumentType : NamedLookup;

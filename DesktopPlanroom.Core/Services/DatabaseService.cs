@@ -111,7 +111,11 @@ public class DatabaseService
             StateId INTEGER REFERENCES States(Id),
             ZipCode TEXT,
             Phone1 TEXT,
-            CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime'))
+            CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime')),
+            CountyId INTEGER REFERENCES Counties(Id),
+            Phone2 TEXT,
+            Phone3 TEXT,
+            Phone4 TEXT
         );
         CREATE TABLE IF NOT EXISTS Projects (
             Id INTEGER PRIMARY KEY,
@@ -176,7 +180,7 @@ public class DatabaseService
             CreatedAt TEXT NOT NULL
         );
         CREATE TABLE IF NOT EXISTS ContactPersons (
-            PersonId INTEGER PRIMARY KEY,
+            Id INTEGER PRIMARY KEY,
             ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
             FirstName TEXT,
             LastName TEXT,
@@ -185,10 +189,21 @@ public class DatabaseService
             Position TEXT,
             IsPrimary INTEGER NOT NULL DEFAULT 0
         );
+        CREATE TABLE IF NOT EXISTS ContactCategories (
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            CategoryId INTEGER NOT NULL REFERENCES Categories(Id) ON DELETE CASCADE,
+            PRIMARY KEY (ContactId, CategoryId)
+        );
+        CREATE TABLE IF NOT EXISTS ContactNotes (
+            Id INTEGER PRIMARY KEY,
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            NoteText TEXT NOT NULL,
+            CreatedDate TEXT NOT NULL
+        );
         CREATE TABLE IF NOT EXISTS ProjectContacts (
             Id INTEGER PRIMARY KEY,
             ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
-            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId),
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
             ProjectContactTypeId INTEGER REFERENCES ProjectContactTypes(Id),
             IsPlansFrom INTEGER NOT NULL DEFAULT 0,
             IsPlanIssuer INTEGER NOT NULL DEFAULT 0,
@@ -197,9 +212,9 @@ public class DatabaseService
         CREATE TABLE IF NOT EXISTS ProjectBidders (
             Id INTEGER PRIMARY KEY,
             ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
-            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId),
-            BidPackageId INTEGER,
-            BidderTypeId INTEGER REFERENCES BidderTypes(Id),
+            ContactId INTEGER NOT NULL REFERENCES Contacts(ContactId) ON DELETE CASCADE,
+            BidPackageId INTEGER REFERENCES ProjectBidPackages(Id) ON DELETE SET NULL,
+            BidderTypeId INTEGER,
             BidAmount REAL,
             BidderNote TEXT,
             IsPlanHolder INTEGER NOT NULL DEFAULT 0,
@@ -211,6 +226,27 @@ public class DatabaseService
             IsResponsive INTEGER NOT NULL DEFAULT 1,
             AlternateBidsJson TEXT,
             BidSubmittedDate TEXT
+        );
+        CREATE TABLE IF NOT EXISTS ProjectBidPackages (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            PackageNumber TEXT,
+            Name TEXT NOT NULL,
+            Description TEXT,
+            CategoryId INTEGER REFERENCES Categories(Id) ON DELETE SET NULL,
+            EstimatedValue REAL
+        );
+        CREATE TABLE IF NOT EXISTS ProjectAddenda (
+            Id INTEGER PRIMARY KEY,
+            ProjectId INTEGER NOT NULL REFERENCES Projects(Id) ON DELETE CASCADE,
+            AddendaTypeId INTEGER,
+            AddendaNumber TEXT,
+            Title TEXT,
+            Description TEXT,
+            Remarks TEXT,
+            FilePath TEXT,
+            FileSize INTEGER,
+            CreatedDate TEXT NOT NULL DEFAULT (datetime('now', 'localtime'))
         );
         """;
 }

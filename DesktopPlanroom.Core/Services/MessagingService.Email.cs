@@ -36,7 +36,7 @@ public partial class MessagingService
         using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT DISTINCT c.ContactId, c.CompanyName,
-                   CASE WHEN p.PersonId IS NULL THEN '' ELSE TRIM(COALESCE(p.FirstName, '') || ' ' || COALESCE(p.LastName, '')) END,
+                   CASE WHEN p.Id IS NULL THEN '' ELSE TRIM(COALESCE(p.FirstName, '') || ' ' || COALESCE(p.LastName, '')) END,
                    TRIM(COALESCE(p.Email, c.Email, '')) AS Address, r.Source, r.SortKey
             FROM (SELECT ContactId, CASE WHEN IsPlanHolder THEN 'Plan Holder' ELSE 'Bidder' END AS Source,
                          CASE WHEN IsPlanHolder THEN 1 ELSE 2 END AS SortKey

@@ -4,6 +4,30 @@ namespace DesktopPlanroom.Core.Services;
 
 public partial class ProjectService
 {
+    /// <summary>The roles a contact may have on a project, in their sort order.</summary>
+    public async Task<List<ProjectContactType>> GetProjectContactTypesAsync()
+    {
+        await _database.EnsureInitializedAsync();
+        using var connection = _database.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Id, Name FROM ProjectContactTypes ORDER BY SortOrder, Name";
+        using var reader = await command.ExecuteReaderAsync();
+        var types = new List<ProjectContactType>();
+        while (await reader.ReadAsync())
+        {
+            types.Add(new ProjectContactType { Id = reader.GetInt32(0), Name = reader.GetString(1) });
+        }
+        return types;
+    }
+
+    /// <summary>The states, as ContactService.GetStatesAsync lists them.</summary>
+    public async Task<List<State>> GetStatesAsync()
+    {
+        await _database.EnsureInitializedAsync();
+        using var connection = _database.OpenConnection();
+        return await ContactService.ReadStatesAsync(connection);
+    }
+
     /// <summary>The project's contacts by role and company, with each contact's details and primary person.</summary>
     public async Task<List<ProjectContact>> GetProjectContactsAsync(int projectId)
     {
@@ -18,7 +42,7 @@ public partial class ProjectService
             JOIN Contacts c ON c.ContactId = pc.ContactId
             LEFT JOIN ProjectContactTypes t ON t.Id = pc.ProjectContactTypeId
             LEFT JOIN States s ON s.Id = c.StateId
-            LEFT JOIN ContactPersons p ON p.PersonId = (SELECT PersonId FROM ContactPersons WHERE ContactId = c.ContactId ORDER BY IsPrimary DESC, PersonId LIMIT 1)
+            LEFT JOIN ContactPersons p ON p.Id = (SELECT Id FROM ContactPersons WHERE ContactId = c.ContactId ORDER BY IsPrimary DESC, Id LIMIT 1)
             WHERE pc.ProjectId = $projectId
             ORDER BY t.SortOrder IS NULL, t.SortOrder, c.CompanyName COLLATE NOCASE
             """;

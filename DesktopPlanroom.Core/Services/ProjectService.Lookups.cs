@@ -12,10 +12,6 @@ public partial class ProjectService
 
     public Task<List<PlansStatusType>> GetPlansStatusTypesAsync() => GetLookupAsync<PlansStatusType>("PlansStatusTypes");
 
-    public Task<List<ProjectContactType>> GetProjectContactTypesAsync() => GetLookupAsync<ProjectContactType>("ProjectContactTypes");
-
-    public Task<List<AddendaType>> GetAddendaTypesAsync() => GetLookupAsync<AddendaType>("AddendaTypes");
-
     public Task<List<DocumentType>> GetDocumentTypesAsync() => GetLookupAsync<DocumentType>("DocumentTypes");
 
     /// <summary>A lookup table's rows in the order the settings pages give them.</summary>

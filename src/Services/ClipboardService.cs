@@ -10,54 +10,42 @@ public class ClipboardService
         _mainForm = form;
     }
 
-    /// <summary>Reads the clipboard's text and image (as PNG), on the main window's thread.</summary>
-    public Task<ClipboardContent> GetContentAsync()
+    /// <summary>Puts text on the clipboard.</summary>
+    public Task SetTextAsync(string text) => OnUiThreadAsync(() =>
     {
-        ClipboardContent Read()
-        {
-            var content = new ClipboardContent { Text = Clipboard.ContainsText() ? Clipboard.GetText() : null };
-            if (Clipboard.ContainsImage() && Clipboard.GetImage() is { } image)
-            {
-                using var png = new MemoryStream();
-                image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-                content.ImageBytes = png.ToArray();
-            }
-            return content;
-        }
-        if (_mainForm == null || !_mainForm.InvokeRequired)
-        {
-            return Task.FromResult(Read());
-        }
-        var completion = new TaskCompletionSource<ClipboardContent>();
-        _mainForm.BeginInvoke(() =>
-        {
-            try
-            {
-                completion.SetResult(Read());
-            }
-            catch (Exception ex)
-            {
-                completion.SetException(ex);
-            }
-        });
-        return completion.Task;
-    }
+        Clipboard.SetText(text);
+        return true;
+    });
 
-    /// <summary>Puts text on the clipboard, on the main window's thread since the UI calls from the web view's.</summary>
-    public Task SetTextAsync(string text)
+    /// <summary>The clipboard's text and image (as PNG bytes), each when it holds one.</summary>
+    public Task<ClipboardContent> GetContentAsync() => OnUiThreadAsync(() =>
+    {
+        var content = new ClipboardContent { Text = Clipboard.ContainsText() ? Clipboard.GetText() : null };
+        if (Clipboard.ContainsImage() && Clipboard.GetImage() is { } image)
+        {
+            using (image)
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                content.ImageBytes = stream.ToArray();
+            }
+        }
+        return content;
+    });
+
+    /// <summary>Runs on the main window's thread, since the UI calls from the web view's.</summary>
+    private Task<T> OnUiThreadAsync<T>(Func<T> action)
     {
         if (_mainForm == null || !_mainForm.InvokeRequired)
         {
-            Clipboard.SetText(text);
-            return Task.CompletedTask;
+            return Task.FromResult(action());
         }
-        var completion = new TaskCompletionSource();
+        var completion = new TaskCompletionSource<T>();
         _mainForm.BeginInvoke(() =>
         {
             try
             {
-                Clipboard.SetText(text);
-                completion.SetResult();
+                completion.SetResult(action());
             }
             catch (Exception ex)
             {
