@@ -75,6 +75,11 @@ public class AiExtractedContact
     public string? Website { get; set; }
     public List<AiExtractedPerson> People { get; set; } = [];
 
+    // Read for a new project's contacts (ProjectNewAi).
+    public string? Notes { get; set; }
+    public bool IsPlansFrom { get; set; }
+    public bool IsPlanIssuer { get; set; }
+
     /// <summary>0 to 1.</summary>
     public double Confidence { get; set; }
 }

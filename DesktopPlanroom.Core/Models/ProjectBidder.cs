@@ -32,6 +32,11 @@ public class ProjectBidder
     public string? BidPackageName { get; set; }
     public string? LocationDisplay { get; set; }
 
+    // Read for the overview: the contact's primary person, e-mail and phone.
+    public string? ContactPersonName { get; set; }
+    public string? Email { get; set; }
+    public string? Phone { get; set; }
+
     public List<BidAlternate> GetAlternateBids() =>
         string.IsNullOrWhiteSpace(AlternateBidsJson) ? [] : JsonSerializer.Deserialize<List<BidAlternate>>(AlternateBidsJson) ?? [];
 

@@ -19,7 +19,9 @@ public partial class ProjectService
         await ReadBiddingListAsync("""
             SELECT b.Id, b.ProjectId, b.ContactId, b.BidPackageId, b.BidderTypeId, b.BidAmount, b.BidderNote,
                    b.IsPlanHolder, b.IsConfirmed, b.IsMBEWMBE, b.IsAwarded, b.IsDropped, b.RequireSubBond, b.IsResponsive,
-                   b.AlternateBidsJson, b.BidSubmittedDate, c.CompanyName, t.Name, p.Name, c.City, s.Code
+                   b.AlternateBidsJson, b.BidSubmittedDate, c.CompanyName, t.Name, p.Name, c.City, s.Code,
+                   (SELECT TRIM(COALESCE(FirstName, '') || ' ' || COALESCE(LastName, '')) FROM ContactPersons WHERE ContactId = c.ContactId ORDER BY IsPrimary DESC, Id LIMIT 1),
+                   c.Email, c.Phone1
             FROM ProjectBidders b
             JOIN Contacts c ON c.ContactId = b.ContactId
             LEFT JOIN BidderTypes t ON t.Id = b.BidderTypeId
@@ -51,6 +53,9 @@ public partial class ProjectService
                 BidPackageName = r.IsDBNull(18) ? null : r.GetString(18),
                 LocationDisplay = string.Join(", ", new[] { r.IsDBNull(19) ? null : r.GetString(19), r.IsDBNull(20) ? null : r.GetString(20) }
                     .Where(part => !string.IsNullOrWhiteSpace(part))),
+                ContactPersonName = r.IsDBNull(21) || r.GetString(21).Length == 0 ? null : r.GetString(21),
+                Email = r.IsDBNull(22) ? null : r.GetString(22),
+                Phone = r.IsDBNull(23) ? null : r.GetString(23),
             });
 
     public async Task CreateProjectBidderAsync(ProjectBidder bidder) =>

@@ -30,13 +30,14 @@ public partial class ProjectService
         return rows;
     }
 
-    /// <summary>Sets the project's lookup rows (phase, status, plans status, type, state) from its ids.</summary>
+    /// <summary>Sets the project's lookup rows (phase, status, plans status, type, state) from its ids, and its addenda count.</summary>
     private async Task FillProjectLookupsAsync(Project project)
     {
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = """
-            SELECT ph.Id, ph.Name, st.Id, st.Name, ps.Id, ps.Name, pt.Id, pt.Name, s.Id, s.Name, s.Code
+            SELECT ph.Id, ph.Name, st.Id, st.Name, ps.Id, ps.Name, pt.Id, pt.Name, s.Id, s.Name, s.Code,
+                   (SELECT COUNT(*) FROM ProjectAddenda a WHERE a.ProjectId = p.Id)
             FROM Projects p
             LEFT JOIN PhaseTypes ph ON ph.Id = p.PhaseTypeId
             LEFT JOIN StatusTypes st ON st.Id = p.StatusTypeId
@@ -57,5 +58,6 @@ public partial class ProjectService
         project.PlansStatusType = Row<PlansStatusType>(4);
         project.ProjectType = Row<ProjectType>(6);
         project.State = reader.IsDBNull(8) ? null : new State { Id = reader.GetInt32(8), Name = reader.GetString(9), Code = reader.GetString(10) };
+        project.AddendaCount = reader.GetInt32(11);
     }
 }

@@ -172,6 +172,9 @@ public class ProjectEdit : ComponentBase
                 // the user lands on the full tabbed view with the new id. The early return skips
                 // the list navigation below.
                 var newId = await ProjectService.CreateProjectAsync(project);
+                // The router keeps this page for the new route without initializing it again, so
+                // the saved project (number, created date, lookup names) is read back here.
+                project = await ProjectService.GetProjectByIdAsync(newId) ?? project;
                 NavigationManager.NavigateTo($"/projects/{newId}/edit");
                 return;
             }
@@ -416,11 +419,14 @@ public class ProjectEdit : ComponentBase
                     s.Code.Equals(smartPasteResult.State, StringComparison.OrdinalIgnoreCase));
                 if (state != null)
                 {
+                    // As in OnStateChanged, a county of another state does not stay.
+                    if (project.StateId != state.Id)
+                    {
+                        project.CountyId = null;
+                    }
                     project.StateId = state.Id;
                     // The county list must be reloaded before the county match, because the county
-                    // has to be looked up among counties of the newly chosen state. Unlike
-                    // OnStateChanged, an unmatched county here keeps the previous CountyId, which
-                    // can leave a county from the old state.
+                    // has to be looked up among counties of the newly chosen state.
                     counties = await ProjectService.GetCountiesByStateAsync(state.Id);
 
                     // Apply county lookup
