@@ -164,13 +164,11 @@ public class ProjectsTests
     }
 
     [Fact]
-    public async Task A_cleared_due_date_ends_the_reminder_and_a_blank_number_is_generated()
+    public async Task A_cleared_due_date_ends_the_reminder()
     {
         using var app = new TestApp();
         var projects = app.Get<ProjectService>();
-        var project = new Core.Models.Project { ProjectName = "Fire Hall" };
-        var id = await projects.CreateProjectAsync(project);
-        Assert.Equal($"{DateTime.Now:yyyy}-{id:D4}", (await projects.GetProjectByIdAsync(id))!.ProjectNumber);
+        var id = (int)app.AddProject("Fire Hall");
 
         var note = new Core.Models.ProjectNote { ProjectId = id, Title = "Walk the site", DueDate = Today.AddDays(3) };
         await projects.CreateProjectNoteAsync(note);
@@ -231,7 +229,7 @@ public class ProjectsTests
 
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-    private static AngleSharp.Dom.IElement Field(IRenderedComponent<ProjectEdit> page, string label) =>
+    private static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> page, string label) where T : IComponent =>
         page.FindAll(".mb-3").First(d => d.QuerySelector("label")?.TextContent == label).QuerySelector("input, select, textarea")!;
 
     private static async Task QueueAsync(WebApplication ai, string json)
@@ -245,7 +243,8 @@ public class ProjectsTests
     {
         using var app = new TestApp();
         var navigation = app.Get<NavigationManager>();
-        var page = app.Render<ProjectEdit>();
+        navigation.NavigateTo("/projects/new");
+        var page = app.Render<Main>();
         await Click(page.Find(".project-header-actions .btn-primary"));
         Assert.Contains("Project name is required.", page.Find(".alert-danger").TextContent);
 
@@ -259,19 +258,19 @@ public class ProjectsTests
         await Set(Field(page, "Bid Date"), "2031-05-06");
         await Click(page.Find(".project-header-actions .btn-primary"));
 
+        // The router keeps the page for the new project's edit route.
         var id = (int)app.Sql("SELECT Id FROM Projects WHERE ProjectName = 'Fire Hall'");
         Assert.EndsWith($"/projects/{id}/edit", navigation.Uri);
+        page.WaitForAssertion(() => Assert.Equal(("Fire Hall", $"{DateTime.Now:yyyy}-{id:D4}"), (page.Find(".project-title h2").TextContent, page.Find(".project-meta .project-number").TextContent)));
         var saved = app.Get<ProjectService>().GetProjectByIdAsync(id).Result!;
-        Assert.Equal(("Government", "Bidding", "Active", "OH", new DateTime(2031, 5, 6), $"{DateTime.Now:yyyy}-{id:D4}"),
-            (saved.ProjectType!.Name, saved.PhaseType!.Name, saved.StatusType!.Name, saved.State!.Code, saved.BidDate!.Value, saved.ProjectNumber));
+        Assert.Equal(("Government", "Active", "OH", new DateTime(2031, 5, 6)), (saved.ProjectType!.Name, saved.StatusType!.Name, saved.State!.Code, saved.BidDate!.Value));
         Assert.Equal(1, app.Sql("SELECT COUNT(*) FROM Projects p JOIN Counties c ON c.Id = p.CountyId WHERE c.Name = 'Franklin County'"));
+        await Click(page.FindAll(".project-tabs .nav-link").Single(b => b.TextContent.Trim() == "Overview"));
+        page.WaitForAssertion(() => Assert.Equal("Bidding", page.Find(".overview-tab .phase-badge").TextContent));
 
-        var edit = app.Render<ProjectEdit>(p => p.Add(e => e.Id, id));
-        Assert.Equal("Fire Hall", edit.Find(".project-title h2").TextContent);
-        Assert.Contains("Overview", edit.Find(".project-tabs .nav-link.active").TextContent);
-        await Click(edit.FindAll(".project-tabs .nav-link").Single(b => b.TextContent.Trim() == "Project"));
-        await Set(Field(edit, "Project Name"), "Fire Hall No. 2");
-        await Click(edit.Find(".project-header-actions .btn-primary"));
+        await Click(page.FindAll(".project-tabs .nav-link").Single(b => b.TextContent.Trim() == "Project"));
+        await Set(Field(page, "Project Name"), "Fire Hall No. 2");
+        await Click(page.Find(".project-header-actions .btn-primary"));
         Assert.EndsWith("/projects", navigation.Uri);
         Assert.Equal(1, app.Sql("SELECT COUNT(*) FROM Projects WHERE ProjectName = 'Fire Hall No. 2' AND BidDate IS NOT NULL"));
     }
