@@ -65,7 +65,26 @@ public class ProjectPackageData
     public Dictionary<string, string> Lookups { get; set; } = [];
 
     public List<ProjectNote> Notes { get; set; } = [];
+
+    // Rows with the exporting database's ids: a bidder's ContactId and BidPackageId, a project
+    // contact's ContactId, name the package's contacts (by OriginalId) and bid packages (by Id).
+    // Lookups go by the names read with the rows.
+    public List<ProjectBidPackage> BidPackages { get; set; } = [];
+    public List<ProjectBidder> Bidders { get; set; } = [];
+    public List<ProjectAddendum> Addenda { get; set; } = [];
+    public List<ExportedProjectContact> ProjectContacts { get; set; } = [];
+
     public List<ExportedContact> Contacts { get; set; } = [];
+}
+
+/// <summary>A contact's role on the project.</summary>
+public class ExportedProjectContact
+{
+    public int ContactId { get; set; }
+    public string? ProjectContactTypeName { get; set; }
+    public bool IsPlansFrom { get; set; }
+    public bool IsPlanIssuer { get; set; }
+    public string? Notes { get; set; }
 }
 
 /// <summary>A contact the project's rows refer to, with its id in the exporting database.</summary>
@@ -80,6 +99,16 @@ public class ExportedContact
     public string? StateCode { get; set; }
     public string? ZipCode { get; set; }
     public string? Phone1 { get; set; }
+    public string? Phone2 { get; set; }
+    public string? Phone3 { get; set; }
+    public string? Phone4 { get; set; }
+    public string? CountyName { get; set; }
+    public List<ContactPerson> Persons { get; set; } = [];
+    public List<ContactNote> Notes { get; set; } = [];
+
+    /// <summary>Names of the categories (trades) the company is assigned to.</summary>
+    public List<string> Categories { get; set; } = [];
+
     public bool UsedByBidders { get; set; }
     public bool UsedByProjectContacts { get; set; }
 }

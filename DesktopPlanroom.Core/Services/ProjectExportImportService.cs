@@ -2,14 +2,16 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DesktopPlanroom.Core.Models;
+using Microsoft.Data.Sqlite;
 
 namespace DesktopPlanroom.Core.Services;
 
 /// <summary>
 /// Writes and reads .dpr project packages. A package is a zip file holding manifest.json (a
-/// ProjectExportManifest), project.json (a ProjectPackageData: the project, its notes, the names
-/// of its lookup rows and the contacts its rows refer to) and the chosen files of the project's
-/// folder under files/, by their path in that folder.
+/// ProjectExportManifest), project.json (a ProjectPackageData: the project, its notes, bid
+/// packages, bidders, addenda and project contacts, the names of its lookup rows and the contacts
+/// its rows refer to) and the chosen files of the project's folder under files/, by their path in
+/// that folder.
 /// </summary>
 public partial class ProjectExportImportService : IProjectExportImportService
 {
@@ -36,13 +38,15 @@ public partial class ProjectExportImportService : IProjectExportImportService
 
     private readonly DatabaseService _database;
     private readonly ProjectService _projects;
+    private readonly ContactService _contacts;
     private readonly ProjectFilesService _projectFiles;
     private readonly SearchIndexingService _searchIndexing;
 
-    public ProjectExportImportService(DatabaseService database, ProjectService projects, ProjectFilesService projectFiles, SearchIndexingService searchIndexing)
+    public ProjectExportImportService(DatabaseService database, ProjectService projects, ContactService contacts, ProjectFilesService projectFiles, SearchIndexingService searchIndexing)
     {
         _database = database;
         _projects = projects;
+        _contacts = contacts;
         _projectFiles = projectFiles;
         _searchIndexing = searchIndexing;
     }
@@ -77,14 +81,18 @@ public partial class ProjectExportImportService : IProjectExportImportService
         Report(progress, "Reading project data...", 5);
         var project = await _projects.GetProjectByIdAsync(options.ProjectId)
             ?? throw new InvalidOperationException($"Project {options.ProjectId} was not found.");
+        var bidders = await _projects.GetProjectBiddersAsync(project.Id);
+        var projectContacts = await ReadProjectContactsAsync(project.Id);
         var data = new ProjectPackageData
         {
             Project = project,
             Lookups = await ReadLookupNamesAsync(project),
             Notes = await ReadNotesAsync(project.Id),
-            // Contacts enter a package through the project's bidders and project contacts, which
-            // this database does not hold yet; packages that carry contacts are imported with them.
-            Contacts = [],
+            BidPackages = await _projects.GetProjectBidPackagesAsync(project.Id),
+            Bidders = bidders,
+            Addenda = await _projects.GetProjectAddendaAsync(project.Id),
+            ProjectContacts = projectContacts,
+            Contacts = await ReadContactsAsync(bidders.Select(b => b.ContactId).ToHashSet(), projectContacts.Select(c => c.ContactId).ToHashSet()),
         };
         var folder = await _projectFiles.GetProjectFolderPathAsync(project.Id);
         List<FileInfo> files = options.MetadataOnly ? [] : SelectFiles(folder, options.IncludedFolders, options.IncludeRootFiles);
@@ -96,7 +104,15 @@ public partial class ProjectExportImportService : IProjectExportImportService
             ExportDate = DateTime.UtcNow,
             IsMetadataOnly = options.MetadataOnly,
             FileCount = files.Count,
-            EntityCounts = new ExportEntityCounts { Notes = data.Notes.Count, ReferencedContacts = data.Contacts.Count },
+            EntityCounts = new ExportEntityCounts
+            {
+                Addenda = data.Addenda.Count,
+                BidPackages = data.BidPackages.Count,
+                Bidders = data.Bidders.Count,
+                ProjectContacts = data.ProjectContacts.Count,
+                Notes = data.Notes.Count,
+                ReferencedContacts = data.Contacts.Count,
+            },
         };
 
         try
@@ -146,13 +162,19 @@ public partial class ProjectExportImportService : IProjectExportImportService
 
         Report(progress, "Creating project...", 15);
         var projectId = await _projects.CreateProjectAsync(project);
+        var createdContacts = new List<int>();
         try
         {
-            await InsertRowsAsync(projectId, data, options.ContactDecisions);
+            var contactIds = await ResolveContactsAsync(data.Contacts, options.ContactDecisions, createdContacts, result.Warnings);
+            await InsertRowsAsync(projectId, data, contactIds, result.Warnings);
         }
         catch
         {
             await DeleteProjectRowAsync(projectId);
+            foreach (var contactId in createdContacts)
+            {
+                await _contacts.DeleteContactAsync(contactId);
+            }
             throw;
         }
         result.ProjectId = projectId;
@@ -195,17 +217,26 @@ public partial class ProjectExportImportService : IProjectExportImportService
     {
         var names = new Dictionary<string, string>();
         using var connection = _database.OpenConnection();
-        foreach (var (table, nameColumn, get, _) in LookupColumns.Where(l => l.Get(project).HasValue))
+        foreach (var (table, nameColumn, get, _) in LookupColumns)
         {
-            using var command = connection.CreateCommand();
-            command.CommandText = $"SELECT {nameColumn} FROM {table} WHERE Id = $id";
-            command.Parameters.AddWithValue("$id", get(project));
-            if (await command.ExecuteScalarAsync() is string name)
+            if (await NameOfAsync(connection, table, nameColumn, get(project)) is string name)
             {
                 names[table] = name;
             }
         }
         return names;
+    }
+
+    private static async Task<string?> NameOfAsync(SqliteConnection connection, string table, string nameColumn, int? id)
+    {
+        if (id == null)
+        {
+            return null;
+        }
+        using var command = connection.CreateCommand();
+        command.CommandText = $"SELECT {nameColumn} FROM {table} WHERE Id = $id";
+        command.Parameters.AddWithValue("$id", id);
+        return await command.ExecuteScalarAsync() as string;
     }
 
     /// <summary>Points the project's lookup ids at the rows of this database with the same names.</summary>
@@ -215,21 +246,30 @@ public partial class ProjectExportImportService : IProjectExportImportService
         using var connection = _database.OpenConnection();
         foreach (var (table, nameColumn, _, set) in LookupColumns)
         {
-            int? id = null;
-            if (names.TryGetValue(table, out var name))
-            {
-                using var command = connection.CreateCommand();
-                command.CommandText = $"SELECT Id FROM {table} WHERE {nameColumn} = $name COLLATE NOCASE" + (table == "Counties" ? " AND StateId = $stateId" : "");
-                command.Parameters.AddWithValue("$name", name);
-                command.Parameters.AddWithValue("$stateId", (object?)project.StateId ?? DBNull.Value);
-                id = await command.ExecuteScalarAsync() is long found ? (int)found : null;
-                if (id == null)
-                {
-                    warnings.Add($"{table} has no \"{name}\" here, so the project's value was left empty.");
-                }
-            }
-            set(project, id);
+            set(project, await FindIdAsync(connection, table, nameColumn, names.GetValueOrDefault(table), warnings, project.StateId));
         }
+    }
+
+    /// <summary>
+    /// The id of this database's row with that name (a county's within the given state); null for
+    /// no name, and null with a warning when there is no such row.
+    /// </summary>
+    private static async Task<int?> FindIdAsync(SqliteConnection connection, string table, string nameColumn, string? name, List<string> warnings, int? stateId = null)
+    {
+        if (name == null)
+        {
+            return null;
+        }
+        using var command = connection.CreateCommand();
+        command.CommandText = $"SELECT Id FROM {table} WHERE {nameColumn} = $name COLLATE NOCASE" + (table == "Counties" ? " AND StateId = $stateId" : "");
+        command.Parameters.AddWithValue("$name", name);
+        command.Parameters.AddWithValue("$stateId", (object?)stateId ?? DBNull.Value);
+        if (await command.ExecuteScalarAsync() is long id)
+        {
+            return (int)id;
+        }
+        warnings.Add($"{table} has no \"{name}\" here, so the value was left empty.");
+        return null;
     }
 
     private async Task<List<ProjectNote>> ReadNotesAsync(int projectId)
@@ -257,53 +297,188 @@ public partial class ProjectExportImportService : IProjectExportImportService
         return notes;
     }
 
+    private async Task<List<ExportedProjectContact>> ReadProjectContactsAsync(int projectId)
+    {
+        using var connection = _database.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT c.ContactId, t.Name, c.IsPlansFrom, c.IsPlanIssuer, c.Notes
+            FROM ProjectContacts c LEFT JOIN ProjectContactTypes t ON t.Id = c.ProjectContactTypeId
+            WHERE c.ProjectId = $id ORDER BY c.Id
+            """;
+        command.Parameters.AddWithValue("$id", projectId);
+        var contacts = new List<ExportedProjectContact>();
+        using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            contacts.Add(new ExportedProjectContact
+            {
+                ContactId = reader.GetInt32(0),
+                ProjectContactTypeName = reader.IsDBNull(1) ? null : reader.GetString(1),
+                IsPlansFrom = reader.GetBoolean(2),
+                IsPlanIssuer = reader.GetBoolean(3),
+                Notes = reader.IsDBNull(4) ? null : reader.GetString(4),
+            });
+        }
+        return contacts;
+    }
+
+    /// <summary>The contacts the bidders and project contacts refer to, with their persons, notes and categories.</summary>
+    private async Task<List<ExportedContact>> ReadContactsAsync(HashSet<int> bidderContacts, HashSet<int> projectContacts)
+    {
+        using var connection = _database.OpenConnection();
+        var contacts = new List<ExportedContact>();
+        foreach (var id in bidderContacts.Union(projectContacts).Order())
+        {
+            var contact = (await _contacts.GetContactByIdAsync(id))!;
+            contacts.Add(new ExportedContact
+            {
+                OriginalId = id,
+                CompanyName = contact.CompanyName,
+                Email = contact.Email,
+                Website = contact.Website,
+                Street = contact.Street,
+                City = contact.City,
+                StateCode = await NameOfAsync(connection, "States", "Code", contact.StateId),
+                CountyName = await NameOfAsync(connection, "Counties", "Name", contact.CountyId),
+                ZipCode = contact.ZipCode,
+                Phone1 = contact.Phone1,
+                Phone2 = contact.Phone2,
+                Phone3 = contact.Phone3,
+                Phone4 = contact.Phone4,
+                Persons = contact.ContactPersons,
+                Notes = contact.Notes,
+                Categories = contact.Categories.Select(c => c.Name).ToList(),
+                UsedByBidders = bidderContacts.Contains(id),
+                UsedByProjectContacts = projectContacts.Contains(id),
+            });
+        }
+        return contacts;
+    }
+
     /// <summary>
-    /// Adds the notes to the new project, and the package's contacts that are to be created: those
-    /// decided CreateNew and those with no decision. UseExisting and Skip add no contact row.
+    /// The local contact for each package contact, by OriginalId: the chosen one for UseExisting,
+    /// none for Skip, and for CreateNew or no decision a new contact with the package's persons,
+    /// notes and categories, whose id is also added to <paramref name="created"/>.
     /// </summary>
-    private async Task InsertRowsAsync(int projectId, ProjectPackageData data, Dictionary<int, ContactMatchDecision> decisions)
+    private async Task<Dictionary<int, int?>> ResolveContactsAsync(List<ExportedContact> contacts, Dictionary<int, ContactMatchDecision> decisions, List<int> created, List<string> warnings)
+    {
+        var ids = new Dictionary<int, int?>();
+        using var connection = _database.OpenConnection();
+        foreach (var exported in contacts)
+        {
+            var decision = decisions.GetValueOrDefault(exported.OriginalId);
+            if (decision != null && decision.Action != ContactMatchAction.CreateNew)
+            {
+                ids[exported.OriginalId] = decision.Action == ContactMatchAction.UseExisting ? decision.LocalContactId : null;
+                continue;
+            }
+            var contact = new Contact
+            {
+                CompanyName = exported.CompanyName,
+                Email = exported.Email,
+                Website = exported.Website,
+                Street = exported.Street,
+                City = exported.City,
+                StateId = await FindIdAsync(connection, "States", "Code", exported.StateCode, warnings),
+                ZipCode = exported.ZipCode,
+                Phone1 = exported.Phone1,
+                Phone2 = exported.Phone2,
+                Phone3 = exported.Phone3,
+                Phone4 = exported.Phone4,
+            };
+            contact.CountyId = await FindIdAsync(connection, "Counties", "Name", exported.CountyName, warnings, contact.StateId);
+            foreach (var name in exported.Categories)
+            {
+                if (await FindIdAsync(connection, "Categories", "Name", name, warnings) is int categoryId)
+                {
+                    contact.Categories.Add(new Category { CategoryId = categoryId });
+                }
+            }
+            var id = await _contacts.CreateContactAsync(contact);
+            created.Add(id);
+            foreach (var person in exported.Persons)
+            {
+                person.ContactId = id;
+                await _contacts.AddContactPersonAsync(person);
+            }
+            foreach (var note in exported.Notes)
+            {
+                note.ContactId = id;
+                await _contacts.AddContactNoteAsync(note);
+            }
+            ids[exported.OriginalId] = id;
+        }
+        return ids;
+    }
+
+    /// <summary>
+    /// Adds the package's rows to the new project in one transaction, the contact references pointed
+    /// at <paramref name="contactIds"/> and the bidders' packages at the new packages. Rows whose
+    /// contact has no local one (skipped) are left out.
+    /// </summary>
+    private async Task InsertRowsAsync(int projectId, ProjectPackageData data, Dictionary<int, int?> contactIds, List<string> warnings)
     {
         using var connection = _database.OpenConnection();
         using var transaction = connection.BeginTransaction();
         foreach (var note in data.Notes)
         {
-            using var command = connection.CreateCommand();
-            command.CommandText = """
+            await InsertAsync(connection, """
                 INSERT INTO ProjectNotes (ProjectId, Title, Content, DueDate, IsPinned, IsCompleted, CreatedDate)
-                VALUES ($projectId, $title, $content, $dueDate, $pinned, $completed, $created)
-                """;
-            command.Parameters.AddWithValue("$projectId", projectId);
-            command.Parameters.AddWithValue("$title", (object?)note.Title ?? DBNull.Value);
-            command.Parameters.AddWithValue("$content", note.Content);
-            command.Parameters.AddWithValue("$dueDate", (object?)note.DueDate ?? DBNull.Value);
-            command.Parameters.AddWithValue("$pinned", note.IsPinned);
-            command.Parameters.AddWithValue("$completed", note.IsCompleted);
-            command.Parameters.AddWithValue("$created", note.CreatedDate);
-            await command.ExecuteNonQueryAsync();
+                VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6)
+                """, projectId, note.Title, note.Content, note.DueDate, note.IsPinned, note.IsCompleted, note.CreatedDate);
         }
-        foreach (var contact in data.Contacts)
+        // A bidder without a package looks up 0, which no package has.
+        var packageIds = new Dictionary<int, int?>();
+        foreach (var package in data.BidPackages)
         {
-            var decision = decisions.GetValueOrDefault(contact.OriginalId);
-            if (decision != null && decision.Action != ContactMatchAction.CreateNew)
-            {
-                continue;
-            }
-            using var command = connection.CreateCommand();
-            command.CommandText = """
-                INSERT INTO Contacts (CompanyName, Email, Website, Street, City, StateId, ZipCode, Phone1)
-                VALUES ($company, $email, $website, $street, $city, (SELECT Id FROM States WHERE Code = $state), $zip, $phone)
-                """;
-            command.Parameters.AddWithValue("$company", contact.CompanyName);
-            command.Parameters.AddWithValue("$email", (object?)contact.Email ?? DBNull.Value);
-            command.Parameters.AddWithValue("$website", (object?)contact.Website ?? DBNull.Value);
-            command.Parameters.AddWithValue("$street", (object?)contact.Street ?? DBNull.Value);
-            command.Parameters.AddWithValue("$city", (object?)contact.City ?? DBNull.Value);
-            command.Parameters.AddWithValue("$state", (object?)contact.StateCode ?? DBNull.Value);
-            command.Parameters.AddWithValue("$zip", (object?)contact.ZipCode ?? DBNull.Value);
-            command.Parameters.AddWithValue("$phone", (object?)contact.Phone1 ?? DBNull.Value);
-            await command.ExecuteNonQueryAsync();
+            packageIds[package.Id] = await InsertAsync(connection, """
+                INSERT INTO ProjectBidPackages (ProjectId, PackageNumber, Name, Description, CategoryId, EstimatedValue)
+                VALUES ($p0, $p1, $p2, $p3, $p4, $p5)
+                """, projectId, package.PackageNumber, package.Name, package.Description,
+                await FindIdAsync(connection, "Categories", "Name", package.CategoryName, warnings), package.EstimatedValue);
+        }
+        foreach (var bidder in data.Bidders.Where(b => contactIds.GetValueOrDefault(b.ContactId) != null))
+        {
+            await InsertAsync(connection, """
+                INSERT INTO ProjectBidders (ProjectId, ContactId, BidPackageId, BidderTypeId, BidAmount, BidderNote, IsPlanHolder, IsConfirmed,
+                    IsMBEWMBE, IsAwarded, IsDropped, RequireSubBond, IsResponsive, AlternateBidsJson, BidSubmittedDate)
+                VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, $p7, $p8, $p9, $p10, $p11, $p12, $p13, $p14)
+                """, projectId, contactIds[bidder.ContactId], packageIds.GetValueOrDefault(bidder.BidPackageId ?? 0),
+                await FindIdAsync(connection, "BidderTypes", "Name", bidder.BidderTypeName, warnings), bidder.BidAmount, bidder.BidderNote,
+                bidder.IsPlanHolder, bidder.IsConfirmed, bidder.IsMBEWMBE, bidder.IsAwarded, bidder.IsDropped, bidder.RequireSubBond,
+                bidder.IsResponsive, bidder.AlternateBidsJson, bidder.BidSubmittedDate);
+        }
+        foreach (var addendum in data.Addenda)
+        {
+            await InsertAsync(connection, """
+                INSERT INTO ProjectAddenda (ProjectId, AddendaTypeId, AddendaNumber, Title, Description, Remarks, FilePath, FileSize, CreatedDate)
+                VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, $p7, $p8)
+                """, projectId, await FindIdAsync(connection, "AddendaTypes", "Name", addendum.AddendaTypeName, warnings), addendum.AddendaNumber,
+                addendum.Title, addendum.Description, addendum.Remarks, addendum.FilePath, addendum.FileSize, addendum.CreatedDate);
+        }
+        foreach (var contact in data.ProjectContacts.Where(c => contactIds.GetValueOrDefault(c.ContactId) != null))
+        {
+            await InsertAsync(connection, """
+                INSERT INTO ProjectContacts (ProjectId, ContactId, ProjectContactTypeId, IsPlansFrom, IsPlanIssuer, Notes)
+                VALUES ($p0, $p1, $p2, $p3, $p4, $p5)
+                """, projectId, contactIds[contact.ContactId],
+                await FindIdAsync(connection, "ProjectContactTypes", "Name", contact.ProjectContactTypeName, warnings),
+                contact.IsPlansFrom, contact.IsPlanIssuer, contact.Notes);
         }
         transaction.Commit();
+    }
+
+    /// <summary>Runs the INSERT with the values as $p0, $p1, ... and returns the new row's id.</summary>
+    private static async Task<int> InsertAsync(SqliteConnection connection, string sql, params object?[] values)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = sql + "; SELECT last_insert_rowid();";
+        for (int i = 0; i < values.Length; i++)
+        {
+            command.Parameters.AddWithValue($"$p{i}", values[i] ?? DBNull.Value);
+        }
+        return Convert.ToInt32(await command.ExecuteScalarAsync());
     }
 
     private async Task DeleteProjectRowAsync(int projectId)

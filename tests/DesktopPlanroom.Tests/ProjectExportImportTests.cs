@@ -47,6 +47,19 @@ public class ProjectExportImportTests
         return path;
     }
 
+    /// <summary>The project's bidders, bid packages, addenda and project contacts, and contacts 1 and 2, as the program reads them.</summary>
+    private static async Task<string> RelatedRows(TestApp app, int projectId)
+    {
+        var (projects, contactService) = (app.Get<ProjectService>(), app.Get<ContactService>());
+        var contacts = new[] { (await contactService.GetContactByIdAsync(1))!, (await contactService.GetContactByIdAsync(2))! };
+        Array.ForEach(contacts, c => c.CreatedDate = default);
+        return JsonSerializer.Serialize(new object[]
+        {
+            await projects.GetProjectBiddersAsync(projectId), await projects.GetProjectBidPackagesAsync(projectId), await projects.GetProjectAddendaAsync(projectId), contacts,
+            Text(app, "SELECT group_concat(ContactId || ProjectContactTypeId || IsPlansFrom || IsPlanIssuer || Notes) FROM ProjectContacts")!,
+        });
+    }
+
     [Fact]
     public void Export_page_offers_the_folders_with_a_size_estimate_and_writes_the_chosen_files_to_the_prompted_path()
     {
@@ -124,6 +137,19 @@ public class ProjectExportImportTests
             """, new DateTime(2026, 5, 1, 14, 0, 0), new DateTime(2026, 4, 10), new DateTime(2026, 6, 1), id);
         source.AddNote(id, "Reminder", new DateTime(2026, 4, 30), completed: true);
         source.Sql("INSERT INTO ProjectNotes (ProjectId, Title, Content, IsPinned, CreatedDate) VALUES ($p0, NULL, 'Pinned text', 1, $p1)", id, new DateTime(2025, 1, 2, 3, 4, 5));
+        source.Sql("""
+            INSERT INTO Contacts (CompanyName, City, StateId, Phone2) VALUES ('Ace Electric', 'Salem', (SELECT Id FROM States WHERE Code = 'OR'), '555-0101');
+            INSERT INTO ContactCategories (ContactId, CategoryId) SELECT 1, Id FROM Categories WHERE Name = 'Electrical';
+            INSERT INTO ContactNotes (ContactId, NoteText, CreatedDate) VALUES (1, 'Fast', $p1);
+            INSERT INTO Contacts (CompanyName) VALUES ('Stone Architects');
+            INSERT INTO ContactPersons (ContactId, FirstName, LastName, Email, IsPrimary) VALUES (2, 'Ann', 'Stone', 'ann@stone.local', 1), (2, 'Bo', 'Ray', NULL, 0);
+            INSERT INTO ProjectContacts (ProjectId, ContactId, ProjectContactTypeId, IsPlansFrom, Notes) VALUES ($p0, 2, 2, 1, 'Design lead');
+            INSERT INTO ProjectBidPackages (ProjectId, PackageNumber, Name, CategoryId, EstimatedValue)
+              VALUES ($p0, '26', 'Power', (SELECT Id FROM Categories WHERE Name = 'Electrical'), 90000);
+            INSERT INTO ProjectBidders (ProjectId, ContactId, BidPackageId, BidderTypeId, BidAmount, BidderNote, IsAwarded, IsResponsive, AlternateBidsJson, BidSubmittedDate)
+              VALUES ($p0, 1, last_insert_rowid(), 2, 85000.5, 'Low', 1, 0, '[{"Name":"Alt 1","Amount":-500}]', $p1);
+            INSERT INTO ProjectAddenda (ProjectId, AddendaTypeId, AddendaNumber, Title, Remarks, FileSize, CreatedDate) VALUES ($p0, 3, '1', 'Specs', 'Div 26', 10, $p1)
+            """, id, new DateTime(2026, 3, 3, 9, 30, 0));
         var folder = ProjectFolder(source, id);
         WriteFile(folder, "Specs/Div 03/concrete.txt", "3000 psi");
         WriteFile(folder, "bid form.txt", "form");
@@ -145,6 +171,9 @@ public class ProjectExportImportTests
         Assert.Equal(JsonSerializer.Serialize(original), JsonSerializer.Serialize(copy));
         const string notes = "SELECT group_concat(ifnull(Title, '-') || Content || ifnull(DueDate, '-') || IsPinned || IsCompleted || CreatedDate, '|') FROM ProjectNotes";
         Assert.Equal(Text(source, notes), Text(target, notes));
+        Assert.Equal(await RelatedRows(source, (int)id), await RelatedRows(target, copy.Id));
+        Assert.Equal("""{"Addenda":1,"BidPackages":1,"Bidders":1,"ProjectContacts":1,"Notes":2,"ReferencedContacts":2}""",
+            JsonSerializer.Serialize((await target.Get<IProjectExportImportService>().ValidatePackageAsync(package)).Manifest.EntityCounts));
         var copyFolder = ProjectFolder(target, copy.Id);
         Assert.Equal("3000 psi", File.ReadAllText(Path.Combine(copyFolder, "Specs", "Div 03", "concrete.txt")));
         Assert.Equal("form", File.ReadAllText(Path.Combine(copyFolder, "bid form.txt")));
@@ -158,7 +187,9 @@ public class ProjectExportImportTests
         var package = Package(app,
             ("manifest.json", """{"FormatVersion":1,"ProjectName":"Depot","IsMetadataOnly":true,"EntityCounts":{"ReferencedContacts":4}}"""),
             ("project.json", """
-                {"Project":{"ProjectName":"Depot"},"Contacts":[
+                {"Project":{"ProjectName":"Depot"},"BidPackages":[{"Id":7,"Name":"Masonry"}],
+                 "Bidders":[{"ContactId":1,"BidPackageId":7},{"ContactId":2,"BidPackageId":7},{"ContactId":3}],"ProjectContacts":[{"ContactId":1},{"ContactId":2},{"ContactId":4}],
+                 "Contacts":[
                   {"OriginalId":1,"CompanyName":"ACME Electric, Inc.","City":"Salem","StateCode":"OR","UsedByBidders":true},
                   {"OriginalId":2,"CompanyName":"Brick Co"},
                   {"OriginalId":3,"CompanyName":"Delta Steel","StateCode":"WA"},
@@ -183,6 +214,11 @@ public class ProjectExportImportTests
         Assert.Equal(
             "Acme Electric Supply|Acme Electric|Brick Co|Delta Steel Co|Delta Steel WA|Zed Plumbing",
             Text(app, "SELECT group_concat(CompanyName || ifnull(' ' || s.Code, ''), '|') FROM (SELECT * FROM Contacts ORDER BY ContactId) c LEFT JOIN States s ON s.Id = c.StateId"));
+        Assert.Equal("Brick Co 3 Masonry|Delta Steel 5 -", Text(app, """
+            SELECT group_concat(c.CompanyName || ' ' || c.ContactId || ' ' || ifnull(p.Name, '-'), '|') FROM (SELECT * FROM ProjectBidders ORDER BY Id) b
+            JOIN Contacts c ON c.ContactId = b.ContactId LEFT JOIN ProjectBidPackages p ON p.Id = b.BidPackageId
+            """));
+        Assert.Equal("3|6", Text(app, "SELECT group_concat(ContactId, '|') FROM (SELECT ContactId FROM ProjectContacts ORDER BY Id)"));
     }
 
     [Fact]
