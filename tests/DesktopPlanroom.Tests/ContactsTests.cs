@@ -25,8 +25,12 @@ public class ContactsTests
     private static long AddContact(TestApp app, string name, string? city = null, string? phone = null) =>
         app.Sql("INSERT INTO Contacts (CompanyName, City, Phone1) VALUES ($p0, $p1, $p2)", name, city, phone);
 
-    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
-        page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent
+    {
+        IElement? button = null;
+        page.WaitForAssertion(() => Assert.NotNull(button = page.FindAll("button").FirstOrDefault(b => b.TextContent.Contains(text) && !b.HasAttribute("disabled"))));
+        button!.Click();
+    }
 
     private static string Text(IElement element) => Regex.Replace(element.TextContent, @"\s+", " ").Trim();
 
@@ -237,12 +241,12 @@ public class ContactsTests
         picker.FindAll(".alpha-btn").Single(b => b.TextContent.Trim() == "Z").Click();
         picker.WaitForAssertion(() => Assert.Equal(["Zenith Glass", "Zoe Ray"], picker.FindAll("tbody tr td").Skip(1).Take(2).Select(td => td.TextContent)));
         picker.Find("tbody tr").Click();
+        picker.WaitForAssertion(() => Assert.Contains("Zenith Glass", picker.Find(".selected-contact-display").TextContent));
         Assert.Equal([(int)zenith], picked);
-        Assert.Contains("Zenith Glass", picker.Find(".selected-contact-display").TextContent);
 
         picker.Find(".picker-clear").Click();
+        picker.WaitForAssertion(() => Assert.Empty(picker.FindAll(".selected-contact-display")));
         Assert.Equal([(int)zenith, 0], picked);
-        Assert.Empty(picker.FindAll(".selected-contact-display"));
 
         var preset = app.Render<ContactPicker>(p => p.Add(x => x.SelectedContactId, (int)zenith));
         preset.WaitForAssertion(() => Assert.Equal("Zenith Glass", preset.Find("input").GetAttribute("value")));
@@ -368,10 +372,13 @@ public class ContactsTests
         page.WaitForElement(".alert-success", TimeSpan.FromSeconds(10));
         Click(page, "Next: Review Contacts");
 
-        var cards = page.FindAll(".review-card");
-        Assert.Equal([true, true, true, false], cards.Select(c => c.ClassList.Contains("duplicate")));
-        Assert.Equal(["Apex Concrete", "Acme Steel Fabricators", "Acme Steel Fabricators"], cards.Take(3).Select(c => c.QuerySelector(".duplicate-info strong")!.TextContent));
-        Assert.Equal([false, false, false, true], cards.Select(c => c.ClassList.Contains("selected")));
+        page.WaitForAssertion(() =>
+        {
+            var cards = page.FindAll(".review-card");
+            Assert.Equal([true, true, true, false], cards.Select(c => c.ClassList.Contains("duplicate")));
+            Assert.Equal(["Apex Concrete", "Acme Steel Fabricators", "Acme Steel Fabricators"], cards.Take(3).Select(c => c.QuerySelector(".duplicate-info strong")!.TextContent));
+            Assert.Equal([false, false, false, true], cards.Select(c => c.ClassList.Contains("selected")));
+        });
     }
 
     [Fact]

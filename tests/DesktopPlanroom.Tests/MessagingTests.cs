@@ -8,9 +8,6 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace DesktopPlanroom.Tests;
 
-/// <summary>The mail-client test changes PATH for the whole process, so nothing runs beside it.</summary>
-[CollectionDefinition(nameof(MessagingTests), DisableParallelization = true)]
-[Collection(nameof(MessagingTests))]
 public class MessagingTests
 {
     /// <summary>Library in Springfield, IL: bidder Acme (twice, primary person Ann), plan holder Beta, a bidder without any address, project contact Arch; Zeta is only a contact.</summary>

@@ -4,6 +4,10 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
+// The pages await real database and HTTP work; one test at a time keeps their timing steady on a
+// small machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DesktopPlanroom.Tests;
 
 /// <summary>
@@ -12,6 +16,11 @@ namespace DesktopPlanroom.Tests;
 /// </summary>
 public sealed class TestApp : BunitContext
 {
+    static TestApp()
+    {
+        DefaultWaitTimeout = TimeSpan.FromSeconds(15);
+    }
+
     public TestApp(string? dataFolder = null, Dictionary<string, string?>? settings = null)
     {
         DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("dp-test-").FullName;
@@ -45,4 +54,32 @@ public sealed class TestApp : BunitContext
 
     public long AddNote(long projectId, string title, DateTime? dueDate, bool completed = false) =>
         Sql("INSERT INTO ProjectNotes (ProjectId, Title, Content, DueDate, IsCompleted) VALUES ($p0, $p1, 'text', $p2, $p3)", projectId, title, dueDate, completed);
+}
+
+/// <summary>
+/// bUnit's event helpers return before an async handler has finished; these wait for it, so each
+/// step of a test sees the page its handler left. Being in the tests' own namespace, they are
+/// chosen over bUnit's.
+/// </summary>
+public static class AwaitedEvents
+{
+    public static void Click(this AngleSharp.Dom.IElement element) => element.ClickAsync(new()).GetAwaiter().GetResult();
+
+    public static void DoubleClick(this AngleSharp.Dom.IElement element) => element.DoubleClickAsync(new()).GetAwaiter().GetResult();
+
+    public static void Change(this AngleSharp.Dom.IElement element, object? value) =>
+        element.ChangeAsync(new Microsoft.AspNetCore.Components.ChangeEventArgs { Value = value }).GetAwaiter().GetResult();
+
+    public static void Input(this AngleSharp.Dom.IElement element, object? value) =>
+        element.InputAsync(new Microsoft.AspNetCore.Components.ChangeEventArgs { Value = value }).GetAwaiter().GetResult();
+
+    public static void Submit(this AngleSharp.Dom.IElement element) => element.SubmitAsync().GetAwaiter().GetResult();
+
+    public static void Blur(this AngleSharp.Dom.IElement element) => element.BlurAsync(new()).GetAwaiter().GetResult();
+
+    public static void KeyDown(this AngleSharp.Dom.IElement element, Microsoft.AspNetCore.Components.Web.KeyboardEventArgs args) => element.KeyDownAsync(args).GetAwaiter().GetResult();
+
+    public static void KeyUp(this AngleSharp.Dom.IElement element, Microsoft.AspNetCore.Components.Web.KeyboardEventArgs args) => element.KeyUpAsync(args).GetAwaiter().GetResult();
+
+    public static void KeyPress(this AngleSharp.Dom.IElement element, Microsoft.AspNetCore.Components.Web.KeyboardEventArgs args) => element.KeyPressAsync(args).GetAwaiter().GetResult();
 }
