@@ -70,7 +70,8 @@ public partial class ProjectExportImportService : IProjectExportImportService
         {
             Project = project,
             Lookups = await ReadLookupNamesAsync(project),
-            Notes = await ReadNotesAsync(project.Id),
+            // In the order they were written, so the imported notes keep it.
+            Notes = (await _projects.GetProjectNotesAsync(project.Id)).OrderBy(n => n.Id).ToList(),
             BidPackages = await _projects.GetProjectBidPackagesAsync(project.Id),
             Bidders = bidders,
             Addenda = await _projects.GetProjectAddendaAsync(project.Id),
@@ -253,31 +254,6 @@ public partial class ProjectExportImportService : IProjectExportImportService
         }
         warnings.Add($"{table} has no \"{name}\" here, so the value was left empty.");
         return null;
-    }
-
-    private async Task<List<ProjectNote>> ReadNotesAsync(int projectId)
-    {
-        using var connection = _database.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Id, Title, Content, DueDate, IsPinned, IsCompleted, CreatedDate FROM ProjectNotes WHERE ProjectId = $id ORDER BY Id";
-        command.Parameters.AddWithValue("$id", projectId);
-        var notes = new List<ProjectNote>();
-        using var reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            notes.Add(new ProjectNote
-            {
-                Id = reader.GetInt32(0),
-                ProjectId = projectId,
-                Title = reader.IsDBNull(1) ? null : reader.GetString(1),
-                Content = reader.GetString(2),
-                DueDate = reader.IsDBNull(3) ? null : reader.GetDateTime(3),
-                IsPinned = reader.GetBoolean(4),
-                IsCompleted = reader.GetBoolean(5),
-                CreatedDate = reader.GetDateTime(6),
-            });
-        }
-        return notes;
     }
 
     private async Task<List<ExportedProjectContact>> ReadProjectContactsAsync(int projectId)
