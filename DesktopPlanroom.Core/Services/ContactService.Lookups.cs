@@ -45,14 +45,20 @@ public partial class ContactService
     {
         await _database.EnsureInitializedAsync();
         using var connection = _database.OpenConnection();
+        return await ReadCountiesAsync(connection, stateId);
+    }
+
+    /// <summary>A state's counties by name; ProjectService reads the same list.</summary>
+    internal static async Task<List<County>> ReadCountiesAsync(SqliteConnection connection, int stateId)
+    {
         using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Id, Name FROM Counties WHERE StateId = $state ORDER BY Name";
+        command.CommandText = "SELECT Id, StateId, Name FROM Counties WHERE StateId = $state ORDER BY Name";
         command.Parameters.AddWithValue("$state", stateId);
         using var reader = await command.ExecuteReaderAsync();
         var counties = new List<County>();
         while (await reader.ReadAsync())
         {
-            counties.Add(new County { Id = reader.GetInt32(0), Name = reader.GetString(1) });
+            counties.Add(new County { Id = reader.GetInt32(0), StateId = reader.GetInt32(1), Name = reader.GetString(2) });
         }
         return counties;
     }

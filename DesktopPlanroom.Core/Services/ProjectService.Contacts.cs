@@ -28,6 +28,14 @@ public partial class ProjectService
         return await ContactService.ReadStatesAsync(connection);
     }
 
+    /// <summary>A state's counties, as ContactService.GetCountiesByStateAsync lists them.</summary>
+    public async Task<List<County>> GetCountiesByStateAsync(int stateId)
+    {
+        await _database.EnsureInitializedAsync();
+        using var connection = _database.OpenConnection();
+        return await ContactService.ReadCountiesAsync(connection, stateId);
+    }
+
     /// <summary>The project's contacts by role and company, with each contact's details and primary person.</summary>
     public async Task<List<ProjectContact>> GetProjectContactsAsync(int projectId)
     {
