@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using DesktopPlanroom.Core.Models;
-using OpenAI.Chat;
 
 namespace DesktopPlanroom.Core.Services;
 
@@ -57,7 +56,7 @@ public partial class AiService
             Bid packages: {{string.Join("; ", context.BidPackages)}}
             Bidder types: {{string.Join("; ", context.BidderTypes)}}
             """;
-        var reply = await CompleteBiddingJsonAsync(prompt, documents.ToString(), null);
+        var reply = await CompleteJsonAsync<JsonElement>(prompt + "\n" + BiddingJsonRules, documents.ToString());
         var result = reply.Deserialize<AiBidResultExtractionResult>(JsonSerializerOptions.Web) ?? new();
         result.Results ??= [];
         foreach (var bid in result.Results)
@@ -72,30 +71,9 @@ public partial class AiService
 
     private async Task<List<T>> ExtractBiddingListAsync<T>(string listName, string prompt, string? text, byte[]? imageBytes)
     {
-        var reply = await CompleteBiddingJsonAsync(prompt, text, imageBytes);
+        var reply = await CompleteJsonAsync<JsonElement>(prompt + "\n" + BiddingJsonRules, text, imageBytes);
         return reply.TryGetProperty(listName, out var list) && list.ValueKind == JsonValueKind.Array
             ? list.Deserialize<List<T>>(JsonSerializerOptions.Web) ?? []
             : [];
-    }
-
-    /// <summary>Sends the text and image (PNG) under the system prompt and parses the JSON reply.</summary>
-    private async Task<JsonElement> CompleteBiddingJsonAsync(string systemPrompt, string? text, byte[]? imageBytes)
-    {
-        ChatClient client = await CreateChatClientAsync();
-        var parts = new List<ChatMessageContentPart>();
-        if (!string.IsNullOrWhiteSpace(text))
-        {
-            parts.Add(ChatMessageContentPart.CreateTextPart(text));
-        }
-        if (imageBytes is { Length: > 0 })
-        {
-            parts.Add(ChatMessageContentPart.CreateImagePart(BinaryData.FromBytes(imageBytes), "image/png"));
-        }
-
-        var options = new ChatCompletionOptions { ResponseFormat = ChatResponseFormat.CreateJsonObjectFormat() };
-        ChatCompletion completion = await client.CompleteChatAsync(
-            [new SystemChatMessage(systemPrompt + "\n" + BiddingJsonRules), new UserChatMessage(parts)], options);
-        using var reply = JsonDocument.Parse(string.Concat(completion.Content.Select(part => part.Text)));
-        return reply.RootElement.Clone();
     }
 }

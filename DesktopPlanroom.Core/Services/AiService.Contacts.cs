@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using DesktopPlanroom.Core.Models;
-using OpenAI.Chat;
 
 namespace DesktopPlanroom.Core.Services;
 
@@ -24,17 +23,7 @@ public partial class AiService
             Use null for anything not given. Write phone numbers as XXX-XXX-XXXX. validationWarning is a short
             note when something is missing or uncertain, else null.
             """;
-        var parts = new List<ChatMessageContentPart>();
-        if (!string.IsNullOrWhiteSpace(text))
-        {
-            parts.Add(ChatMessageContentPart.CreateTextPart(text));
-        }
-        if (imageBytes is { Length: > 0 })
-        {
-            parts.Add(ChatMessageContentPart.CreateImagePart(BinaryData.FromBytes(imageBytes), "image/png"));
-        }
-
-        var reply = await CompleteContactJsonAsync<SmartPasteReply>(prompt, parts);
+        var reply = await CompleteJsonAsync<SmartPasteReply>(prompt, text, imageBytes);
         return reply.Contacts;
     }
 
@@ -68,24 +57,13 @@ public partial class AiService
             """;
 
         progress.Report("Extracting contacts with AI...");
-        var result = await CompleteContactJsonAsync<AiContactExtractionResult>(prompt, [ChatMessageContentPart.CreateTextPart(documents.ToString())]);
+        var result = await CompleteJsonAsync<AiContactExtractionResult>(prompt, documents.ToString());
         result.Contacts ??= [];
         foreach (var contact in result.Contacts)
         {
             contact.People ??= [];
         }
         return result;
-    }
-
-    /// <summary>Sends the prompt and the user's parts, asking for a JSON object, and reads the reply as T.</summary>
-    private async Task<T> CompleteContactJsonAsync<T>(string systemPrompt, List<ChatMessageContentPart> userParts)
-    {
-        ChatClient client = await CreateChatClientAsync();
-        var options = new ChatCompletionOptions { ResponseFormat = ChatResponseFormat.CreateJsonObjectFormat() };
-        ChatCompletion completion = await client.CompleteChatAsync([new SystemChatMessage(systemPrompt), new UserChatMessage(userParts)], options);
-        string json = string.Concat(completion.Content.Select(part => part.Text));
-        return JsonSerializer.Deserialize<T>(json, JsonSerializerOptions.Web)
-            ?? throw new InvalidOperationException("The AI reply held no data.");
     }
 
     private sealed class SmartPasteReply

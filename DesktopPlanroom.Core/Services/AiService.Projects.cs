@@ -1,6 +1,5 @@
 using System.Text;
 using DesktopPlanroom.Core.Models;
-using OpenAI.Chat;
 
 namespace DesktopPlanroom.Core.Services;
 
@@ -9,7 +8,7 @@ public partial class AiService
     /// <summary>A project's details read from pasted text or an image; null when the reply holds none.</summary>
     public async Task<ProjectSmartPasteResult?> ExtractProjectDataAsync(string? text, byte[]? imageBytes)
     {
-        var reply = await CompleteContactJsonAsync<ProjectReply>("""
+        var reply = await CompleteJsonAsync<ProjectReply>("""
             You read construction bid announcements. Extract the project the user's text or image describes.
             Answer only with JSON: {"project": {"projectName": "", "projectNumber": "", "description": "", "projectType": "",
             "phase": "", "status": "", "address": "", "address2": "", "city": "", "state": "", "county": "", "zipCode": "",
@@ -17,21 +16,21 @@ public partial class AiService
             "preBidLocation": "", "estimateLow": 0, "estimateHigh": 0, "estimateDescription": "", "plansStatus": "",
             "plansCount": 0, "specsCount": 0, "projectUrl": "", "notes": "", "internalNotes": ""}}
             Use null for anything not given; estimates are plain numbers in dollars.
-            """, UserParts(text, imageBytes));
+            """, text, imageBytes);
         return reply.Project;
     }
 
     /// <summary>The project contacts (company and role) found in pasted text or an image; empty when none.</summary>
     public async Task<List<ProjectContactSmartPasteResult>?> ExtractProjectContactsAsync(string? text, byte[]? imageBytes)
     {
-        var reply = await CompleteContactJsonAsync<ContactsReply>("""
+        var reply = await CompleteJsonAsync<ContactsReply>("""
             You read construction bid documents. Find the companies named in the user's text or image that have a
             role on the project (owner, architect, engineer, plan room, construction manager, ...).
             Answer only with JSON: {"contacts": [{"companyName": "...", "contactRole": "Owner", "notes": "...",
             "isPlansFrom": false, "isPlanIssuer": false}]}. contactRole is a short role name such as Owner, Architect,
             Engineer, Plan Room or Other; isPlansFrom is true for the company the plans are obtained from, isPlanIssuer
             for the one issuing them. Leave out anything not given.
-            """, UserParts(text, imageBytes));
+            """, text, imageBytes);
         return reply.Contacts ?? [];
     }
 
@@ -90,7 +89,7 @@ public partial class AiService
             """;
 
         progress.Report("Extracting project information with AI...");
-        var result = await CompleteContactJsonAsync<AiExtractionResult>(prompt, [ChatMessageContentPart.CreateTextPart(documents.ToString())]);
+        var result = await CompleteJsonAsync<AiExtractionResult>(prompt, documents.ToString());
         result.Contacts ??= [];
         result.BidPackages ??= [];
         result.FileClassifications ??= [];
@@ -99,20 +98,6 @@ public partial class AiService
             contact.People ??= [];
         }
         return result;
-    }
-
-    private static List<ChatMessageContentPart> UserParts(string? text, byte[]? imageBytes)
-    {
-        var parts = new List<ChatMessageContentPart>();
-        if (!string.IsNullOrWhiteSpace(text))
-        {
-            parts.Add(ChatMessageContentPart.CreateTextPart(text));
-        }
-        if (imageBytes is { Length: > 0 })
-        {
-            parts.Add(ChatMessageContentPart.CreateImagePart(BinaryData.FromBytes(imageBytes), "image/png"));
-        }
-        return parts;
     }
 
     private sealed record ProjectReply(ProjectSmartPasteResult? Project);

@@ -1,4 +1,5 @@
 using System.ClientModel;
+using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using OpenAI;
 using OpenAI.Chat;
@@ -37,5 +38,29 @@ public partial class AiService
         }
 
         return new ChatClient(ChatModel, new ApiKeyCredential(key), options);
+    }
+
+    /// <summary>
+    /// Sends the text and image (PNG) under the system prompt, asking for a JSON object, and reads
+    /// the reply as T.
+    /// </summary>
+    private async Task<T> CompleteJsonAsync<T>(string systemPrompt, string? text, byte[]? imageBytes = null)
+    {
+        ChatClient client = await CreateChatClientAsync();
+        var parts = new List<ChatMessageContentPart>();
+        if (!string.IsNullOrWhiteSpace(text))
+        {
+            parts.Add(ChatMessageContentPart.CreateTextPart(text));
+        }
+        if (imageBytes is { Length: > 0 })
+        {
+            parts.Add(ChatMessageContentPart.CreateImagePart(BinaryData.FromBytes(imageBytes), "image/png"));
+        }
+
+        var options = new ChatCompletionOptions { ResponseFormat = ChatResponseFormat.CreateJsonObjectFormat() };
+        ChatCompletion completion = await client.CompleteChatAsync([new SystemChatMessage(systemPrompt), new UserChatMessage(parts)], options);
+        string json = string.Concat(completion.Content.Select(part => part.Text));
+        return JsonSerializer.Deserialize<T>(json, JsonSerializerOptions.Web)
+            ?? throw new InvalidOperationException("The AI reply held no data.");
     }
 }
