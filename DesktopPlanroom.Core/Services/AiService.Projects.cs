@@ -15,7 +15,7 @@ public partial class AiService
             "bidDate": "YYYY-MM-DD", "bidTime": "2:00 PM", "bidLocation": "", "preBidDate": "YYYY-MM-DD", "preBidTime": "",
             "preBidLocation": "", "estimateLow": 0, "estimateHigh": 0, "estimateDescription": "", "plansStatus": "",
             "plansCount": 0, "specsCount": 0, "projectUrl": "", "notes": "", "internalNotes": ""}}
-            Use null for anything not given; estimates are plain numbers in dollars.
+            Use null for anything not given; estimates are plain numbers in dollars; county is the full name, as in "Travis County".
             """, text, imageBytes);
         return reply.Project;
     }

@@ -83,6 +83,23 @@ public partial class ProjectFilesService
         return copied;
     }
 
+    /// <summary>
+    /// Moves files (full paths) into a folder of the project (relative), replacing files of the
+    /// same name; the search index drops the old paths and takes the new ones.
+    /// </summary>
+    public async Task MoveFilesToFolderAsync(int projectId, string relativeFolder, IEnumerable<string> files)
+    {
+        var target = Path.Combine(await GetProjectFolderPathAsync(projectId), relativeFolder);
+        Directory.CreateDirectory(target);
+        foreach (var file in files)
+        {
+            var destination = Path.Combine(target, Path.GetFileName(file));
+            File.Move(file, destination, overwrite: true);
+            _searchIndexing?.QueueFile(projectId, file);
+            _searchIndexing?.QueueFile(projectId, destination);
+        }
+    }
+
     /// <summary>Hands the file to the application the system associates with it.</summary>
     public void OpenFileWithDefaultApp(string fullPath) => OpenWithSystem(fullPath);
 

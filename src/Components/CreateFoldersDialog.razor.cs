@@ -1,3 +1,4 @@
+using DesktopPlanroom.Core.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 
@@ -5,6 +6,8 @@ namespace DesktopPlanroom.Components;
 
 public partial class CreateFoldersDialog
 {
+    [Inject] private ProjectFilesService ProjectFilesService { get; set; } = default!;
+
     [Parameter] public int ProjectId { get; set; }
     [Parameter] public EventCallback OnClose { get; set; }
     [Parameter] public EventCallback<List<string>> OnFoldersCreated { get; set; }
@@ -82,6 +85,11 @@ public partial class CreateFoldersDialog
 
         foreach (var folder in memosFolders.Where(f => f.Selected))
             folders.Add(Path.Combine("Memos", folder.Name));
+
+        // Selected files (folders in the selection stay) go into the last folder listed, which
+        // is created here; the tab then creates the rest and reloads its listing.
+        if (moveSelectedFiles && SelectedFiles != null && folders.Count > 0)
+            await ProjectFilesService.MoveFilesToFolderAsync(ProjectId, folders[^1], SelectedFiles.Where(File.Exists));
 
         // The paths are relative, joined with the platform separator by Path.Combine.
         await OnFoldersCreated.InvokeAsync(folders);

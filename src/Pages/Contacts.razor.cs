@@ -195,8 +195,8 @@ public class Contacts : ComponentBase
             builder.AddAttribute(89, Scope);
             builder.AddContent(90, "Showing ");
             // This is the first row number on the page. For example, page 3 with a page size of 50
-            // starts at (3 - 1) * 50 + 1 = 101.
-            builder.AddContent(91, (searchResult.PageNumber - 1) * searchResult.PageSize + 1);
+            // starts at (3 - 1) * 50 + 1 = 101; no rows show "0 - 0 of 0".
+            builder.AddContent(91, searchResult.TotalCount == 0 ? 0 : (searchResult.PageNumber - 1) * searchResult.PageSize + 1);
             builder.AddContent(92, " - ");
             // Math.Min clamps the last row on the final, partial page. With 120 contacts, page 3
             // of size 50 shows 101 - 120 instead of 101 - 150.

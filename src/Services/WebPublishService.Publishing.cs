@@ -23,7 +23,13 @@ public partial class WebPublishService
     /// <returns>The account, or null when signed out or when it could not be read.</returns>
     public async Task<AccountInfo?> GetAccountInfoAsync()
     {
+        decimal balance = CachedCreditBalance;
         AccountResponse? account = await LoadAccountAsync();
+        if (CachedCreditBalance != balance)
+        {
+            LoginStateChanged?.Invoke();
+        }
+
         return account == null ? null : new AccountInfo { Email = CurrentUserEmail, CreditBalance = account.CreditBalance };
     }
 
@@ -135,6 +141,7 @@ public partial class WebPublishService
             PublishResponse published = await response.Content.ReadFromJsonAsync<PublishResponse>()
                 ?? throw new JsonException("Empty publish answer.");
             CachedCreditBalance = published.RemainingBalance;
+            LoginStateChanged?.Invoke();
             return new WebPublishResult
             {
                 Success = true,

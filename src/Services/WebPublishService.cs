@@ -112,8 +112,9 @@ public partial class WebPublishService
     public decimal AiSpendingUsed { get; private set; }
 
     /// <summary>
-    /// Raised after a login, a logout, a successful session restore, and when the server turns out
-    /// to have ended the session. It may be raised off the UI thread.
+    /// Raised after a login, a logout, a successful session restore, when the server turns out
+    /// to have ended the session, and when a publish or an account read changes the credit
+    /// balance. It may be raised off the UI thread.
     /// </summary>
     public event Action? LoginStateChanged;
 

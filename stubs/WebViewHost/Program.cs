@@ -2,6 +2,7 @@
 // machine where Windows Forms and WebView2 don't run: it registers the same services as
 // Startup.WireupServices, runs the same start-up steps in the same order, and serves the UI to a
 // browser on 127.0.0.1.
+using System.Globalization;
 using DesktopPlanroom.Core.Services;
 using DesktopPlanroom.Services;
 using Microsoft.Extensions.FileProviders;
@@ -15,6 +16,12 @@ public static class WebViewHostProgram
         // Windows Explorer, which pages start as explorer.exe, stands in as stubs/Explorer/explorer.exe.
         var explorer = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Explorer"));
         Environment.SetEnvironmentVariable("PATH", explorer + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        // Windows gives the program the user's culture; a machine with none set (LANG=C) shows
+        // money as "¤", so the host uses US English there.
+        if (CultureInfo.CurrentCulture.Equals(CultureInfo.InvariantCulture))
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        }
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
         {

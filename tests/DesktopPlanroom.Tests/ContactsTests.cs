@@ -253,6 +253,23 @@ public class ContactsTests
     }
 
     [Fact]
+    public void Picker_letter_lists_every_company_starting_with_it_past_a_hundred_inner_matches()
+    {
+        using var app = new TestApp();
+        for (int i = 0; i < 101; i++)
+        {
+            AddContact(app, $"Ace Supply {i:D3}");
+        }
+        AddContact(app, "Stone Works");
+        var picker = app.Render<ContactPicker>();
+        picker.Find("input").Input("works");
+        picker.WaitForElement(".alpha-btn", TimeSpan.FromSeconds(5));
+
+        picker.FindAll(".alpha-btn").Single(b => b.TextContent.Trim() == "S").Click();
+        picker.WaitForAssertion(() => Assert.Equal(["Stone Works"], picker.FindAll("tbody tr td:nth-child(2)").Select(td => td.TextContent)));
+    }
+
+    [Fact]
     public async Task Smart_paste_sends_the_pasted_text_and_accept_fills_the_form()
     {
         await using var ai = await StartAiAsync();

@@ -47,6 +47,32 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task Create_folders_moves_the_selected_files_into_the_last_new_folder()
+    {
+        using var app = new TestApp();
+        var projectId = (int)app.AddProject("Fire Station 9");
+        await app.Get<AppSettingsService>().SetProjectFilesFolderAsync(Path.Combine(app.DataFolder, "files"));
+        var projectFolder = Path.Combine(app.DataFolder, "files", $"Project {projectId}");
+        Directory.CreateDirectory(projectFolder);
+        File.WriteAllText(Path.Combine(projectFolder, "A-101.pdf"), "%PDF-1.4");
+        File.WriteAllText(Path.Combine(projectFolder, "notes.txt"), "stays");
+
+        var tab = app.Render<ProjectFilesTab>(p => p.Add(t => t.ProjectId, projectId));
+        tab.WaitForAssertion(() => Assert.Equal(2, tab.FindAll("tbody tr").Count));
+        tab.FindAll("tbody tr").Single(r => r.TextContent.Contains("A-101.pdf")).QuerySelector("input")!.Change(true);
+        tab.Find("button:contains('Create Folders')").Click();
+        tab.Find("#plans_Arch").Change(true);
+        tab.Find("#plans_Civil").Change(true);
+        tab.Find("#moveFiles").Change(true);
+        tab.Find(".modal-footer .btn-primary").Click();
+
+        tab.WaitForAssertion(() => Assert.Equal("1 folder(s), 1 file(s)", tab.Find(".status-bar span").TextContent));
+        Assert.True(File.Exists(Path.Combine(projectFolder, "Plans", "Civil", "A-101.pdf")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(projectFolder, "Plans", "Arch")));
+        Assert.Contains("notes.txt", tab.Find("tbody").TextContent);
+    }
+
+    [Fact]
     public void Create_folders_dialog_builds_the_paths_of_ticked_groups_subfolders_and_custom_names()
     {
         using var app = new TestApp();
