@@ -89,6 +89,13 @@ public class SplashScreen : Form
         return version != null ? $"{version.Major}.{version.Minor}.{version.Build}" : "1.0.0";
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // The PictureBox doesn't dispose its image, which holds splash.png open.
+        if (disposing) _pictureBox.Image?.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);

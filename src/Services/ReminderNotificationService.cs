@@ -80,6 +80,7 @@ public class ReminderNotificationService : IDisposable
                 return; // Already started
             }
 
+            _cts?.Dispose(); // the one a previous Stop cancelled
             _cts = new CancellationTokenSource();
             
             // Create timer that waits a bit after startup before first check
@@ -121,7 +122,8 @@ public class ReminderNotificationService : IDisposable
     public async Task CheckNowAsync()
     {
         _logger.LogInformation("Manual reminder check triggered");
-        // This path skips the _isProcessing guard, so it can run alongside a timer check.
+        // This path skips the _isProcessing guard, so it can run alongside a timer check; the set
+        // of announced ids is kept under the lock.
         await CheckAndNotifyRemindersAsync(CancellationToken.None);
     }
 
@@ -175,6 +177,10 @@ public class ReminderNotificationService : IDisposable
         {
             return;
         }
+
+        // A manual check can run alongside a timer check: the rest runs under the lock, so the set
+        // stays whole and each reminder is announced once.
+        using var notifiedScope = _lock.EnterScope();
 
         // Filter to only items that are actually due now (due today or overdue)
         var now = DateTime.Now;
