@@ -225,13 +225,15 @@ public class ContactUsageTab : ComponentBase
 
     /// <summary>
     /// Runs on both init and every parameter set, so the data loads twice on first render. A
-    /// ContactId of zero or less skips the call and leaves any earlier usage in place, so the table
-    /// from a previous contact can stay visible.
+    /// ContactId of zero or less skips the call and clears any earlier usage, so no table from a
+    /// previous contact stays visible.
     /// </summary>
     private async Task LoadUsageData()
     {
         if (ContactId <= 0)
         {
+            usage = null;
+            unifiedUsage = new List<ContactUnifiedUsage>();
             isLoading = false;
             return;
         }

@@ -39,7 +39,8 @@ public partial class PdfViewer : ComponentBase, IAsyncDisposable
     protected override async Task OnParametersSetAsync()
     {
         // Loads only after the iframe's first onload, only for a changed non-empty path, and not
-        // while a load is running; before onload, OnIframeLoaded picks the path up.
+        // while a load is running (that load picks the new path up when it ends); before onload,
+        // OnIframeLoaded picks the path up.
         if (_iframeReady && FilePath != _loadedFilePath &&
             !string.IsNullOrEmpty(FilePath) && !_isLoadingPdf)
         {
@@ -78,6 +79,7 @@ public partial class PdfViewer : ComponentBase, IAsyncDisposable
 
         // Guards against overlapping loads from parameter updates, onload and ReloadAsync.
         if (_isLoadingPdf) return;
+        var filePath = FilePath;
 
         try
         {
@@ -89,11 +91,11 @@ public partial class PdfViewer : ComponentBase, IAsyncDisposable
             await PdfViewerService.InitializeViewerAsync(_iframeId);
 
             // Pass InitialPage only when it is beyond the first page
-            await PdfViewerService.LoadPdfFileAsync(_iframeId, FilePath,
+            await PdfViewerService.LoadPdfFileAsync(_iframeId, filePath,
                 InitialPage > 1 ? InitialPage : null);
 
             // Set only on success, so a failed path is tried again on the next parameter update.
-            _loadedFilePath = FilePath;
+            _loadedFilePath = filePath;
             IsLoading = false;
             await OnPdfLoaded.InvokeAsync(true);
         }
@@ -121,6 +123,9 @@ public partial class PdfViewer : ComponentBase, IAsyncDisposable
             _isLoadingPdf = false;
             StateHasChanged();
         }
+
+        // A path set while this load ran was skipped by the guard above; load it now.
+        if (FilePath != filePath && !string.IsNullOrEmpty(FilePath)) await LoadPdfAsync();
     }
 
     public async Task GoToPageAsync(int pageNumber)

@@ -44,7 +44,7 @@ public class ProjectAddendaTab : ComponentBase
     private ProjectAddendum? deletingAddendum;
     private bool isAdding;
     private bool isDeleting;
-    private bool isLoaded;
+    private int loadedProjectId;
     private bool isAiConfigured;
     private bool isSmartPasting;
     private List<AddendumSmartPasteResult>? smartPasteResults;
@@ -525,15 +525,15 @@ public class ProjectAddendaTab : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        // Parameters can be set many times during the component's life. Data loads only on the
-        // first call with a positive ProjectId, and a later ProjectId change does not reload it.
-        if (ProjectId > 0 && !isLoaded)
+        // Parameters can be set many times during the component's life. Data loads on the first
+        // call with a positive ProjectId and again when ProjectId changes.
+        if (ProjectId > 0 && ProjectId != loadedProjectId)
         {
             isAiConfigured = await AppSettingsService.IsAiConfiguredAsync();
             await LoadDataAsync();
             // Set only after both awaits succeed. If loading throws, the next parameter set tries
             // again.
-            isLoaded = true;
+            loadedProjectId = ProjectId;
         }
     }
 
@@ -708,7 +708,7 @@ public class ProjectAddendaTab : ComponentBase
 
         try
         {
-            foreach (var result in smartPasteResults)
+            foreach (var result in smartPasteResults.ToList())
             {
                 // Find the addenda type by name
                 var addendaType = addendaTypes.FirstOrDefault(t => 
@@ -728,8 +728,9 @@ public class ProjectAddendaTab : ComponentBase
                 };
 
                 // Addenda are created one at a time in result order. If one fails, the earlier
-                // ones are already saved and the preview stays open with the full list.
+                // ones are already saved and the preview stays open with the rest.
                 await ProjectService.CreateProjectAddendumAsync(addendum);
+                smartPasteResults.Remove(result);
             }
 
             // Refreshes and closes the preview only after every create has succeeded.

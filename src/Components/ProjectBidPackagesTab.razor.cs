@@ -47,7 +47,7 @@ public class ProjectBidPackagesTab : ComponentBase
     /// Guards the one-time load, since parameters can be set more than once over the component's
     /// life.
     /// </summary>
-    private bool isLoaded = false;
+    private int loadedProjectId;
     private bool isAiConfigured;
     private bool isSmartPasting;
     /// <summary>
@@ -666,20 +666,19 @@ public class ProjectBidPackagesTab : ComponentBase
     }
 
     /// <summary>
-    /// Loads on the first parameter set with a positive ProjectId. Later changes to ProjectId do
-    /// not reload because isLoaded stays true, so the tab keeps the first project's data.
+    /// Loads on the first parameter set with a positive ProjectId, and again when ProjectId
+    /// changes.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
-        if (ProjectId > 0 && !isLoaded)
+        if (ProjectId > 0 && ProjectId != loadedProjectId)
         {
             // Read before the data loads so the first render after loading already knows whether
             // to show the smart paste button.
             isAiConfigured = await AppSettingsService.IsAiConfiguredAsync();
             await LoadDataAsync();
-            // Set only after both loads finish; if one throws, the flag stays false and the next
-            // parameter set tries again.
-            isLoaded = true;
+            // Set only after both loads finish; if one throws, the next parameter set tries again.
+            loadedProjectId = ProjectId;
         }
     }
 
@@ -866,8 +865,7 @@ public class ProjectBidPackagesTab : ComponentBase
     /// <summary>
     /// Creates one package per previewed result, one after another. The packages are not added as a
     /// unit: if a create throws, the ones already saved stay, the list is not refreshed, and the
-    /// modal stays open with every result, so pressing accept again adds the earlier ones a second
-    /// time.
+    /// modal stays open with the results not yet saved, so pressing accept again adds only those.
     /// </summary>
     private async Task AcceptSmartPasteAsync()
     {
@@ -879,7 +877,7 @@ public class ProjectBidPackagesTab : ComponentBase
 
         try
         {
-            foreach (var result in smartPasteResults)
+            foreach (var result in smartPasteResults.ToList())
             {
                 // Try to match category by name or code (case-insensitive)
                 Category? matchedCategory = null;
@@ -913,6 +911,7 @@ public class ProjectBidPackagesTab : ComponentBase
                 };
 
                 await ProjectService.CreateProjectBidPackageAsync(package);
+                smartPasteResults.Remove(result);
             }
 
             // Refreshed once after the whole batch instead of after each create.

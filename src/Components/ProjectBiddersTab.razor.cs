@@ -49,7 +49,7 @@ public class ProjectBiddersTab : ComponentBase
     private ProjectBidder? deletingBidder;
     private bool isAdding;
     private bool isDeleting;
-    private bool isLoaded;
+    private int loadedProjectId;
     private bool isAiConfigured;
     private bool isSmartPasting;
     private List<BidderSmartPasteResult>? smartPasteResults;
@@ -59,18 +59,17 @@ public class ProjectBiddersTab : ComponentBase
     /// <inheritdoc />
     protected override async Task OnParametersSetAsync()
     {
-        // Runs on every parameter set, including each parent re-render, so the isLoaded flag keeps
-        // loading to the first call with a real project id. A later change of ProjectId does not
-        // trigger a reload.
-        if (ProjectId > 0 && !isLoaded)
+        // Runs on every parameter set, including each parent re-render, so loadedProjectId keeps
+        // loading to the first call with a real project id and to a later change of ProjectId.
+        if (ProjectId > 0 && ProjectId != loadedProjectId)
         {
             // Check if AI is configured
             isAiConfigured = await AppSettingsService.IsAiConfiguredAsync();
 
-            // Loads before isLoaded is set, so the view choice below sees the bidder list that was
-            // just fetched.
+            // Loads before loadedProjectId is set, so the view choice below sees the bidder list
+            // that was just fetched.
             await LoadDataAsync();
-            isLoaded = true;
+            loadedProjectId = ProjectId;
 
             // Auto-select results view if there are bidders with amounts
             if (bidders.Any(b => b.BidAmount.HasValue))
@@ -314,8 +313,8 @@ public class ProjectBiddersTab : ComponentBase
 
     /// <summary>
     /// Creates one bidder per preview row. Rows whose company cannot be matched to a contact are
-    /// skipped. If a create throws partway, the bidders already created stay saved and the preview
-    /// stays open.
+    /// skipped and stay in the preview with their warnings. Created rows leave the preview, so if a
+    /// create throws partway, accepting again does not create them twice.
     /// </summary>
     private async Task AcceptSmartPasteAsync()
     {
@@ -329,7 +328,7 @@ public class ProjectBiddersTab : ComponentBase
 
         try
         {
-            foreach (var result in smartPasteResults)
+            foreach (var result in smartPasteResults.ToList())
             {
                 // Try to find the contact by company name
                 Contact? contact = null;
@@ -399,18 +398,18 @@ public class ProjectBiddersTab : ComponentBase
                     RequireSubBond = result.RequireSubBond
                 };
 
-                // ContactId 0 means no contact matched, so the row is not created. No message is
-                // shown for skipped rows after accept.
+                // ContactId 0 means no contact matched, so the row is not created and stays shown.
                 if (bidder.ContactId > 0)
                 {
                     await ProjectService.CreateProjectBidderAsync(bidder);
+                    smartPasteResults.Remove(result);
                 }
             }
 
             await RefreshBiddersAsync();
-            // Clearing the results closes the preview modal. The next render skips it because the
-            // list is null.
-            smartPasteResults = null;
+            // Clearing the results closes the preview modal once every row is created. The next
+            // render skips it because the list is null.
+            if (smartPasteResults.Count == 0) smartPasteResults = null;
             smartPasteError = null;
         }
         finally

@@ -41,7 +41,7 @@ public class ProjectContactsTab : ComponentBase
     private ProjectContact? deletingContact;
     private bool isAdding;
     private bool isDeleting;
-    private bool isLoaded;
+    private int loadedProjectId;
     private bool isAiConfigured;
     private bool isSmartPasting;
     private List<ProjectContactSmartPasteResult>? smartPasteResults;
@@ -618,16 +618,16 @@ public class ProjectContactsTab : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        // Loads only on the first parameter set with a positive ProjectId. isLoaded is set after
-        // both awaits, so a failed load is retried on the next parameter set. A later change of
-        // ProjectId does not reload the lists.
-        if (ProjectId > 0 && !isLoaded)
+        // Loads on the first parameter set with a positive ProjectId and when ProjectId changes.
+        // loadedProjectId is set after both awaits, so a failed load is retried on the next
+        // parameter set.
+        if (ProjectId > 0 && ProjectId != loadedProjectId)
         {
-            // Read once here, so the Smart Paste button stays shown or hidden for the life of the
-            // component.
+            // Read here, so the Smart Paste button stays shown or hidden until another project
+            // loads.
             isAiConfigured = await AppSettingsService.IsAiConfiguredAsync();
             await LoadDataAsync();
-            isLoaded = true;
+            loadedProjectId = ProjectId;
         }
     }
 
@@ -798,8 +798,9 @@ public class ProjectContactsTab : ComponentBase
 
     /// <summary>
     /// Links every previewed row whose company can be matched. Rows are handled in order, and each
-    /// create is awaited before the next lookup. If a create throws, rows before it stay linked,
-    /// the preview stays open with all rows, and the finally block clears isAdding.
+    /// create is awaited before the next lookup. Linked rows leave the preview; it stays open with
+    /// the skipped rows and their warnings, or with the rest if a create throws, and the finally
+    /// block clears isAdding.
     /// </summary>
     private async Task AcceptSmartPasteAsync()
     {
@@ -812,7 +813,7 @@ public class ProjectContactsTab : ComponentBase
         
         try
         {
-            foreach (var result in smartPasteResults)
+            foreach (var result in smartPasteResults.ToList())
             {
                 // Look up company by name first
                 Contact? company = null;
@@ -881,13 +882,14 @@ public class ProjectContactsTab : ComponentBase
                 if (newContact.ContactId > 0)
                 {
                     await ProjectService.CreateProjectContactAsync(newContact);
+                    smartPasteResults.Remove(result);
                 }
             }
             
             await RefreshContactsAsync();
-            // Clearing the results closes the preview modal, which renders only while the list is
-            // non-empty.
-            smartPasteResults = null;
+            // The preview modal renders only while the list is non-empty, so it closes once every
+            // row is linked.
+            if (smartPasteResults.Count == 0) smartPasteResults = null;
             smartPasteError = null;
         }
         finally

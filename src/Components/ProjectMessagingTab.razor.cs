@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using DesktopPlanroom.Core.Models;
 using DesktopPlanroom.Core.Services;
+using DesktopPlanroom.Services;
 
 namespace DesktopPlanroom.Components;
 
@@ -24,6 +25,9 @@ public class ProjectMessagingTab : ComponentBase
     [Inject]
     private MessagingService MessagingService { get; set; } = null!;
 
+    [Inject]
+    private DialogService DialogService { get; set; } = null!;
+
     private Project? project;
     private State? state;
     private County? county;
@@ -39,6 +43,7 @@ public class ProjectMessagingTab : ComponentBase
     private string body = "";
 
     private bool isLoaded;
+    private int loadedProjectId;
     private bool showPreview;
     private bool showPlaceholderHelp;
     private string previewSubject = "";
@@ -414,14 +419,15 @@ public class ProjectMessagingTab : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        // Loads only once per component instance. Later parameter sets, including a changed
-        // ProjectId, do not reload. A ProjectId of zero or below keeps the spinner shown.
-        if (ProjectId > 0 && !isLoaded)
+        // Loads once per project: later parameter sets reload only for a changed ProjectId. A
+        // ProjectId of zero or below keeps the spinner shown.
+        if (ProjectId > 0 && ProjectId != loadedProjectId)
         {
             await LoadDataAsync();
             // Set even when LoadDataAsync caught an error, so the form appears with whatever data
             // loaded before the failure.
             isLoaded = true;
+            loadedProjectId = ProjectId;
         }
     }
 
@@ -453,6 +459,7 @@ public class ProjectMessagingTab : ComponentBase
         catch (Exception ex)
         {
             Console.WriteLine($"Error loading messaging data: {ex.Message}");
+            DialogService.ShowError($"Error loading messaging data: {ex.Message}", "Messaging");
         }
     }
 
@@ -530,6 +537,7 @@ public class ProjectMessagingTab : ComponentBase
         catch (Exception ex)
         {
             Console.WriteLine($"Error opening email client: {ex.Message}");
+            DialogService.ShowError($"Error opening email client: {ex.Message}", "Open in Email Client");
         }
     }
 

@@ -82,7 +82,9 @@ public partial class ProjectOverviewTab : ComponentBase
             bidders = await ProjectService.GetProjectBiddersAsync(ProjectId);
             filesSummary = await ProjectFilesService.GetProjectFilesSummaryAsync(ProjectId);
             
-            // Check web publish status (only if logged in)
+            // Check web publish status (only if logged in); cleared first, so another project
+            // does not show this one's.
+            publishedProject = null;
             if (WebPublishService.IsLoggedIn && !string.IsNullOrEmpty(Project.ProjectNumber))
             {
                 // The match on project number ignores case, and the first match wins when several
@@ -187,7 +189,8 @@ public partial class ProjectOverviewTab : ComponentBase
     
     /// <summary>
     /// Only bidders with an amount are grouped. A package id with no loaded package falls back to a
-    /// null id and the name "General". PackageKey is a record, so keys compare by value.
+    /// null id and the name "General", joining the bidders without a package. PackageKey is a
+    /// record, so keys compare by value.
     /// </summary>
     private Dictionary<PackageKey, List<ProjectBidder>> GetBidResultsByPackage()
     {
@@ -208,7 +211,7 @@ public partial class ProjectOverviewTab : ComponentBase
                 PackageNumber: pkg?.PackageNumber
             );
             
-            grouped[key] = group.ToList();
+            grouped[key] = (grouped.GetValueOrDefault(key) ?? []).Concat(group).ToList();
         }
         
         return grouped;

@@ -443,14 +443,16 @@ namespace DesktopPlanroom.Components
 
             isSearching = true;
             currentOffset += results.Limit;
+            // The page joins the results it was asked for, even if a new search replaced them.
+            var current = results;
 
             try
             {
                 var moreResults = await SearchService.SearchProjectAsync(
                     ProjectId, searchQuery, limit: 500, offset: currentOffset);
                 
-                results.Hits.AddRange(moreResults.Hits);
-                results.HasMore = moreResults.HasMore;
+                current.Hits.AddRange(moreResults.Hits);
+                current.HasMore = moreResults.HasMore;
             }
             finally
             {

@@ -34,8 +34,9 @@ public class RecipientPicker : ComponentBase, IDisposable
     /// </summary>
     private int highlightedIndex = -1;
     private bool isMouseDownInDropdown = false;
+    private bool blurredWhileMouseDown = false;
     private CancellationTokenSource? searchCts;
-    private bool projectRecipientsLoaded = false;
+    private int loadedProjectId;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -239,7 +240,7 @@ public class RecipientPicker : ComponentBase, IDisposable
                 var itemClass = "result-item " + (isSelected ? "selected" : "");
                 if (showHighlight)
                 {
-                    // highlightedIndex is a position in filteredRecipients. OnKeyDown steps
+                    // highlightedIndex is a position in the results as shown. OnKeyDown steps
                     // through that same list and Enter selects from it.
                     itemClass += " " + (highlightedIndex == GetFlatIndex(recipient) ? "highlighted" : "");
                 }
@@ -293,12 +294,12 @@ public class RecipientPicker : ComponentBase, IDisposable
 
     protected override async Task OnParametersSetAsync()
     {
-        // Loads at most once, and only for a positive ProjectId. The flag is set even when loading
-        // failed, so there is no retry, and a later ProjectId change does not reload.
-        if (ProjectId > 0 && !projectRecipientsLoaded)
+        // Loads once per positive ProjectId. The id is recorded even when loading failed, so there
+        // is no retry; a later ProjectId change loads again.
+        if (ProjectId > 0 && ProjectId != loadedProjectId)
         {
             await LoadProjectRecipients();
-            projectRecipientsLoaded = true;
+            loadedProjectId = ProjectId;
         }
     }
 
@@ -320,6 +321,7 @@ public class RecipientPicker : ComponentBase, IDisposable
     private void OnFocus()
     {
         showDropdown = true;
+        blurredWhileMouseDown = false;
         if (string.IsNullOrEmpty(searchText))
         {
             filteredRecipients = projectRecipients.ToList();
@@ -330,6 +332,8 @@ public class RecipientPicker : ComponentBase, IDisposable
     {
         if (isMouseDownInDropdown)
         {
+            // Closed on mouseup instead, as no later blur comes while the input is unfocused.
+            blurredWhileMouseDown = true;
             return;
         }
         
@@ -352,6 +356,11 @@ public class RecipientPicker : ComponentBase, IDisposable
     private void OnDropdownMouseUp()
     {
         isMouseDownInDropdown = false;
+        if (blurredWhileMouseDown)
+        {
+            blurredWhileMouseDown = false;
+            showDropdown = false;
+        }
     }
 
     private async Task OnSearchInputChanged()
@@ -409,6 +418,8 @@ public class RecipientPicker : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
+            // The previous query's results are no matches for this text.
+            filteredRecipients = new();
             Console.WriteLine($"Search error: {ex.Message}");
         }
         finally
@@ -425,7 +436,7 @@ public class RecipientPicker : ComponentBase, IDisposable
 
     private async Task OnKeyDown(KeyboardEventArgs e)
     {
-        var totalItems = filteredRecipients.ToList();
+        var totalItems = GetShownRecipients();
 
         if (e.Key == "ArrowDown")
         {
@@ -510,6 +521,7 @@ public class RecipientPicker : ComponentBase, IDisposable
         }
         searchText = "";
         filteredRecipients = projectRecipients.ToList();
+        highlightedIndex = -1;
         await SelectedRecipientsChanged.InvokeAsync(SelectedRecipients);
     }
 
@@ -599,8 +611,12 @@ public class RecipientPicker : ComponentBase, IDisposable
 
     private int GetFlatIndex(MessagingService.EmailRecipient recipient)
     {
-        return filteredRecipients.IndexOf(recipient);
+        return GetShownRecipients().IndexOf(recipient);
     }
+
+    /// <summary>The results in the order RenderResults shows them: by source, at most 10 each.</summary>
+    private List<MessagingService.EmailRecipient> GetShownRecipients() =>
+        filteredRecipients.GroupBy(r => r.Source).OrderBy(g => GetSourceOrder(g.Key)).SelectMany(g => g.Take(10)).ToList();
 
     public void Dispose()
     {

@@ -105,6 +105,12 @@ public class BiddingTests
         tab.Find("button[title=Delete]").Click();
         tab.Find(".modal-footer .btn-danger").Click();
         tab.WaitForAssertion(() => Assert.Contains("Current Addenda (0)", tab.Find(".list-section h4").TextContent), Wait);
+
+        // Another project on the same tab shows its own addenda.
+        var otherId = (int)app.AddProject("Clinic");
+        app.Sql("INSERT INTO ProjectAddenda (ProjectId, AddendaTypeId, AddendaNumber, Title) VALUES ($p0, 1, '7', 'Roof drains')", otherId);
+        tab.Render(p => p.Add(t => t.ProjectId, otherId));
+        tab.WaitForAssertion(() => Assert.Contains("Roof drains", tab.Find(".list-section tbody tr").TextContent), Wait);
     }
 
     [Fact]
@@ -120,7 +126,7 @@ public class BiddingTests
 
         await QueueAsync(ai, new { content = """{"bidders":[{"companyName":"Bright Electric","bidderType":"supplier","bidPackage":"bp-26","bidAmount":1200},{"companyName":"Nowhere Co"}]}""" });
         var bidders = app.Render<ProjectBiddersTab>(p => p.Add(t => t.ProjectId, projectId));
-        Accept(bidders, "Smart Paste Preview (2 bidders)");
+        Accept(bidders, "Smart Paste Preview (2 bidders)", "Company 'Nowhere Co' not found");
         var bidder = (await service.GetProjectBiddersAsync(projectId)).Single();
         Assert.Equal(("Bright Electric", "Supplier", "Electrical", 1200m), (bidder.CompanyName, bidder.BidderTypeName, bidder.BidPackageName, bidder.BidAmount));
         Assert.Contains("pasted list", (await RequestsAsync(ai))[0].GetProperty("body").GetProperty("messages")[1].ToString());
@@ -222,12 +228,14 @@ public class BiddingTests
     }
 
     /// <summary>Presses Smart Paste, waits for the preview and accepts it.</summary>
-    private static void Accept<T>(IRenderedComponent<T> tab, string previewText) where T : Microsoft.AspNetCore.Components.IComponent
+    /// <summary>Smart pastes and accepts; the preview then closes, or stays with the skipped row's warning.</summary>
+    private static void Accept<T>(IRenderedComponent<T> tab, string previewText, string? skipped = null) where T : Microsoft.AspNetCore.Components.IComponent
     {
         tab.WaitForElement("button:contains('Smart Paste')").Click();
         tab.WaitForAssertion(() => Assert.Contains(previewText, tab.Find(".modal").TextContent), Wait);
         tab.Find(".modal-footer .btn-success").Click();
-        tab.WaitForAssertion(() => Assert.Empty(tab.FindAll(".modal")), Wait);
+        if (skipped == null) tab.WaitForAssertion(() => Assert.Empty(tab.FindAll(".modal")), Wait);
+        else tab.WaitForAssertion(() => Assert.Contains(skipped, Assert.Single(tab.FindAll(".modal tbody tr")).TextContent), Wait);
     }
 
     /// <summary>Opens the import page, picks a csv with the text, extracts with the queued reply and opens the review.</summary>

@@ -115,6 +115,29 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task Pdf_viewer_shows_a_file_whose_path_came_while_the_previous_one_loaded()
+    {
+        using var app = new TestApp();
+        var first = Path.Combine(app.DataFolder, "a.pdf");
+        File.WriteAllBytes(first, [1, 2, 3]);
+        var second = Path.Combine(app.DataFolder, "b.pdf");
+        File.WriteAllBytes(second, [4, 5, 6]);
+        app.JSInterop.Setup<bool>("PdfViewerInterop.initialize", _ => true).SetResult(true);
+        var firstLoad = app.JSInterop.Setup<bool>("PdfViewerInterop.loadPdfFromBase64", i => (string?)i.Arguments[1] == "AQID");
+        var secondLoad = app.JSInterop.Setup<bool>("PdfViewerInterop.loadPdfFromBase64", i => (string?)i.Arguments[1] == "BAUG");
+        secondLoad.SetResult(true);
+
+        var viewer = app.Render<PdfViewer>(p => p.Add(x => x.FilePath, first));
+        var onload = viewer.Find("iframe").TriggerEventAsync("onload", new ProgressEventArgs());
+        Assert.True(SpinWait.SpinUntil(() => firstLoad.Invocations.Count == 1, TimeSpan.FromSeconds(5)));
+        viewer.Render(p => p.Add(x => x.FilePath, second));
+        firstLoad.SetResult(true);
+        await onload;
+
+        viewer.WaitForAssertion(() => Assert.Single(secondLoad.Invocations), TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public async Task Pdf_viewer_shows_and_reports_a_missing_a_too_large_and_an_unreadable_file()
     {
         var folder = Directory.CreateTempSubdirectory("dp-test-").FullName;

@@ -91,6 +91,22 @@ public class MessagingTests
     }
 
     [Fact]
+    public void Picker_keys_step_through_the_results_as_shown_ten_per_source()
+    {
+        using var app = new TestApp();
+        var projectId = Seed(app);
+        for (var i = 1; i <= 12; i++) app.Sql("INSERT INTO Contacts (CompanyName, Email) VALUES ($p0, $p1)", $"Firm {i:00}", $"f{i}@firm.com");
+        var tab = app.Render<ProjectMessagingTab>(p => p.Add(t => t.ProjectId, projectId));
+
+        tab.WaitForElement(".recipient-search-input").Input("firm");
+        tab.WaitForAssertion(() => Assert.Equal(10, Picker(tab, 0).QuerySelectorAll(".result-item").Length), TimeSpan.FromSeconds(10));
+        for (var i = 0; i < 12; i++) tab.FindAll(".recipient-search-input")[0].KeyDown(new KeyboardEventArgs { Key = "ArrowDown" });
+        Assert.Contains("Firm 10", Picker(tab, 0).QuerySelector(".result-item.highlighted")?.TextContent);
+        tab.FindAll(".recipient-search-input")[0].KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        Assert.Equal(["Firm 10"], Picker(tab, 0).QuerySelectorAll(".recipient-name").Select(e => e.TextContent));
+    }
+
+    [Fact]
     public async Task Project_recipients_take_the_primary_persons_address_once_per_company_and_role()
     {
         using var app = new TestApp();

@@ -216,6 +216,7 @@ public class ProjectsTests
         tab.WaitForAssertion(() => Assert.Equal(["Brick Owner LLC", "", "Owner", "", "PI"],
             tab.FindAll(".list-section tbody tr td").Take(5).Select(td => td.TextContent.Trim())));
         Assert.Single(tab.FindAll(".list-section tbody tr"));
+        Assert.Contains("Company 'Nobody Inc' not found", tab.Find(".modal tbody").TextContent);
         var sent = (await http.GetFromJsonAsync<System.Text.Json.JsonElement[]>(ai.Urls.First() + "/test/requests"))!.Single();
         Assert.Contains("Brick Owner LLC (issues the plans)", sent.GetProperty("body").GetProperty("messages")[1].ToString());
     }
