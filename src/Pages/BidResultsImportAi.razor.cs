@@ -426,11 +426,11 @@ public partial class BidResultsImportAi : ComponentBase
         }
     }
 
-    private void ImportMore()
+    private async Task ImportMore()
     {
-        // The project, packages and bidders loaded at start are kept and are not reloaded, so
-        // bidders created by the import just finished are missing from existingBidders and cannot
-        // be matched on the next run.
+        // The bidders are read again, so those the import just finished created or updated are
+        // matched on the next run.
+        existingBidders = await ProjectService.GetProjectBiddersAsync(ProjectId);
         importCompleted = false;
         currentStep = 1;
         selectedFiles.Clear();

@@ -413,10 +413,12 @@ public class Chat : ComponentBase
         builder.AddAttribute(180, "rows", "2");
         builder.AddAttribute(181, "placeholder", "Type your message...");
         builder.AddAttribute(182, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDown));
-        // The browser reads this flag from the last render, not from the running handler. Enter
-        // without Shift raises it only while the send runs, and every other key lowers it, so
-        // Shift+Enter still inserts a newline.
+        // The browser reads this flag from the last render, not from the running handler, so it
+        // comes too late for the Enter that sends; the keypress script below keeps that Enter
+        // from adding a newline in the browser itself. Shift+Enter still inserts a newline.
         builder.AddEventPreventDefaultAttribute(183, "onkeydown", shouldPreventDefault);
+        builder.AddAttribute(195, "onkeypress",
+            "if (event.key === 'Enter' && !event.shiftKey) event.preventDefault()");
         builder.AddAttribute(184, "disabled", isProcessing);
         builder.AddAttribute(185, "value", BindConverter.FormatValue(inputMessage));
         builder.AddAttribute(186, "oninput", EventCallback.Factory.CreateBinder(this, value => inputMessage = value ?? "", inputMessage));
@@ -579,8 +581,12 @@ public class Chat : ComponentBase
                 await LoadConversations();
             }
 
+            // The reply belongs to this conversation even if another one is opened, or a new chat
+            // started, while it is pending.
+            var conversationId = currentConversationId;
+
             // Save user message
-            var savedUserMsg = await ChatService.AddMessageAsync(currentConversationId, "user", userMessage);
+            var savedUserMsg = await ChatService.AddMessageAsync(conversationId, "user", userMessage);
             // messages cannot be null here. Either it was set when a conversation loaded, or it
             // was just created above.
             messages!.Add(savedUserMsg);
@@ -614,12 +620,15 @@ public class Chat : ComponentBase
                 : null;
 
             var savedAssistantMsg = await ChatService.AddMessageAsync(
-                currentConversationId, 
+                conversationId, 
                 "assistant", 
                 aiResponse.Content,
                 toolCallsJson: toolCallsJson);
             
-            messages.Add(savedAssistantMsg);
+            if (currentConversationId == conversationId)
+            {
+                messages.Add(savedAssistantMsg);
+            }
 
             // Parse and cache display cards for this message
             await ParseDisplayCardsAsync(savedAssistantMsg, aiResponse.DisplayCards);
@@ -773,7 +782,7 @@ public class Chat : ComponentBase
                 {
                     // Execute the tool to get the display card data
                     var toolResult = await ToolsService.ExecuteToolAsync(toolCall.Name, toolCall.Arguments);
-                    var jsonDoc = JsonDocument.Parse(toolResult);
+                    using var jsonDoc = JsonDocument.Parse(toolResult);
                     
                     // A tool result without a "displayCard" property adds no card. This is not
                     // treated as an error.

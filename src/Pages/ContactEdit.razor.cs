@@ -425,8 +425,10 @@ namespace DesktopPlanroom.Pages
             if (string.IsNullOrEmpty(input))
                 return "";
 
-            // Extract only digits
+            // Extract only digits; a leading country code 1 before ten digits is dropped
             var digits = new string(input.Where(char.IsDigit).ToArray());
+            if (digits.Length == 11 && digits[0] == '1')
+                digits = digits[1..];
 
             // Partial input keeps partial formatting, so typing stays stable. For example,
             // "5551234" gives "555-1234" and "(555) 123-4567" gives "555-123-4567".
@@ -437,8 +439,9 @@ namespace DesktopPlanroom.Pages
             if (digits.Length <= 10)
                 return $"{digits[..3]}-{digits[3..6]}-{digits[6..]}";
 
-            // Too many digits, truncate to 10
-            return $"{digits[..3]}-{digits[3..6]}-{digits[6..10]}";
+            // Too many digits are kept whole, so the number fails the format check rather than
+            // being saved cut short
+            return digits;
         }
 
         public void Dispose()
@@ -524,6 +527,11 @@ namespace DesktopPlanroom.Pages
                         s.Code.Equals(smartPasteResult.State, StringComparison.OrdinalIgnoreCase));
                     if (matchedState != null)
                     {
+                        // As in OnStateChanged, a county of another state does not stay.
+                        if (contact.StateId != matchedState.Id)
+                        {
+                            contact.CountyId = null;
+                        }
                         contact.StateId = matchedState.Id;
                         // Counties are reloaded for the matched state so the county dropdown and
                         // the match below both use its list.

@@ -80,9 +80,8 @@ public class ProjectEdit : ComponentBase
 
             // Load project
             var loadedProject = await ProjectService.GetProjectByIdAsync(Id.Value);
-            // When no project exists for the Id, the page keeps an empty new Project while still
-            // showing the existing-project tabs, and a save then calls update with that empty
-            // model.
+            // When no project exists for the Id, the page goes back to the list rather than showing
+            // the existing-project tabs over an empty model.
             if (loadedProject != null)
             {
                 project = loadedProject;
@@ -97,6 +96,10 @@ public class ProjectEdit : ComponentBase
 
                 // Check if this project is published on the web
                 await CheckPublishedStatusAsync();
+            }
+            else
+            {
+                NavigationManager.NavigateTo("/projects");
             }
         }
 

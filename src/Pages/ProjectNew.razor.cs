@@ -729,6 +729,15 @@ public class ProjectNewAi : ComponentBase
         builder.AddAttribute(1, "class", "wizard-content review-step");
         builder.AddMarkupContent(2, "<div class=\"step-header\"><h2>Review Extracted Data</h2><p>Review and edit the extracted information before saving.</p></div>");
 
+        // A failed save leaves its message here, where Create Project was pressed.
+        if (!string.IsNullOrEmpty(extractionError))
+        {
+            builder.OpenElement(19, "div");
+            builder.AddAttribute(20, "class", "alert alert-danger");
+            builder.AddContent(21, extractionError);
+            builder.CloseElement();
+        }
+
         // Contacts, BidPackages and FileClassifications are read with Count, so they are expected
         // to be non-null lists.
         if (extractionResult != null)

@@ -769,12 +769,12 @@ public class Projects : ComponentBase
 
         try
         {
-            // When the published filter is on and the published set has entries, paging happens
-            // here in memory. The service is asked for page 1 with a size of 10000, the rows are
-            // kept only if their ProjectNumber is in the set, and then the current page is cut
-            // out. Example: 120 matches with pageSize 50 on page 3 gives Skip(100).Take(50), which
-            // is 20 rows. Rows past the first 10000 returned are never considered.
-            if (showPublishedOnly && publishedProjectNumbers.Count > 0)
+            // When the published filter is on, paging happens here in memory, and an empty
+            // published set leaves no rows. The service is asked for page 1 with a size of 10000,
+            // the rows are kept only if their ProjectNumber is in the set, and then the current page
+            // is cut out. Example: 120 matches with pageSize 50 on page 3 gives Skip(100).Take(50),
+            // which is 20 rows. Rows past the first 10000 returned are never considered.
+            if (showPublishedOnly)
             {
                 // Load all results (up to a reasonable limit) and filter to published ones
                 var allResults = await ProjectService.SearchProjectsAsync(
@@ -1010,6 +1010,11 @@ public class Projects : ComponentBase
             deletingProject = null;
             deletingProjectFileCount = 0;
             deleteProjectFiles = false;
+            // The only row of the last page is gone, so the page before it is shown.
+            if (projects.Count == 1 && currentPage > 1)
+            {
+                currentPage--;
+            }
             await SearchAsync();
         }
         finally

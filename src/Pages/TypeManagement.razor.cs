@@ -664,14 +664,15 @@ public class TypeManagement : ComponentBase
         {
             // The service reports refusal with a result rather than an exception, for example when
             // the entry is in use. Both paths are handled below.
-            var (success, message) = await SettingsService.DeleteAsync(category, deletingType.Id);
+            // The entry is held here, since Cancel or the close icon may clear deletingType while
+            // the request runs.
+            var type = deletingType;
+            var (success, message) = await SettingsService.DeleteAsync(category, type.Id);
 
             if (success)
             {
                 alertSuccess = true;
-                // The name is read before deletingType is cleared on the next line. Swapping these
-                // two lines would cause a null dereference.
-                alertMessage = $"{categoryDisplayName} '{deletingType.Name}' deleted successfully.";
+                alertMessage = $"{categoryDisplayName} '{type.Name}' deleted successfully.";
                 deletingType = null;
                 await LoadTypesAsync();
             }

@@ -227,6 +227,27 @@ public class BiddingTests
         Assert.Equal(50m, bidders.Single(b => b.CompanyName == "").BidAmount);
     }
 
+    [Fact]
+    public async Task Import_more_matches_the_bidders_the_last_import_created()
+    {
+        await using var ai = await StartAiAsync();
+        using var app = NewApp(ai);
+        var projectId = (int)app.AddProject("Library");
+        var reply = new { results = new[] { new { companyName = "New Co", baseBidAmount = 100 } } };
+        var page = await ReviewImportAsync(app, ai, projectId, "New Co,100", reply);
+        page.Find(".wizard-footer .btn-success").Click();
+        page.WaitForElement(".modal-body", Wait);
+
+        await QueueAsync(ai, new { content = System.Text.Json.JsonSerializer.Serialize(reply) });
+        page.Find("button:contains('Import More')").Click();
+        page.Find("button:contains('Add Files')").Click();
+        page.WaitForElement(".selected-file");
+        page.Find("button:contains('Next: Extract Results')").Click();
+        page.WaitForElement(".alert-success", Wait);
+        page.Find("button:contains('Next: Review Results')").Click();
+        Assert.Equal("Existing", page.Find("tbody td:last-child > .badge").TextContent.Trim());
+    }
+
     /// <summary>Presses Smart Paste, waits for the preview and accepts it.</summary>
     /// <summary>Smart pastes and accepts; the preview then closes, or stays with the skipped row's warning.</summary>
     private static void Accept<T>(IRenderedComponent<T> tab, string previewText, string? skipped = null) where T : Microsoft.AspNetCore.Components.IComponent

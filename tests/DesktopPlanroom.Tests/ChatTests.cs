@@ -87,6 +87,28 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task A_reply_pending_when_new_chat_is_pressed_is_kept_in_its_own_conversation()
+    {
+        await using var ai = await StartAiAsync();
+        using var app = NewApp(ai);
+        await QueueAsync(ai, new { content = "Friday." });
+        var scroll = app.JSInterop.SetupVoid("eval", _ => true);
+        var chat = app.Render<Chat>();
+        chat.WaitForElement("textarea").Input("When is the bid?");
+
+        var sending = chat.Find(".send-btn").ClickAsync(new());
+        Assert.True(SpinWait.SpinUntil(() => scroll.Invocations.Count > 0, TimeSpan.FromSeconds(10)));
+        chat.Find(".sidebar-header button").Click();
+        scroll.SetVoidResult();
+        await sending;
+
+        Assert.Empty(chat.FindAll(".chat-message"));
+        var chats = app.Get<ChatService>();
+        var conversation = (await chats.GetConversationAsync((await chats.GetConversationsAsync(null, 50)).Single().Id))!;
+        Assert.Equal(["user", "assistant"], conversation.Messages.Select(m => m.Role));
+    }
+
+    [Fact]
     public async Task After_the_last_tool_round_the_model_must_answer_in_text()
     {
         await using var ai = await StartAiAsync();

@@ -150,7 +150,7 @@ public class ContactsTests
         using var app = new TestApp();
         var page = app.Render<ContactEdit>();
         page.WaitForElement("form");
-        foreach (var (typed, shown) in new[] { ("5551234567", "555-123-4567"), ("555.123.4567", "555-123-4567"), ("5551234", "555-123-4"), ("55", "55") })
+        foreach (var (typed, shown) in new[] { ("5551234567", "555-123-4567"), ("555.123.4567", "555-123-4567"), ("1 555 123 4567", "555-123-4567"), ("5551234", "555-123-4"), ("55", "55") })
         {
             page.Find("input[type=tel]").Input(typed);
             page.Find("input[type=tel]").Blur();
@@ -303,6 +303,25 @@ public class ContactsTests
         Assert.Equal(app.Sql("SELECT Id FROM States WHERE Code = 'TX'").ToString(), page.FindAll("select")[0].GetAttribute("value"));
         Assert.True(page.Find(".persons-table input[type=radio]").HasAttribute("checked"));
         Assert.Equal(["Plumbing Fixtures"], page.FindAll("input[type=checkbox][checked]").Select(c => c.NextElementSibling!.TextContent[11..]));
+    }
+
+    [Fact]
+    public async Task Smart_paste_of_another_state_without_a_matching_county_drops_the_old_county()
+    {
+        await using var ai = await StartAiAsync();
+        using var app = NewApp(ai);
+        app.JSInterop.Setup<string?>("prompt", _ => true).SetResult("Buckeye Roofing, Austin TX");
+        await QueueAsync(ai, new { contacts = new[] { new { companyName = "Buckeye Roofing", state = "TX", county = "Cuyahoga County" } } });
+        var page = app.Render<ContactEdit>();
+        page.WaitForElement("form");
+        page.FindAll("select")[0].Change(app.Sql("SELECT Id FROM States WHERE Code = 'OH'").ToString());
+        page.FindAll("select")[1].Change(app.Sql("SELECT c.Id FROM Counties c JOIN States s ON s.Id = c.StateId WHERE s.Code = 'OH' AND c.Name = 'Franklin County'").ToString());
+
+        Click(page, "Smart Paste");
+        page.WaitForElement(".modal", TimeSpan.FromSeconds(10));
+        Click(page, "Accept & Fill Form");
+        page.Find("form").Submit();
+        page.WaitForAssertion(() => Assert.Equal(1, app.Sql("SELECT COUNT(*) FROM Contacts WHERE StateId = (SELECT Id FROM States WHERE Code = 'TX') AND CountyId IS NULL")));
     }
 
     [Fact]

@@ -117,6 +117,24 @@ public class ProjectsTests
     }
 
     [Fact]
+    public async Task Deleting_the_only_project_of_the_last_page_shows_the_page_before()
+    {
+        using var app = new TestApp();
+        for (int i = 1; i <= 26; i++)
+        {
+            AddProject(app, $"Project {i:00}", Today.AddDays(i));
+        }
+        var page = app.Render<Projects>();
+        await Set(page.Find(".page-size-selector select"), "25");
+        await Click(page.FindAll(".pagination .page-link").Single(b => b.TextContent == "2"));
+
+        await Click(page.Find("tbody tr button[title='Delete']"));
+        await Click(page.Find(".modal-footer .btn-danger"));
+        page.WaitForAssertion(() => Assert.Equal("Showing 1 - 25 of 25 projects", page.Find(".page-info").TextContent));
+        Assert.Equal(25, Names(page).Count);
+    }
+
+    [Fact]
     public async Task Notes_tab_adds_edits_completes_and_deletes_notes_and_a_due_date_makes_a_reminder()
     {
         using var app = new TestApp();
@@ -371,6 +389,47 @@ public class ProjectsTests
             SELECT COUNT(*) FROM Projects p JOIN Counties c ON c.Id = p.CountyId JOIN ProjectTypes t ON t.Id = p.ProjectTypeId
             WHERE p.ProjectNumber = 'RL-9' AND c.Name = 'Franklin County' AND t.Name = 'Education' AND p.BidDate = '2031-04-02 00:00:00' AND p.EstimateLow = 100000
             """));
+    }
+
+    [Fact]
+    public async Task Smart_paste_of_another_state_without_a_matching_county_drops_the_picked_county()
+    {
+        await using var ai = OpenAiServer.Build(["--urls", "http://127.0.0.1:0"]);
+        await ai.StartAsync();
+        using var app = AiApp(ai);
+        await QueueAsync(ai, """{"project": {"projectName": "Library", "state": "TX", "county": "Cuyahoga County"}}""");
+        app.JSInterop.Setup<string?>("prompt", _ => true).SetResult("Library, Austin TX");
+        var page = app.Render<ProjectEdit>();
+        await Pick(Field(page, "State"), "Ohio");
+        await Pick(Field(page, "County"), "Franklin County");
+
+        await Click(page.Find(".project-header-actions .btn-outline-primary"));
+        page.WaitForElement(".modal-footer .btn-success", Wait);
+        await Click(page.Find(".modal-footer .btn-success"));
+        await Click(page.Find(".project-header-actions .btn-primary"));
+        Assert.Equal(1, app.Sql("SELECT COUNT(*) FROM Projects WHERE StateId = (SELECT Id FROM States WHERE Code = 'TX') AND CountyId IS NULL"));
+    }
+
+    [Fact]
+    public async Task A_failing_step_after_the_project_is_created_shows_its_message_on_the_review_step()
+    {
+        await using var ai = OpenAiServer.Build(["--urls", "http://127.0.0.1:0"]);
+        await ai.StartAsync();
+        using var app = AiApp(ai);
+        await app.Get<AppSettingsService>().SetProjectFilesFolderAsync(Path.Combine(app.DataFolder, "files"));
+        var doc = Path.Combine(app.DataFolder, "invitation.txt");
+        File.WriteAllText(doc, "Invitation to bid: Oak School.");
+        app.JSInterop.Setup<string?>("prompt", _ => true).SetResult(doc);
+        await QueueAsync(ai, """{"project": {"projectName": "Oak School"}, "fileClassifications": [{"fileName": "invitation.txt", "suggestedFolder": "Bid Form"}]}""");
+        var page = app.Render<ProjectNewAi>();
+        await Click(page.Find(".file-actions .btn-primary"));
+        await Click(page.Find(".wizard-footer .btn-primary"));
+        page.WaitForElement(".alert-success", Wait);
+        await Click(page.Find(".wizard-footer .btn-primary"));
+
+        File.Delete(doc);
+        await Click(page.Find(".wizard-footer .btn-success"));
+        Assert.Contains("Failed to save project", page.Find(".review-step .alert-danger").TextContent);
     }
 
     [Fact]
