@@ -414,11 +414,10 @@ public class Chat : ComponentBase
         builder.AddAttribute(181, "placeholder", "Type your message...");
         builder.AddAttribute(182, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDown));
         // The browser reads this flag from the last render, not from the running handler, so it
-        // comes too late for the Enter that sends; the keypress script below keeps that Enter
-        // from adding a newline in the browser itself. Shift+Enter still inserts a newline.
+        // comes too late for the Enter that sends; the keypress script after the other attributes
+        // keeps that Enter from adding a newline in the browser itself. Shift+Enter still inserts
+        // a newline.
         builder.AddEventPreventDefaultAttribute(183, "onkeydown", shouldPreventDefault);
-        builder.AddAttribute(195, "onkeypress",
-            "if (event.key === 'Enter' && !event.shiftKey) event.preventDefault()");
         builder.AddAttribute(184, "disabled", isProcessing);
         builder.AddAttribute(185, "value", BindConverter.FormatValue(inputMessage));
         builder.AddAttribute(186, "oninput", EventCallback.Factory.CreateBinder(this, value => inputMessage = value ?? "", inputMessage));
@@ -426,6 +425,8 @@ public class Chat : ComponentBase
         // patch the textarea without overwriting what the user is typing.
         builder.SetUpdatesAttributeName("value");
         builder.AddAttribute(187, CssScope);
+        builder.AddAttribute(195, "onkeypress",
+            "if (event.key === 'Enter' && !event.shiftKey) event.preventDefault()");
         builder.CloseElement();
 
         builder.AddMarkupContent(188, "\r\n                    ");
