@@ -158,30 +158,31 @@ namespace DesktopPlanroom.Pages
             duplicateCheckTimer?.Stop();
             duplicateCheckTimer?.Dispose();
 
-            duplicateCheckTimer = new System.Timers.Timer(500);
-            // The handler runs on a timer thread rather than the render thread, so repainting goes
-            // through InvokeAsync. Each timer captures its own companyName, so a stale timer can
-            // only report the name typed when it was created.
-            duplicateCheckTimer.Elapsed += async (_, _) =>
+            var timer = duplicateCheckTimer = new System.Timers.Timer(500);
+            // The handler runs on a timer thread rather than the render thread, so the result is
+            // written and repainted through InvokeAsync, and only while this timer is still the
+            // latest one, so a lookup for an earlier name cannot overwrite a newer result.
+            timer.Elapsed += async (_, _) =>
             {
                 // Timers repeat by default; stopping here limits each timer to one lookup.
-                duplicateCheckTimer?.Stop();
+                timer.Stop();
+                Contact? found = null;
                 if (!string.IsNullOrWhiteSpace(companyName))
                 {
                     // In edit mode the current ContactId is passed so the contact being edited is
                     // not reported as its own duplicate.
-                    duplicateContact = await ContactService.GetContactByCompanyNameAsync(
+                    found = await ContactService.GetContactByCompanyNameAsync(
                         companyName,
                         IsNew ? null : ContactId);
-                    await InvokeAsync(StateHasChanged);
                 }
-                else
+                await InvokeAsync(() =>
                 {
-                    duplicateContact = null;
-                    await InvokeAsync(StateHasChanged);
-                }
+                    if (timer != duplicateCheckTimer) return;
+                    duplicateContact = found;
+                    StateHasChanged();
+                });
             };
-            duplicateCheckTimer.Start();
+            timer.Start();
         }
 
         private void AddContactPerson()

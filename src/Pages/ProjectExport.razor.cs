@@ -38,6 +38,7 @@ public partial class ProjectExport : ComponentBase
     private int progressPercent;
     private string progressMessage = "";
     private ExportSizeEstimate? sizeEstimate;
+    private int estimateRequest;
 
     /// <summary>
     /// With metadata only, files are not exported, so no folder or root-file choice is needed.
@@ -74,6 +75,8 @@ public partial class ProjectExport : ComponentBase
 
     private async Task UpdateSizeEstimate()
     {
+        // Each request is numbered, so an earlier one that finishes last leaves the newer estimate.
+        var request = ++estimateRequest;
         // Metadata-only shows a fixed estimate in the markup; clearing this makes the next
         // file-mode toggle show "Calculating..." until the new estimate arrives.
         if (metadataOnly)
@@ -82,14 +85,16 @@ public partial class ProjectExport : ComponentBase
             return;
         }
 
-        sizeEstimate = await ExportImportService.GetExportSizeEstimateAsync(
+        var estimate = await ExportImportService.GetExportSizeEstimateAsync(
             ProjectId, selectedFolders, includeRootFiles);
+        if (request != estimateRequest) return;
+        sizeEstimate = estimate;
         // Needed because this can complete after the triggering event's render, leaving the old
         // estimate on screen.
         StateHasChanged();
     }
 
-    private void ToggleFolder(string folderName, bool selected)
+    private Task ToggleFolder(string folderName, bool selected)
     {
         if (selected)
         {
@@ -99,9 +104,9 @@ public partial class ProjectExport : ComponentBase
         {
             selectedFolders.Remove(folderName);
         }
-        // Fire-and-forget: the handler stays synchronous, so a failed estimate call is never
-        // observed and overlapping calls can finish out of order.
-        _ = UpdateSizeEstimate();
+        // Returned to the event handler, so a failed estimate call is observed as in the other
+        // handlers that update it.
+        return UpdateSizeEstimate();
     }
 
     private async Task SelectAllFolders()
