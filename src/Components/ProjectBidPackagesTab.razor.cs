@@ -44,8 +44,8 @@ public class ProjectBidPackagesTab : ComponentBase
     private bool isAdding = false;
     private bool isDeleting = false;
     /// <summary>
-    /// Guards the one-time load, since parameters can be set more than once over the component's
-    /// life.
+    /// Guards the load to once per project, since parameters can be set more than once over the
+    /// component's life.
     /// </summary>
     private int loadedProjectId;
     private bool isAiConfigured;

@@ -42,8 +42,8 @@ public class ProjectMessagingTab : ComponentBase
     private string subject = "";
     private string body = "";
 
-    private bool isLoaded;
     private int loadedProjectId;
+    private bool isLoaded => loadedProjectId > 0;
     private bool showPreview;
     private bool showPlaceholderHelp;
     private string previewSubject = "";
@@ -426,7 +426,6 @@ public class ProjectMessagingTab : ComponentBase
             await LoadDataAsync();
             // Set even when LoadDataAsync caught an error, so the form appears with whatever data
             // loaded before the failure.
-            isLoaded = true;
             loadedProjectId = ProjectId;
         }
     }
