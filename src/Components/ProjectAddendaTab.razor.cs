@@ -208,7 +208,7 @@ public class ProjectAddendaTab : ComponentBase
                 builder.AddAttribute(81, "class", "btn btn-sm btn-outline-danger");
                 // This opens the confirmation modal only. Nothing is deleted until
                 // ConfirmDeleteAsync runs.
-                builder.AddAttribute(82, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteAddendumAsync(item)));
+                builder.AddAttribute(82, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteAddendum(item)));
                 builder.AddAttribute(83, "title", "Delete");
                 builder.AddMarkupContent(84, "<span class=\"oi oi-trash\"></span>");
                 builder.CloseElement();
@@ -620,7 +620,7 @@ public class ProjectAddendaTab : ComponentBase
         editingAddendum = null;
     }
 
-    private void DeleteAddendumAsync(ProjectAddendum item)
+    private void DeleteAddendum(ProjectAddendum item)
     {
         deletingAddendum = item;
     }

@@ -330,7 +330,7 @@ public class ProjectBidPackagesTab : ComponentBase
                 builder.AddAttribute(144, "class", "btn btn-sm btn-outline-danger");
                 // This only opens the confirmation; nothing is deleted until the modal's Delete
                 // button is pressed.
-                builder.AddAttribute(145, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { DeletePackageAsync(item); }));
+                builder.AddAttribute(145, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { DeletePackage(item); }));
                 builder.AddAttribute(146, "title", "Delete");
                 builder.AddMarkupContent(147, "<span class=\"oi oi-trash\"></span>");
                 builder.CloseElement();
@@ -768,9 +768,9 @@ public class ProjectBidPackagesTab : ComponentBase
     }
 
     /// <summary>
-    /// Despite its name this is synchronous and only opens the confirmation modal.
+    /// Only opens the confirmation modal; nothing is deleted until ConfirmDeleteAsync runs.
     /// </summary>
-    private void DeletePackageAsync(ProjectBidPackage item)
+    private void DeletePackage(ProjectBidPackage item)
     {
         deletingPackage = item;
     }

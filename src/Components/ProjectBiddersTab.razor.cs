@@ -223,7 +223,7 @@ public class ProjectBiddersTab : ComponentBase
     /// Only marks the bidder for the confirm modal; nothing is deleted until ConfirmDeleteAsync
     /// runs.
     /// </summary>
-    private void DeleteBidderAsync(ProjectBidder item)
+    private void DeleteBidder(ProjectBidder item)
     {
         deletingBidder = item;
     }
@@ -851,7 +851,7 @@ public class ProjectBiddersTab : ComponentBase
                 builder.AddMarkupContent(283, " ");
                 builder.OpenElement(284, "button");
                 builder.AddAttribute(285, "class", "btn btn-sm btn-outline-danger");
-                builder.AddAttribute(286, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteBidderAsync(item)));
+                builder.AddAttribute(286, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteBidder(item)));
                 builder.AddAttribute(287, "title", "Delete");
                 builder.AddAttribute(288, CssScope);
                 builder.AddMarkupContent(289, $"<span class=\"oi oi-trash\" {CssScope}></span>");

@@ -291,7 +291,7 @@ public class ProjectContactsTab : ComponentBase
                 builder.AddMarkupContent(138, "\r\n                                ");
                 builder.OpenElement(139, "button");
                 builder.AddAttribute(140, "class", "btn btn-sm btn-outline-danger");
-                builder.AddAttribute(141, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteContactAsync(item)));
+                builder.AddAttribute(141, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteContact(item)));
                 builder.AddAttribute(142, "title", "Delete");
                 builder.AddMarkupContent(143, "<span class=\"oi oi-trash\"></span>");
                 builder.CloseElement();
@@ -714,7 +714,7 @@ public class ProjectContactsTab : ComponentBase
     /// <summary>
     /// Only opens the confirmation modal; the removal happens in ConfirmDeleteAsync.
     /// </summary>
-    private void DeleteContactAsync(ProjectContact item)
+    private void DeleteContact(ProjectContact item)
     {
         deletingContact = item;
     }
