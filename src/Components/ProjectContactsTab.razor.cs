@@ -866,9 +866,9 @@ public class ProjectContactsTab : ComponentBase
                     }
                 }
                 
-                // This local shadows the newContact field, so the add form above keeps whatever
-                // the user had entered.
-                var newContact = new ProjectContact
+                // A new object, not the newContact field, so the add form above keeps whatever the
+                // user had entered.
+                var projectContact = new ProjectContact
                 {
                     ProjectId = ProjectId,
                     ContactId = company?.ContactId ?? 0,
@@ -879,9 +879,9 @@ public class ProjectContactsTab : ComponentBase
                 };
                 
                 // Only add if we have a valid ContactId
-                if (newContact.ContactId > 0)
+                if (projectContact.ContactId > 0)
                 {
-                    await ProjectService.CreateProjectContactAsync(newContact);
+                    await ProjectService.CreateProjectContactAsync(projectContact);
                     smartPasteResults.Remove(result);
                 }
             }
