@@ -115,7 +115,7 @@ namespace DesktopPlanroom.Components
 
             builder.OpenElement(30, "button");
             builder.AddAttribute(31, "class", "btn btn-sm btn-outline-secondary");
-            builder.AddAttribute(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowSyntaxHelp));
+            builder.AddAttribute(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleSyntaxHelp));
             builder.AddAttribute(33, "title", "Search syntax help");
             builder.AddAttribute(34, Scope);
             builder.AddMarkupContent(35, "<span class=\"oi oi-question-mark\" b-zn73duubcw></span>");
@@ -460,7 +460,7 @@ namespace DesktopPlanroom.Components
             }
         }
 
-        private void ShowSyntaxHelp()
+        private void ToggleSyntaxHelp()
         {
             showSyntaxHelp = !showSyntaxHelp;
         }
