@@ -436,12 +436,12 @@ public class RecipientPicker : ComponentBase, IDisposable
 
     private async Task OnKeyDown(KeyboardEventArgs e)
     {
-        var totalItems = GetShownRecipients();
+        var shownRecipients = GetShownRecipients();
 
         if (e.Key == "ArrowDown")
         {
             // From -1, the first ArrowDown highlights item 0. The index stops at the last item.
-            if (highlightedIndex < totalItems.Count - 1)
+            if (highlightedIndex < shownRecipients.Count - 1)
                 highlightedIndex++;
         }
         else if (e.Key == "ArrowUp")
@@ -453,9 +453,9 @@ public class RecipientPicker : ComponentBase, IDisposable
         else if (e.Key == "Enter")
         {
             // A highlighted result takes priority over adding the typed text as a manual email.
-            if (highlightedIndex >= 0 && highlightedIndex < totalItems.Count)
+            if (highlightedIndex >= 0 && highlightedIndex < shownRecipients.Count)
             {
-                await SelectRecipient(totalItems[highlightedIndex]);
+                await SelectRecipient(shownRecipients[highlightedIndex]);
             }
             else if (!string.IsNullOrWhiteSpace(searchText) && IsValidEmail(searchText))
             {
