@@ -171,8 +171,7 @@ public partial class ProjectExport : ComponentBase
                 InvokeAsync(StateHasChanged);
             });
 
-            var result = await ExportImportService.ExportProjectAsync(options, progress);
-            exportedFilePath = result;
+            exportedFilePath = await ExportImportService.ExportProjectAsync(options, progress);
             exportComplete = true;
         }
         catch (Exception ex)
