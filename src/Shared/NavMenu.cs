@@ -36,7 +36,7 @@ public class NavMenu : ComponentBase
 		__builder.AddAttribute(9, "class", "navbar-toggler");
 		// Creating the callback against this component makes the component re-render after
 		// ToggleNavMenu runs. That re-render is what applies the new CSS class.
-		__builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(10, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Action(ToggleNavMenu)));
+		__builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(10, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleNavMenu));
 		__builder.AddAttribute(11, "b-nlkjnzhwcp");
 		__builder.AddMarkupContent(12, "<span class=\"navbar-toggler-icon\" b-nlkjnzhwcp></span>");
 		// These three closes end, in order, the button, the container-fluid div and the top-row
@@ -50,7 +50,7 @@ public class NavMenu : ComponentBase
 		// Any click inside the menu, including on a link, bubbles up here and flips
 		// collapseNavMenu. On narrow layouts this closes the menu after a navigation. Clicks that
 		// must not do this, like the Types toggle, stop propagation.
-		__builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(16, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Action(ToggleNavMenu)));
+		__builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(16, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleNavMenu));
 		__builder.AddAttribute(17, "b-nlkjnzhwcp");
 		__builder.OpenElement(18, "nav");
 		__builder.AddAttribute(19, "class", "flex-column");
@@ -163,7 +163,7 @@ public class NavMenu : ComponentBase
 		__builder.AddAttribute(90, "class", "nav-link nav-submenu-toggle " + (typesExpanded ? "" : "collapsed"));
 		// Like the other handlers, binding to this triggers a re-render after the toggle, which
 		// adds or removes the submenu block.
-		__builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(91, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Action(ToggleTypesMenu)));
+		__builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(91, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleTypesMenu));
 		// Stops this click from bubbling to the outer div, whose onclick runs ToggleNavMenu.
 		// Without it, opening or closing the Types submenu would also flip collapseNavMenu and
 		// could hide the whole menu on narrow layouts.
