@@ -52,7 +52,7 @@ public class ProjectAddendaTab : ComponentBase
 
     /// <summary>
     /// Sequence numbers are fixed literals so the diffing engine can match frames between renders.
-    /// Each block keeps its own numeric range (2–7, 10–57, 100–131, 150–184, 200–257), and a new
+    /// Each block keeps its own numeric range (2–7, 10–84, 100–131, 150–184, 200–257), and a new
     /// element must take an unused number within its block's range. Rows inside foreach loops reuse
     /// the same numbers on every iteration, which is allowed because the numbers identify code
     /// positions, not instances.
